@@ -1,0 +1,31 @@
+using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Logging;
+using GALREVAN.OrderService.Business;
+
+using GALREVAN.OrderService.Entities;
+using GALREVAN.Framework.Entities;
+
+namespace GALREVAN.ZalroLio.Business
+{
+    /// <summary>
+    /// A sample interceptor, not meant to be used in production
+    /// </summary>
+    public class CustomLogOrderGroupAfterSavedInterceptor : IOrderGroupAfterSavedInterceptor
+    {
+        private readonly ILoggingService _loggingService;
+        public int Order { get; } = 99;
+
+        public CustomLogOrderGroupAfterSavedInterceptor(ILoggingService loggingService)
+        {
+            _loggingService = loggingService;
+        }
+        /// <summary>
+        /// Does nothing and returns a completed task, so saving the order group continues
+        /// unchanged; Order 99 sets its place among other interceptors.
+        /// </summary>
+        public virtual async Task Intercept(BaseOrderEntity order,RequestUser actor)
+        {
+             return;
+        }
+    }
+}
