@@ -120,6 +120,7 @@ namespace GALREVAN.ZalroLio.Business.FeeDetail
                     _dbContext.ListFeeDetails.Update(listFee);
                 }
                 await _dbContext.SaveChangesAsync();
+                _dbContext.ChangeTracker.Clear();
                 // Adds the incoming object, not the stored one. After an update, its audit fields
                 // are the caller's values, not the values just written.
                 res.Add(model);

@@ -13,7 +13,7 @@ namespace GALREVAN.ZalroLio.Business.FeeDetail
         /// GetAllAsync returns a page, while ListAllAsync returns the full list.
         /// </summary>
         Task<GALREVAN.Framework.Common.Pagination<GALREVAN.ZalroLio.Entities.Fee.ListFeeDetail>> GetAllAsync(Guid applicationId, FeeDetailQueryModel model);
-        Task<List<GALREVAN.ZalroLio.Entities.Fee.ListFeeDetail>> ListAllAsync(Guid applicationId, FeeDetailQueryModel model);
+        Task<List<GALREVAN.ZalroLio.Entities.Fee.ListFeeDetail>> ListAllAsync(Guid applicationId, FeeDetailQueryModel filter);
         Task<ListFeeDetail> FindAsync(Guid applicationId, Guid id);
         Task<ListFeeDetail> SaveAsync(Guid applicationId, ListFeeDetail model, Guid actorId);
         /// <summary>

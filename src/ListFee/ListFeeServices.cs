@@ -159,7 +159,7 @@ namespace GALREVAN.ZalroLio.Business.ListFee
             // After the requested list is deleted, every list sharing its PackageFeeId is deleted
             // too, and after-delete interceptors receive only the first result.
             var result = await _listFeeRepository.DeleteAsync(applicationId, id);
-            var listListfee = await _listFeeRepository.ListAllAsync(applicationId,new ListFeeQueryModel { PackageFeeId = result.PackageFeeId });
+            var listListfee = await _listFeeRepository.ListAllAsync(applicationId,new ListFeeQueryModel { PackageFeeId = result.PackageFeeId, Type = result.Type });
           
             foreach (var listfee in listListfee)
             {
@@ -370,7 +370,7 @@ namespace GALREVAN.ZalroLio.Business.ListFee
                 ProductName = detail.ProductName,
                 UomName = detail.UomName,
                 ProductId = detail.ProductId,
-                UomPoName = detail.UomName,
+                UomPoName = detail.UomPoName,
                 ConvertValue = detail.ConvertValue,
                 Currency = detail.Currency,
                 Type = detail.Type,

@@ -222,6 +222,7 @@ namespace GALREVAN.ZalroLio.Entities.Model.ListFee
 
             // lưu database
             await _dbContext.SaveChangesAsync();
+            _dbContext.ChangeTracker.Clear();
 
             // The object returned is the caller's model. On the update path its audit fields are
             // not the stored ones.

@@ -1,0 +1,27 @@
+using GALREVAN.ZalroLio.DB.ProductConfig;
+using GALREVAN.ZalroLio.Entities;
+using GALREVAN.ZalroLio.Entities.Fee;
+using Microsoft.EntityFrameworkCore;
+
+namespace GALREVAN.ZalroLio.DB
+{
+    /// <summary>
+    /// EF Core context of the ZalroLio billing database.
+    /// </summary>
+    public class ZalroLioDbContext : DbContext
+    {
+        public ZalroLioDbContext(DbContextOptions<ZalroLioDbContext> options) : base(options)
+        {
+        }
+
+        public DbSet<ListFeeEntity> ListFees { get; set; }
+        public DbSet<ListFeeDetail> ListFeeDetails { get; set; }
+        public DbSet<ProductConfigEntity> ProductConfigs { get; set; }
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            base.OnModelCreating(modelBuilder);
+            modelBuilder.ApplyConfiguration(new ProductConfigEntityConfiguration());
+        }
+    }
+}

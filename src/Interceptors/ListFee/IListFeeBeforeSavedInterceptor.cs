@@ -1,0 +1,9 @@
+using GALREVAN.Framework.Business.Interceptors;
+using GALREVAN.ZalroLio.Entities.Fee;
+
+namespace GALREVAN.ZalroLio.Business.Interceptors.ListFee
+{
+    public interface IListFeeBeforeSavedInterceptor : IBeforeSavedInterceptor<ListFeeEntity>
+    {
+    }
+}

@@ -1,0 +1,83 @@
+using GALREVAN.Framework.Cache;
+using GALREVAN.Framework.Logging;
+using GALREVAN.ZalroLio.Business.FeeDetail;
+using GALREVAN.ZalroLio.Business.Interceptors.ListFee;
+using GALREVAN.ZalroLio.Business.ListFee;
+using GALREVAN.ZalroLio.Business.ProductConfig;
+using GALREVAN.ZalroLio.DB;
+using GALREVAN.ZalroLio.Entities.Model.ListFee;
+using Hangfire;
+using Hangfire.InMemory;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GALREVAN.ZalroLio.Business.Tests
+{
+    /// <summary>
+    /// The host's part: the stand-ins a host hands in, the library's registrations, the context on
+    /// an SQLite file with its schema, and Hangfire in memory with a server whose jobs are built by
+    /// the container.
+    /// </summary>
+    public sealed class Fixture : IDisposable
+    {
+        private readonly string _dbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-{Guid.NewGuid():N}.db");
+        private readonly BackgroundJobServer _jobServer;
+
+        public ServiceProvider Provider { get; }
+        public LoggingService Logging { get; } = new LoggingService();
+
+        public Fixture()
+        {
+            var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["TimeZoneId"] = "Asia/Ho_Chi_Minh",
+            }).Build();
+
+            var services = new ServiceCollection();
+            services.AddSingleton<IConfiguration>(configuration);
+            services.AddLogging();
+            services.AddMemoryCache();
+            services.AddSingleton<ICacheService, CacheService>();
+            services.AddSingleton<ILoggingService>(Logging);
+
+            // The library's registrations, as ServiceCollectionExtensions makes them.
+            services.AddScoped<IFeeDetailRepository, FeeDetailRepository>();
+            services.AddScoped<IFeeDetailServices, FeeDetailServices>();
+            services.AddScoped<IListFeeRepository, ListFeeRepository>();
+            services.AddScoped<IListFeeServices, ListFeeServices>();
+            services.AddScoped<IListFeeAfterDeletedInterceptor, ListFeeAfterDeletedInterceptor>();
+            services.AddScoped<IListFeeAfterSavedInterceptor, ListFeeAfterSavedInterceptor>();
+            services.AddScoped<IListFeeAfterSavedInterceptor, ListFeeAfterSavedInterceptor>();
+            services.AddScoped<IProductConfigRepository, ProductConfigRepository>();
+            services.AddScoped<IProductConfigServices, ProductConfigServices>();
+
+            // SQLite stands in for SQL Server.
+            services.AddDbContext<ZalroLioDbContext>(options => options.UseSqlite($"Data Source={_dbPath}"));
+
+            Provider = services.BuildServiceProvider();
+            using (var scope = Provider.CreateScope())
+                scope.ServiceProvider.GetRequiredService<ZalroLioDbContext>().Database.EnsureCreated();
+
+            GlobalConfiguration.Configuration
+                .UseInMemoryStorage()
+                .UseActivator(new Hangfire.AspNetCore.AspNetCoreJobActivator(Provider.GetRequiredService<IServiceScopeFactory>()));
+            _jobServer = new BackgroundJobServer(new BackgroundJobServerOptions { SchedulePollingInterval = TimeSpan.FromMilliseconds(200) });
+        }
+
+        public IServiceScope Scope() => Provider.CreateScope();
+
+        public void Dispose()
+        {
+            _jobServer.Dispose();
+            Provider.Dispose();
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            File.Delete(_dbPath);
+        }
+    }
+
+    [CollectionDefinition(nameof(Fixture))]
+    public class FixtureCollection : ICollectionFixture<Fixture>
+    {
+    }
+}
