@@ -1,0 +1,6 @@
+namespace GALREVAN.ZalroLio.Entities.Model
+{
+    public class LedgerMonthCheckModel
+    {
+    }
+}

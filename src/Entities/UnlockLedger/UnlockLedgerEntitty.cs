@@ -1,0 +1,6 @@
+namespace GALREVAN.ZalroLio.Entities.UnlockLedger
+{
+    public class UnlockLedgerEntitty
+    {
+    }
+}

@@ -1,0 +1,15 @@
+// TEMPORARY placeholders while other branches are merged; to be removed.
+namespace GALREVAN.ZalroLio.Business.Subscription { public interface ISubscriptionRepository { } }
+namespace GALREVAN.ZalroLio.Business.Subscription { public class SubscriptionQueryModel { } }
+namespace GALREVAN.ZalroLio.Models.Subscription { class _P { } }
+namespace GALREVAN.ZalroLio.Entities.Transaction { class _P { } }
+namespace GALREVAN.ZalroLio.Entities.Transaction.Excel { class _P { } }
+namespace GALREVAN.ZalroLio.Models.Transaction { class _P { } }
+namespace GALREVAN.ZalroLio.Models.Transaction.VT02 { class _P { } }
+namespace GALREVAN.ZalroLio.Models.Transaction.Singtel { class _P { } }
+namespace GALREVAN.ZalroLio.Models.ProcessLedger { class _P { } }
+namespace GALREVAN.ZalroLio.Entities.ProductConfigType { class _P { } }
+namespace GALREVAN.ZalroLio.Entities.Model { class _P { } }
+namespace GALREVAN.ZalroLio.Business.CloseDocument { class _P { } }
+namespace GALREVAN.ZalroLio.Business.GroupType { class _P { } }
+namespace GALREVAN.ZalroLio.Repository { class _P { } }
