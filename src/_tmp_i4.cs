@@ -9,7 +9,3 @@ namespace GALREVAN.ZalroLio.Models.Transaction.VT02 { class _P { } }
 namespace GALREVAN.ZalroLio.Models.Transaction.Singtel { class _P { } }
 namespace GALREVAN.ZalroLio.Models.ProcessLedger { class _P { } }
 namespace GALREVAN.ZalroLio.Entities.ProductConfigType { class _P { } }
-namespace GALREVAN.ZalroLio.Entities.Model { class _P { } }
-namespace GALREVAN.ZalroLio.Business.CloseDocument { class _P { } }
-namespace GALREVAN.ZalroLio.Business.GroupType { class _P { } }
-namespace GALREVAN.ZalroLio.Repository { class _P { } }

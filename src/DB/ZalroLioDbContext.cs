@@ -1,6 +1,7 @@
 using GALREVAN.ZalroLio.DB.ProductConfig;
 using GALREVAN.ZalroLio.Entities;
 using GALREVAN.ZalroLio.Entities.Fee;
+using GALREVAN.ZalroLio.Entities.UnlockLedger;
 using Microsoft.EntityFrameworkCore;
 
 namespace GALREVAN.ZalroLio.DB
@@ -17,6 +18,28 @@ namespace GALREVAN.ZalroLio.DB
         public DbSet<ListFeeEntity> ListFees { get; set; }
         public DbSet<ListFeeDetail> ListFeeDetails { get; set; }
         public DbSet<ProductConfigEntity> ProductConfigs { get; set; }
+        public DbSet<TransactionEntity> TransactionEntity { get; set; }
+        public DbSet<TransactionStagingEntity> TransactionStagingEntity { get; set; }
+        public DbSet<TransactionFeeEntity> TransactionFeeEntity { get; set; }
+        public DbSet<TransactionVT02Entity> TransactionVT02Entity { get; set; }
+        public DbSet<TransactionSingtelEntity> TransactionSingtelEntity { get; set; }
+        public DbSet<TransactionInmCEntity> TransactionInmCEntity { get; set; }
+        public DbSet<TransactionVizadaEntity> TransactionVizadaEntity { get; set; }
+        public DbSet<TransactionKDDIEntity> TransactionKDDIEntity { get; set; }
+        public DbSet<TransactionDNTEntity> TransactionDNTEntity { get; set; }
+        public DbSet<TransactionVTDTBEntity> TransactionVTDTBEntity { get; set; }
+        public DbSet<TransactionInmQLTEntity> TransactionInmQLTEntity { get; set; }
+        public DbSet<BillingPeriodEntity> BillingPeriodEntity { get; set; }
+        public DbSet<UnlockLedgerEntitty> UnlockLedgers { get; set; }
+
+        /// <summary>
+        /// SQLite, the stand-in database, keeps decimals as REAL so that queries can sum and sort them.
+        /// </summary>
+        protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        {
+            if (Database.ProviderName == "Microsoft.EntityFrameworkCore.Sqlite")
+                configurationBuilder.Properties<decimal>().HaveConversion<double>();
+        }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {

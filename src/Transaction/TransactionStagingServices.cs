@@ -2,8 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using GALREVAN.Framework.Common;
 using GALREVAN.ZalroLio.Business.BillingPeriod;
-using GALREVAN.ZalroLio.Business.CloseDocument;
-using GALREVAN.ZalroLio.Business.GroupType;
 using GALREVAN.ZalroLio.Business.ProductConfig;
 using GALREVAN.ZalroLio.Business.Subscription;
 using GALREVAN.ZalroLio.Business.Transaction;

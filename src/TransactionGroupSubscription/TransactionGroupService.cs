@@ -1,6 +1,5 @@
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.DB.Extensions;
-using GALREVAN.ZalroLio.Repository;
 using System.Linq.Expressions;
 
 namespace GALREVAN.ZalroLio.Business.TransactionGroupSubscription

@@ -35,6 +35,11 @@ namespace EFCore.BulkExtensions
             return SaveAndClearAsync(context);
         }
 
+        public static void BulkDelete<T>(this DbContext context, IList<T> entities, BulkConfig bulkConfig = null) where T : class
+        {
+            BulkDeleteAsync(context, entities, bulkConfig).GetAwaiter().GetResult();
+        }
+
         // An instance of the same key that the context already tracks takes the given values, so
         // a detached copy of a tracked row can be written.
         private static Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry Attach<T>(DbContext context, T entity) where T : class

@@ -1,6 +1,20 @@
+using System;
+using System.ComponentModel.DataAnnotations.Schema;
+using GALREVAN.ZalroLio.Entities.Base;
+
 namespace GALREVAN.ZalroLio.Entities
 {
-    public class TransactionFeeEntity
+    /// <summary>
+    /// A subscription fee record of a billing period, linked to its transaction.
+    /// </summary>
+    [Table("TransactionFee")]
+    public class TransactionFeeEntity : BaseEntity
     {
+        public Guid TransactionId { get; set; }
+        public Guid? BillingPeriodId { get; set; }
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string SOTB { get; set; }
     }
 }

@@ -4,5 +4,6 @@ namespace GALREVAN.ZalroLio.Models
 {
     public class TransactionModel : TransactionEntity
     {
+        public string GroupProductType { get; set; }
     }
 }

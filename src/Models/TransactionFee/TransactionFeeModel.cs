@@ -4,5 +4,6 @@ namespace GALREVAN.ZalroLio.Models
 {
     public class TransactionFeeModel : TransactionFeeEntity
     {
+        public TransactionModel Transaction { get; set; }
     }
 }

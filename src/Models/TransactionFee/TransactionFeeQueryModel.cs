@@ -1,6 +1,7 @@
 namespace GALREVAN.ZalroLio.Models
 {
-    public class TransactionFeeQueryModel
+    public class TransactionFeeQueryModel : TransactionQueryModel
     {
+        public string SearchTerm { get; set; }
     }
 }

@@ -2,5 +2,6 @@ namespace GALREVAN.ZalroLio.Models
 {
     public class TransactionKDDIQueryModel : TransactionQueryModel
     {
+        public string SearchTerm { get; set; }
     }
 }
