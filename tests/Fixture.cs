@@ -1,9 +1,18 @@
 using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Logging;
+using GALREVAN.ZalroLio.Business.CustomerExtended;
+using GALREVAN.ZalroLio.Business.CustomerProfile;
 using GALREVAN.ZalroLio.Business.FeeDetail;
 using GALREVAN.ZalroLio.Business.Interceptors.ListFee;
+using GALREVAN.ZalroLio.Business.Interceptors.Subscription;
+using GALREVAN.ZalroLio.Business.Interceptors.SubscriptionFee;
 using GALREVAN.ZalroLio.Business.ListFee;
 using GALREVAN.ZalroLio.Business.ProductConfig;
+using GALREVAN.ZalroLio.Business.Subscription;
+using GALREVAN.ZalroLio.Business.SubscriptionFee;
+using GALREVAN.ZalroLio.Business.SubscriptionFeeExtensions;
+using GALREVAN.ZalroLio.Business.SubscriptionFeeLog;
+using GALREVAN.ZalroLio.Business.SubscriptionLog;
 using GALREVAN.ZalroLio.DB;
 using GALREVAN.ZalroLio.Entities.Model.ListFee;
 using Hangfire;
@@ -51,6 +60,25 @@ namespace GALREVAN.ZalroLio.Business.Tests
             services.AddScoped<IListFeeAfterSavedInterceptor, ListFeeAfterSavedInterceptor>();
             services.AddScoped<IProductConfigRepository, ProductConfigRepository>();
             services.AddScoped<IProductConfigServices, ProductConfigServices>();
+            services.AddScoped<ISubscriptionRepository, SubscriptionRepository>();
+            services.AddScoped<ISubscriptionService, SubscriptionService>();
+            services.AddScoped<ISubscriptionFeeRepository, SubscriptionFeeRepository>();
+            services.AddScoped<ISubscriptionFeeService, SubscriptionFeeService>();
+            services.AddScoped<ISubscriptionFeeExtensionsRepository, SubscriptionFeeExtensionsRepository>();
+            services.AddScoped<ISubscriptionFeeExtensionsService, SubscriptionFeeExtensionsService>();
+            services.AddScoped<ICustomerProfileRepository, CustomerProfileRepository>();
+            services.AddScoped<ICustomerProfileService, CustomerProfileService>();
+            services.AddScoped<ISubscriptionAfterSavedInterceptor, SubscriptionLoggingAfterSavedInterceptor>();
+            services.AddScoped<ISubscriptionAfterDeletedInterceptor, SubscriptionLoggingAfterDeletedInterceptor>();
+            services.AddScoped<ICustomerExtendedRepository, CustomerExtendedRepository>();
+            services.AddScoped<ICustomerExtendedService, CustomerExtendedService>();
+            services.AddScoped<ISubscriptionAfterSavedInterceptor, SubscriptionChangeLogAfterSavedInterceptor>();
+            services.AddScoped<ISubscriptionFeeAfterSavedInterceptor, SubscriptionFeeChangeLogAfterSavedInterceptor>();
+            services.AddScoped<ISubscriptionLogsService, SubscriptionLogsService>();
+            services.AddScoped<ISubscriptionLogsRepository, SubscriptionLogsRepository>();
+            services.AddScoped<ISubscriptionFeeLogsService, SubscriptionFeeLogsService>();
+            services.AddScoped<ISubscriptionFeeLogsRepository, SubscriptionFeeLogsRepository>();
+            services.AddSingleton(TimeZoneInfo.FindSystemTimeZoneById(configuration["TimeZoneId"]));
 
             // SQLite stands in for SQL Server.
             services.AddDbContext<ZalroLioDbContext>(options => options.UseSqlite($"Data Source={_dbPath}"));

@@ -98,6 +98,7 @@ namespace GALREVAN.ZalroLio.Business.CustomerExtended
             }
 
             await _dbContext.SaveChangesAsync();
+            _dbContext.ChangeTracker.Clear();
             // On update this returns the incoming entity, not the row that was written.
             return entity;
         }

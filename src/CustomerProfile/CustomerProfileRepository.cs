@@ -118,6 +118,7 @@ public class CustomerProfileRepository : ICustomerProfileRepository
         }
 
         await _dbContext.SaveChangesAsync();
+        _dbContext.ChangeTracker.Clear();
         // The cache is cleared only after SaveChangesAsync succeeds. A failed save leaves the
         // cached copy in place, and the next FindAsync after a successful save reloads from the
         // database.

@@ -1,6 +1,11 @@
 using GALREVAN.ZalroLio.DB.ProductConfig;
 using GALREVAN.ZalroLio.Entities;
+using GALREVAN.ZalroLio.Entities.CustomerProfile;
+using GALREVAN.ZalroLio.Entities.CustomerProfileExtended;
 using GALREVAN.ZalroLio.Entities.Fee;
+using GALREVAN.ZalroLio.Entities.Logs;
+using GALREVAN.ZalroLio.Entities.SubscriptionFee;
+using GALREVAN.ZalroLio.Entities.SubscriptionFeeExtensions;
 using Microsoft.EntityFrameworkCore;
 
 namespace GALREVAN.ZalroLio.DB
@@ -17,6 +22,13 @@ namespace GALREVAN.ZalroLio.DB
         public DbSet<ListFeeEntity> ListFees { get; set; }
         public DbSet<ListFeeDetail> ListFeeDetails { get; set; }
         public DbSet<ProductConfigEntity> ProductConfigs { get; set; }
+        public DbSet<SubscriptionEntity> Subscriptions { get; set; }
+        public DbSet<SubscriptionFeeEntity> SubscriptionFees { get; set; }
+        public DbSet<SubscriptionFeeExtensionsEntity> SubscriptionFeeExtensions { get; set; }
+        public DbSet<SubscriptionLogsEntity> SubscriptionLogsEntity { get; set; }
+        public DbSet<SubscriptionFeeLogsEntity> SubscriptionFeeLogsEntity { get; set; }
+        public DbSet<CustomerProfileEntity> CustomerProfiles { get; set; }
+        public DbSet<CustomerProfileExtendedEntity> CustomerProfileExtendedEntities { get; set; }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {

@@ -186,6 +186,7 @@ namespace GALREVAN.ZalroLio.Business.Subscription
             // The cache entry is removed only after the save succeeds, so a failed save leaves the
             // cached copy as it was.
             await _dbContext.SaveChangesAsync();
+            _dbContext.ChangeTracker.Clear();
 
             InvalidCache(entity.Id);
             // Returns the input entity; on update it lacks the stored ApplicationId and audit

@@ -127,6 +127,7 @@ namespace GALREVAN.ZalroLio.Business.SubscriptionFee
             }
 
             await _dbContext.SaveChangesAsync();
+            _dbContext.ChangeTracker.Clear();
             // The cache is cleared only after the save succeeds, so a failed save leaves the
             // cached copy as it was; the next FindAsync reloads from the database.
             InvalidCache(entity.Id);

@@ -168,6 +168,7 @@ public class SubscriptionFeeExtensionsRepository:ISubscriptionFeeExtensionsRepos
         // The cache is cleared only after the write commits, so a failed save leaves the cached
         // copy in place.
         await _dbContext.SaveChangesAsync();
+        _dbContext.ChangeTracker.Clear();
 
         // Invalidate cache after save
         InvalidCache(applicationId, entity.Id);

@@ -1,0 +1,8 @@
+using GALREVAN.ZalroLio.Entities.SubscriptionFeeExtensions;
+
+namespace GALREVAN.ZalroLio.Models.SubscriptionFeeExtensions
+{
+    public class SubscriptionFeeExtensionsBaseModel : SubscriptionFeeExtensionsEntity
+    {
+    }
+}
