@@ -6,7 +6,6 @@ namespace GALREVAN.Framework.Models { class _P { } }
 namespace GALREVAN.Framework.Models.Properties { class _P { } }
 namespace GALREVAN.Framework.Models.Properties.PropertyEntity { class _P { } }
 namespace GALREVAN.Framework.BackgroundProcesses.ImportExport { class _P { } }
-namespace GALREVAN.Framework.Common.Extensions { class _P { } }
 namespace GALREVAN.Framework.Configurations { class _P { } }
 namespace GALREVAN.FileManagementService.Business { public interface INodeBaseService { } }
 namespace GALREVAN.PIM.DB { public class PIMServiceDbContext : DbContext { } }

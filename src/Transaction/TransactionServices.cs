@@ -405,11 +405,11 @@ namespace GALREVAN.ZalroLio.Business.Transaction
                 return null;
             }
 
-            // One repository query per subscriber is started and all run at once through
-            // Task.WhenAll.
-            var tasks = data.Select(Make).ToList();
-            var responses = (await Task.WhenAll(tasks))
-                .Where(x => x != null).ToList()!;
+            // One repository query per subscriber runs after the other, since the scoped context
+            // takes one operation at a time.
+            var responses = new List<ViewTariffDetailsModel>();
+            foreach (var item in data)
+                if (await Make(item) is { } response) responses.Add(response);
 
             // Defaults are page 1 and 20 rows when the query leaves them unset.
             return responses.GetPaged(

@@ -1,7 +1,10 @@
-// Stand-in for EFCore.BulkExtensions (not served on NuGet): the bulk writes run as ordinary EF Core
-// changes on the same context and are saved at once; like the real package, they leave nothing
-// tracked afterwards.
+// Stand-in for the package EFCore.BulkExtensions (not served on NuGet): the bulk writes run as
+// plain EF Core on the same context, saved at once, and leave the written entities untracked
+// afterwards, as the real package does. Like the real package, rows are written by the list's
+// declared entity type, and a row the context already tracks under the same key is written over.
+using Mapster;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.ChangeTracking;
 
 namespace EFCore.BulkExtensions
 {
@@ -15,50 +18,50 @@ namespace EFCore.BulkExtensions
 
     public static class DbContextBulkExtensions
     {
-        public static Task BulkInsertAsync<T>(this DbContext context, IList<T> entities, BulkConfig bulkConfig = null) where T : class
+        public static Task BulkInsertAsync<T>(this DbContext context, IEnumerable<T> entities, BulkConfig bulkConfig = null) where T : class
         {
-            context.Set<T>().AddRange(entities);
-            return SaveAndClearAsync(context);
+            return WriteAsync(context, entities, EntityState.Added);
         }
 
-        public static Task BulkUpdateAsync<T>(this DbContext context, IList<T> entities, BulkConfig bulkConfig = null) where T : class
+        public static Task BulkUpdateAsync<T>(this DbContext context, IEnumerable<T> entities, BulkConfig bulkConfig = null) where T : class
         {
-            foreach (var entity in entities)
-                Attach(context, entity).State = EntityState.Modified;
-            return SaveAndClearAsync(context);
+            return WriteAsync(context, entities, EntityState.Modified);
         }
 
-        public static Task BulkDeleteAsync<T>(this DbContext context, IList<T> entities, BulkConfig bulkConfig = null) where T : class
+        public static Task BulkDeleteAsync<T>(this DbContext context, IEnumerable<T> entities, BulkConfig bulkConfig = null) where T : class
         {
-            foreach (var entity in entities)
-                Attach(context, entity).State = EntityState.Deleted;
-            return SaveAndClearAsync(context);
+            return WriteAsync(context, entities, EntityState.Deleted);
         }
 
-        public static void BulkDelete<T>(this DbContext context, IList<T> entities, BulkConfig bulkConfig = null) where T : class
+        public static void BulkDelete<T>(this DbContext context, IEnumerable<T> entities, BulkConfig bulkConfig = null) where T : class
         {
             BulkDeleteAsync(context, entities, bulkConfig).GetAwaiter().GetResult();
         }
 
-        // An instance of the same key that the context already tracks takes the given values, so
-        // a detached copy of a tracked row can be written.
-        private static Microsoft.EntityFrameworkCore.ChangeTracking.EntityEntry Attach<T>(DbContext context, T entity) where T : class
+        private static async Task WriteAsync<T>(DbContext context, IEnumerable<T> entities, EntityState state) where T : class
         {
+            var entries = entities.Select(entity => Entry(context, entity)).ToList();
+            foreach (var entry in entries)
+                entry.State = state;
+            await context.SaveChangesAsync();
+            foreach (var entry in entries)
+                entry.State = EntityState.Detached;
+        }
+
+        private static EntityEntry Entry<T>(DbContext context, T entity) where T : class
+        {
+            // A model that derives from the entity is written as the entity.
+            if (entity.GetType() != typeof(T))
+                entity = entity.Adapt<T>();
             var entry = context.Entry(entity);
             if (entry.State != EntityState.Detached)
                 return entry;
-            var key = context.Model.FindEntityType(typeof(T))!.FindPrimaryKey()!.Properties.Select(p => entry.Property(p.Name).CurrentValue).ToArray();
-            var tracked = context.ChangeTracker.Entries<T>().FirstOrDefault(e => e.Metadata.FindPrimaryKey()!.Properties.Select(p => e.Property(p.Name).CurrentValue).SequenceEqual(key));
+            var key = entry.Metadata.FindPrimaryKey()!.Properties;
+            var tracked = context.ChangeTracker.Entries<T>().FirstOrDefault(e => key.All(p => Equals(e.Property(p.Name).CurrentValue, entry.Property(p.Name).CurrentValue)));
             if (tracked == null)
                 return entry;
             tracked.CurrentValues.SetValues(entity);
             return tracked;
-        }
-
-        private static async Task SaveAndClearAsync(DbContext context)
-        {
-            await context.SaveChangesAsync();
-            context.ChangeTracker.Clear();
         }
     }
 }

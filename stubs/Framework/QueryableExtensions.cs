@@ -53,13 +53,6 @@ namespace GALREVAN.Framework.DB.Extensions
             return await ToListAsync(query.ApplySorting(sort).Skip(Math.Max(currentPage - 1, 0) * size).Take(size));
         }
 
-        public static Pagination<T> GetPaged<T>(this IEnumerable<T> items, int currentPage, int pageSize, string sort = null)
-        {
-            var list = items.ToList();
-            var content = list.AsQueryable().ApplySorting(sort).Skip(Math.Max(currentPage - 1, 0) * pageSize).Take(pageSize);
-            return new Pagination<T>(content, list.Count, currentPage, pageSize);
-        }
-
         // Queries that EF Core does not run (in-memory lists made queryable) are counted and read
         // synchronously.
         private static Task<int> CountAsync<T>(IQueryable<T> query) =>
