@@ -1,6 +1,12 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace GALREVAN.ZalroLio.Entities
 {
-    public class TransactionVizadaEntity
+    /// <summary>
+    /// A record of a Vizada file, linked to its staging transaction.
+    /// </summary>
+    [Table("TransactionVizada")]
+    public class TransactionVizadaEntity : TransactionVizadaBaseEntity
     {
     }
 }
