@@ -1,9 +1,17 @@
 using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Logging;
+using GALREVAN.ZalroLio.Business.BillingPromotion;
+using GALREVAN.ZalroLio.Business.BillingPromotionAccount;
+using GALREVAN.ZalroLio.Business.BillingPromotionApplyItem;
+using GALREVAN.ZalroLio.Business.BillingPromotionRuleConditionConfig;
+using GALREVAN.ZalroLio.Business.BillingReport;
 using GALREVAN.ZalroLio.Business.FeeDetail;
+using GALREVAN.ZalroLio.Business.IMN;
 using GALREVAN.ZalroLio.Business.Interceptors.ListFee;
 using GALREVAN.ZalroLio.Business.ListFee;
+using GALREVAN.ZalroLio.Business.MMSI;
 using GALREVAN.ZalroLio.Business.ProductConfig;
+using GALREVAN.ZalroLio.Business.Promotion;
 using GALREVAN.ZalroLio.DB;
 using GALREVAN.ZalroLio.Entities.Model.ListFee;
 using Hangfire;
@@ -51,6 +59,22 @@ namespace GALREVAN.ZalroLio.Business.Tests
             services.AddScoped<IListFeeAfterSavedInterceptor, ListFeeAfterSavedInterceptor>();
             services.AddScoped<IProductConfigRepository, ProductConfigRepository>();
             services.AddScoped<IProductConfigServices, ProductConfigServices>();
+            services.AddScoped<IBillingPromotionRepository, BillingPromotionRepository>();
+            services.AddScoped<IBillingPromotionServices, BillingPromotionServices>();
+            services.AddScoped<IBillingPromotionAccountRepository, BillingPromotionAccountRepository>();
+            services.AddScoped<IBillingPromotionAccountServices, BillingPromotionAccountServices>();
+            services.AddScoped<IBillingPromotionRuleConditionConfigRepository, BillingPromotionRuleConditionConfigRepository>();
+            services.AddScoped<IBillingPromotionRuleConditionConfigServices, BillingPromotionRuleConditionConfigServices>();
+            services.AddScoped<IBillingPromotionApplyItemRepository, BillingPromotionApplyItemRepository>();
+            services.AddScoped<IBillingPromotionApplyItemServices, BillingPromotionApplyItemServices>();
+            services.AddScoped<IBillingReportRepository, BillingReportRepository>();
+            services.AddScoped<IBillingReportServices, BillingReportServices>();
+            services.AddScoped<IMmsiRepository, MmsiRepository>();
+            services.AddScoped<IMmsiService, MmsiService>();
+            services.AddScoped<IIMNRepository, IMNRepository>();
+            services.AddScoped<IIMNService, IMNService>();
+            // The time zone that ServiceCollectionExtensions registers from TimeZoneId.
+            services.AddSingleton(TimeZoneInfo.FindSystemTimeZoneById(configuration["TimeZoneId"]));
 
             // SQLite stands in for SQL Server.
             services.AddDbContext<ZalroLioDbContext>(options => options.UseSqlite($"Data Source={_dbPath}"));

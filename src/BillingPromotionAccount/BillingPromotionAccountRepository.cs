@@ -112,6 +112,21 @@ public sealed class BillingPromotionAccountRepository : IBillingPromotionAccount
         BillingPromotionAccountPatchModel item,
         BillingPromotionAccountEntity entity)
     {
+        if (!string.IsNullOrWhiteSpace(item.Name))
+        {
+            entity.Name = item.Name;
+        }
+
+        if (!string.IsNullOrWhiteSpace(item.PromotionName))
+        {
+            entity.PromotionName = item.PromotionName;
+        }
+
+        if (!string.IsNullOrWhiteSpace(item.Unit))
+        {
+            entity.Unit = item.Unit;
+        }
+
         return entity;
     }
 

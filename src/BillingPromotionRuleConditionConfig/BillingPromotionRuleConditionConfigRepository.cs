@@ -92,6 +92,16 @@ namespace GALREVAN.ZalroLio.Business.BillingPromotionRuleConditionConfig
 
         private BillingPromotionRuleConditionConfigEntity PatchMapping(BillingPromotionRuleConditionConfigPatchModel item, BillingPromotionRuleConditionConfigEntity entity)
         {
+            if (!string.IsNullOrWhiteSpace(item.Name))
+            {
+                entity.Name = item.Name;
+            }
+
+            if (!string.IsNullOrWhiteSpace(item.Description))
+            {
+                entity.Description = item.Description;
+            }
+
             return entity;
         }
 

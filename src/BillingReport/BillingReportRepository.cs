@@ -117,6 +117,41 @@ public sealed class BillingReportRepository : IBillingReportRepository
 
     private BillingReportEntity PatchMapping(BillingReportPatchModel item, BillingReportEntity entity)
     {
+        if (!string.IsNullOrWhiteSpace(item.Code))
+        {
+            entity.Code = item.Code;
+        }
+
+        if (!string.IsNullOrWhiteSpace(item.Name))
+        {
+            entity.Name = item.Name;
+        }
+
+        if (!string.IsNullOrWhiteSpace(item.Description))
+        {
+            entity.Description = item.Description;
+        }
+
+        if (!string.IsNullOrWhiteSpace(item.MaKH))
+        {
+            entity.MaKH = item.MaKH;
+        }
+
+        if (!string.IsNullOrWhiteSpace(item.MaKT))
+        {
+            entity.MaKT = item.MaKT;
+        }
+
+        if (item.LoaiCuoc.HasValue)
+        {
+            entity.LoaiCuoc = item.LoaiCuoc.Value;
+        }
+
+        if (item.Thang.HasValue)
+        {
+            entity.Thang = item.Thang.Value;
+        }
+
         return entity;
     }
 

@@ -1,5 +1,6 @@
 using GALREVAN.ZalroLio.DB.ProductConfig;
 using GALREVAN.ZalroLio.Entities;
+using GALREVAN.ZalroLio.Entities.ContractCategory;
 using GALREVAN.ZalroLio.Entities.Fee;
 using Microsoft.EntityFrameworkCore;
 
@@ -17,6 +18,13 @@ namespace GALREVAN.ZalroLio.DB
         public DbSet<ListFeeEntity> ListFees { get; set; }
         public DbSet<ListFeeDetail> ListFeeDetails { get; set; }
         public DbSet<ProductConfigEntity> ProductConfigs { get; set; }
+        public DbSet<BillingPromotionEntity> BillingPromotionEntity { get; set; }
+        public DbSet<BillingPromotionAccountEntity> BillingPromotionAccountEntity { get; set; }
+        public DbSet<BillingPromotionApplyItemEntity> BillingPromotionApplyItemEntity { get; set; }
+        public DbSet<BillingPromotionRuleConditionConfigEntity> BillingPromotionRuleConditionConfigEntity { get; set; }
+        public DbSet<MmsiEntity> MmsiEntity { get; set; }
+        public DbSet<IMNEntity> IMNEntity { get; set; }
+        public DbSet<BillingReportEntity> BillingReportEntity { get; set; }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {

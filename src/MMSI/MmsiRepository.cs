@@ -2,7 +2,6 @@ using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.DB.Extensions;
 using Microsoft.EntityFrameworkCore;
-using GALREVAN.Framework.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

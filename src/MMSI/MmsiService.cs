@@ -1,7 +1,6 @@
 using GALREVAN.Framework.Common;
 using GALREVAN.ZalroLio.Entities.ContractCategory;
 using GALREVAN.ZalroLio.Entities.Model.ContractCategory;
-using GALREVAN.ZalroLio.Entities.ZalroLioDB;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@ using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.ZalroLio.DB;
 using GALREVAN.ZalroLio.Entities;
-using GALREVAN.ZalroLio.ETLBusiness.Abstractions;
 using GALREVAN.ZalroLio.Models;
 using System;
 using System.Collections.Generic;

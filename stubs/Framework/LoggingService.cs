@@ -18,7 +18,7 @@ namespace GALREVAN.Framework.Logging
     public interface ILoggingService
     {
         Task TrackEventAsync(Guid applicationId, RequestUser actor, string action, ActionEvent actionEvent, string objectType,
-            string objectCode, string description, string newValue = null, string oldValue = null);
+            string objectCode, string value, string updateInfo = null, string oldInfo = null);
     }
 
     public record TrackedEvent(Guid ApplicationId, Guid UserId, string Action, ActionEvent ActionEvent, string ObjectType,
@@ -29,10 +29,10 @@ namespace GALREVAN.Framework.Logging
         public List<TrackedEvent> Events { get; } = new();
 
         public Task TrackEventAsync(Guid applicationId, RequestUser actor, string action, ActionEvent actionEvent, string objectType,
-            string objectCode, string description, string newValue = null, string oldValue = null)
+            string objectCode, string value, string updateInfo = null, string oldInfo = null)
         {
             lock (Events)
-                Events.Add(new TrackedEvent(applicationId, actor?.UserId ?? Guid.Empty, action, actionEvent, objectType, objectCode, description, newValue, oldValue));
+                Events.Add(new TrackedEvent(applicationId, actor?.UserId ?? Guid.Empty, action, actionEvent, objectType, objectCode, value, updateInfo, oldInfo));
             return Task.CompletedTask;
         }
     }

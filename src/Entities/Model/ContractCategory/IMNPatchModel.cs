@@ -1,0 +1,42 @@
+using System;
+using GALREVAN.Framework.Entities.Enums;
+
+namespace GALREVAN.ZalroLio.Entities.Model.ContractCategory
+{
+    /// <summary>
+    /// The fields of a terminal registration that a patch carries;
+    /// a new registration takes them as given.
+    /// </summary>
+    public class IMNPatchModel
+    {
+        public Guid? Id { get; set; }
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public string DisplayName { get; set; }
+        public string Description { get; set; }
+        public StatusEnum? StatusObj { get; set; }
+        public bool? GMDSS { get; set; }
+        public Guid? AAISP { get; set; }
+        public string AAISPText { get; set; }
+        public Guid? DeviceType { get; set; }
+        public string DeviceTypeText { get; set; }
+        public Guid? DeviceCategory { get; set; }
+        public string DeviceCategoryText { get; set; }
+        public string Serial { get; set; }
+        public DateTime? StartDate { get; set; }
+        public DateTime? ExpiryDate { get; set; }
+        public DateTime? EndDate { get; set; }
+        public string MarketName { get; set; }
+        public string CodeIssuance { get; set; }
+        public string ChargeTypeName { get; set; }
+        public Guid? Classify { get; set; }
+        public string ClassifyText { get; set; }
+        public string ImnServiceJson { get; set; }
+        public Guid? CustomerId { get; set; }
+        public string CustomerCode { get; set; }
+        public string CustomerName { get; set; }
+        public string CustomerAddress { get; set; }
+        public string CustomerTransactionName { get; set; }
+        public string CustomerProvince { get; set; }
+    }
+}

@@ -1,0 +1,62 @@
+using System;
+using GALREVAN.Framework.Entities.Enums;
+
+namespace GALREVAN.ZalroLio.Entities.Model.ContractCategory
+{
+    /// <summary>
+    /// The fields of a ship registration that a patch carries;
+    /// a new registration takes them as given.
+    /// </summary>
+    public class MmsiPatchModel
+    {
+        public Guid? Id { get; set; }
+        public string Code { get; set; }
+        public string Name { get; set; }
+        public bool? IsActive { get; set; }
+        public StatusEnum? StatusObj { get; set; }
+        public DateTime? ShipDateIssue { get; set; }
+        public string ShipSign { get; set; }
+        public Guid? ShipTypeId { get; set; }
+        public string ShipTypeName { get; set; }
+        public decimal? ShipTotalWeight { get; set; }
+        public int? ShipNumberOfPeople { get; set; }
+        public Guid? ShipRegistrationAgencyId { get; set; }
+        public string ShipRegistrationAgencyName { get; set; }
+        public string ShipIMONumber { get; set; }
+        public string ShipMMSI { get; set; }
+        public Guid? LesseeRegistrationFeeId { get; set; }
+        public string LesseeRegistrationFeeText { get; set; }
+        public string LesseeName { get; set; }
+        public string LesseeAddress { get; set; }
+        public string LesseeProvinceCode { get; set; }
+        public string LesseeProvinceName { get; set; }
+        public string LesseeCountry { get; set; }
+        public string EmergencyAddress { get; set; }
+        public string EmergencyProvinceCode { get; set; }
+        public string EmergencyProvinceName { get; set; }
+        public string EmergencyCountry { get; set; }
+        public string EmergencyPhoneNumber { get; set; }
+        public string EmergencyFax { get; set; }
+        public string EmergencyEmail { get; set; }
+        public string ShipDescription { get; set; }
+        public string ShipNotiProvideCode { get; set; }
+        public Guid? ShipPurposeId { get; set; }
+        public string ShipPurposeName { get; set; }
+        public decimal? ShipLength { get; set; }
+        public Guid? ShipBodyColorId { get; set; }
+        public string ShipBodyColorName { get; set; }
+        public Guid? ShipCabinColorId { get; set; }
+        public string ShipCabinColorName { get; set; }
+        public Guid? ShipCheckAgencyId { get; set; }
+        public string ShipCheckAgencyName { get; set; }
+        public DateTime? ShipCertificationDate { get; set; }
+        public string ShipLifeRescue { get; set; }
+        public Guid? CustomerId { get; set; }
+        public string Customer { get; set; }
+        public string CustomerCode { get; set; }
+        public string CustomerName { get; set; }
+        public string CustomerAddress { get; set; }
+        public string CustomerTransactionName { get; set; }
+        public string CustomerProvince { get; set; }
+    }
+}

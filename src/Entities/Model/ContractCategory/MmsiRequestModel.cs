@@ -1,0 +1,8 @@
+using GALREVAN.ZalroLio.Entities.ContractCategory;
+
+namespace GALREVAN.ZalroLio.Entities.Model.ContractCategory
+{
+    public class MmsiRequestModel : MmsiEntity
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using GALREVAN.ZalroLio.Entities;
+
+namespace GALREVAN.ZalroLio.Models
+{
+    public class BillingReportModel : BillingReportEntity
+    {
+    }
+}

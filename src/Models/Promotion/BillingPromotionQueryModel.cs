@@ -1,0 +1,14 @@
+using System;
+using System.Collections.Generic;
+
+namespace GALREVAN.ZalroLio.Models
+{
+    public class BillingPromotionQueryModel
+    {
+        public string FullTextSearch { get; set; }
+        public IEnumerable<Guid> ListId { get; set; }
+        public int? CurrentPage { get; set; } = 1;
+        public int? PageSize { get; set; } = 20;
+        public string Sort { get; set; }
+    }
+}
