@@ -2,17 +2,25 @@ using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Logging;
 using GALREVAN.ZalroLio.Business.CustomerExtended;
 using GALREVAN.ZalroLio.Business.CustomerProfile;
+using GALREVAN.ZalroLio.Business.BillingPromotion;
+using GALREVAN.ZalroLio.Business.BillingPromotionAccount;
+using GALREVAN.ZalroLio.Business.BillingPromotionApplyItem;
+using GALREVAN.ZalroLio.Business.BillingPromotionRuleConditionConfig;
+using GALREVAN.ZalroLio.Business.BillingReport;
 using GALREVAN.ZalroLio.Business.FeeDetail;
+using GALREVAN.ZalroLio.Business.IMN;
 using GALREVAN.ZalroLio.Business.Interceptors.ListFee;
 using GALREVAN.ZalroLio.Business.Interceptors.Subscription;
 using GALREVAN.ZalroLio.Business.Interceptors.SubscriptionFee;
 using GALREVAN.ZalroLio.Business.ListFee;
+using GALREVAN.ZalroLio.Business.MMSI;
 using GALREVAN.ZalroLio.Business.ProductConfig;
 using GALREVAN.ZalroLio.Business.Subscription;
 using GALREVAN.ZalroLio.Business.SubscriptionFee;
 using GALREVAN.ZalroLio.Business.SubscriptionFeeExtensions;
 using GALREVAN.ZalroLio.Business.SubscriptionFeeLog;
 using GALREVAN.ZalroLio.Business.SubscriptionLog;
+using GALREVAN.ZalroLio.Business.Promotion;
 using GALREVAN.ZalroLio.DB;
 using GALREVAN.ZalroLio.Entities.Model.ListFee;
 using Hangfire;
@@ -78,6 +86,21 @@ namespace GALREVAN.ZalroLio.Business.Tests
             services.AddScoped<ISubscriptionLogsRepository, SubscriptionLogsRepository>();
             services.AddScoped<ISubscriptionFeeLogsService, SubscriptionFeeLogsService>();
             services.AddScoped<ISubscriptionFeeLogsRepository, SubscriptionFeeLogsRepository>();
+            services.AddScoped<IBillingPromotionRepository, BillingPromotionRepository>();
+            services.AddScoped<IBillingPromotionServices, BillingPromotionServices>();
+            services.AddScoped<IBillingPromotionAccountRepository, BillingPromotionAccountRepository>();
+            services.AddScoped<IBillingPromotionAccountServices, BillingPromotionAccountServices>();
+            services.AddScoped<IBillingPromotionRuleConditionConfigRepository, BillingPromotionRuleConditionConfigRepository>();
+            services.AddScoped<IBillingPromotionRuleConditionConfigServices, BillingPromotionRuleConditionConfigServices>();
+            services.AddScoped<IBillingPromotionApplyItemRepository, BillingPromotionApplyItemRepository>();
+            services.AddScoped<IBillingPromotionApplyItemServices, BillingPromotionApplyItemServices>();
+            services.AddScoped<IBillingReportRepository, BillingReportRepository>();
+            services.AddScoped<IBillingReportServices, BillingReportServices>();
+            services.AddScoped<IMmsiRepository, MmsiRepository>();
+            services.AddScoped<IMmsiService, MmsiService>();
+            services.AddScoped<IIMNRepository, IMNRepository>();
+            services.AddScoped<IIMNService, IMNService>();
+            // The time zone that ServiceCollectionExtensions registers from TimeZoneId.
             services.AddSingleton(TimeZoneInfo.FindSystemTimeZoneById(configuration["TimeZoneId"]));
 
             // SQLite stands in for SQL Server.

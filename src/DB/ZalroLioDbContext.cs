@@ -2,6 +2,7 @@ using GALREVAN.ZalroLio.DB.ProductConfig;
 using GALREVAN.ZalroLio.Entities;
 using GALREVAN.ZalroLio.Entities.CustomerProfile;
 using GALREVAN.ZalroLio.Entities.CustomerProfileExtended;
+using GALREVAN.ZalroLio.Entities.ContractCategory;
 using GALREVAN.ZalroLio.Entities.Fee;
 using GALREVAN.ZalroLio.Entities.Logs;
 using GALREVAN.ZalroLio.Entities.SubscriptionFee;
@@ -29,6 +30,13 @@ namespace GALREVAN.ZalroLio.DB
         public DbSet<SubscriptionFeeLogsEntity> SubscriptionFeeLogsEntity { get; set; }
         public DbSet<CustomerProfileEntity> CustomerProfiles { get; set; }
         public DbSet<CustomerProfileExtendedEntity> CustomerProfileExtendedEntities { get; set; }
+        public DbSet<BillingPromotionEntity> BillingPromotionEntity { get; set; }
+        public DbSet<BillingPromotionAccountEntity> BillingPromotionAccountEntity { get; set; }
+        public DbSet<BillingPromotionApplyItemEntity> BillingPromotionApplyItemEntity { get; set; }
+        public DbSet<BillingPromotionRuleConditionConfigEntity> BillingPromotionRuleConditionConfigEntity { get; set; }
+        public DbSet<MmsiEntity> MmsiEntity { get; set; }
+        public DbSet<IMNEntity> IMNEntity { get; set; }
+        public DbSet<BillingReportEntity> BillingReportEntity { get; set; }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
