@@ -1,7 +1,17 @@
+using Dapper;
+using GALREVAN.BaseContact.Business.ResPartners;
+using GALREVAN.BaseService.DB;
+using GALREVAN.FileManagementService.Business;
+using GALREVAN.FileManagementService.Business.ModelFactories.Metadata;
+using GALREVAN.FileManagementService.DB;
 using GALREVAN.Framework.Cache;
+using GALREVAN.Framework.DB;
 using GALREVAN.Framework.Logging;
+using GALREVAN.OrderService.Business;
+using GALREVAN.PIM.Business.ProductTemplates.Interceptors;
 using GALREVAN.ZalroLio.Business.FeeDetail;
 using GALREVAN.ZalroLio.Business.Interceptors.ListFee;
+using GALREVAN.ZalroLio.Business.Interceptors.ProductTemplate;
 using GALREVAN.ZalroLio.Business.ListFee;
 using GALREVAN.ZalroLio.Business.ProductConfig;
 using GALREVAN.ZalroLio.DB;
@@ -22,6 +32,8 @@ namespace GALREVAN.ZalroLio.Business.Tests
     public sealed class Fixture : IDisposable
     {
         private readonly string _dbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-{Guid.NewGuid():N}.db");
+        private readonly string _fileMngDbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-filemng-{Guid.NewGuid():N}.db");
+        private readonly string _baseServiceDbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-baseservice-{Guid.NewGuid():N}.db");
         private readonly BackgroundJobServer _jobServer;
 
         public ServiceProvider Provider { get; }
@@ -52,12 +64,35 @@ namespace GALREVAN.ZalroLio.Business.Tests
             services.AddScoped<IProductConfigRepository, ProductConfigRepository>();
             services.AddScoped<IProductConfigServices, ProductConfigServices>();
 
+            // The hooks into other modules, registered as the modules' interfaces (the composition
+            // root does not register them yet), and the modules' own services they need.
+            services.AddScoped<INodeRepository, MisarenDirectQueryNodeRepository>();
+            services.AddScoped<IFolderRepository, MisarenDirectQueryNodeRepository>();
+            services.AddScoped<IResPartnerRepository, MisarenResPartnerDapperRepository>();
+            services.AddScoped<IOrderGroupAfterSavedInterceptor, CustomLogOrderGroupAfterSavedInterceptor>();
+            services.AddScoped<IOrderGroupAfterDeletedInterceptor, CustomLogOrderGroupAfterDeletedInterceptor>();
+            services.AddScoped<IProductTemplateBeforeSavedInterceptor, ZalroLioProductTemplateBeforeSavedInterceptor>();
+            services.AddScoped<IProductTemplateAfterSavedInterceptor, ZalroLioProductTemplateAfterSavedInterceptor>();
+            services.AddScoped<IProductTemplateAfterDeletedInterceptor, DrarorixBillingProductTemplateAfterDeletedInterceptor>();
+            services.AddSingleton<IDbConnectionStringResolver>(new DbConnectionStringResolver($"Data Source={_fileMngDbPath}"));
+            services.AddSingleton<INodeCacheKeyBuilder, NodeCacheKeyBuilder>();
+            services.AddScoped<IMetadataFactory, MetadataFactory>();
+            services.AddScoped<IACLItemRepository, ACLItemRepository>();
+            services.AddScoped<IMetadataRepository, MetadataRepository>();
+
             // SQLite stands in for SQL Server.
             services.AddDbContext<ZalroLioDbContext>(options => options.UseSqlite($"Data Source={_dbPath}"));
+            services.AddDbContext<FileMngDataContext>(options => options.UseSqlite($"Data Source={_fileMngDbPath}"));
+            services.AddDbContext<BaseServiceDbContext>(options => options.UseSqlite($"Data Source={_baseServiceDbPath}"));
+            SqlMapper.AddTypeHandler(new SqliteGuidHandler());
 
             Provider = services.BuildServiceProvider();
             using (var scope = Provider.CreateScope())
+            {
                 scope.ServiceProvider.GetRequiredService<ZalroLioDbContext>().Database.EnsureCreated();
+                scope.ServiceProvider.GetRequiredService<FileMngDataContext>().Database.EnsureCreated();
+                scope.ServiceProvider.GetRequiredService<BaseServiceDbContext>().Database.EnsureCreated();
+            }
 
             GlobalConfiguration.Configuration
                 .UseInMemoryStorage()
@@ -73,6 +108,18 @@ namespace GALREVAN.ZalroLio.Business.Tests
             Provider.Dispose();
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             File.Delete(_dbPath);
+            File.Delete(_fileMngDbPath);
+            File.Delete(_baseServiceDbPath);
+        }
+
+        /// <summary>
+        /// SQLite keeps Guids as text; Dapper reads them back through this.
+        /// </summary>
+        private sealed class SqliteGuidHandler : SqlMapper.TypeHandler<Guid>
+        {
+            public override void SetValue(System.Data.IDbDataParameter parameter, Guid value) => parameter.Value = value;
+
+            public override Guid Parse(object value) => value is string text ? Guid.Parse(text) : (Guid)value;
         }
     }
 

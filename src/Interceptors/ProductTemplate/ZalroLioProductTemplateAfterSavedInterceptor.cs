@@ -42,7 +42,7 @@ namespace GALREVAN.ZalroLio.Business.Interceptors.ProductTemplate
                 actor,
                 action,
                 oldNodeEntity != null ? ActionEvent.Update : ActionEvent.Insert,
-               "Subscription",
+               "Product",
                 updatedNodeEntity?.DefaultCode.ToString(),
                 description.ToString(),
                 newValue,
