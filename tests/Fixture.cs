@@ -1,18 +1,36 @@
+using Dapper;
+using GALREVAN.BaseContact.Business.ResPartners;
+using GALREVAN.BaseService.DB;
+using GALREVAN.FileManagementService.Business;
+using GALREVAN.FileManagementService.Business.ModelFactories.Metadata;
+using GALREVAN.FileManagementService.DB;
 using GALREVAN.Framework.Cache;
+using GALREVAN.Framework.DB;
 using GALREVAN.Framework.Logging;
 using GALREVAN.ZalroLio.Business.CustomerExtended;
 using GALREVAN.ZalroLio.Business.CustomerProfile;
+using GALREVAN.ZalroLio.Business.BillingPromotion;
+using GALREVAN.ZalroLio.Business.BillingPromotionAccount;
+using GALREVAN.ZalroLio.Business.BillingPromotionApplyItem;
+using GALREVAN.ZalroLio.Business.BillingPromotionRuleConditionConfig;
+using GALREVAN.ZalroLio.Business.BillingReport;
+using GALREVAN.OrderService.Business;
+using GALREVAN.PIM.Business.ProductTemplates.Interceptors;
 using GALREVAN.ZalroLio.Business.FeeDetail;
+using GALREVAN.ZalroLio.Business.IMN;
 using GALREVAN.ZalroLio.Business.Interceptors.ListFee;
 using GALREVAN.ZalroLio.Business.Interceptors.Subscription;
 using GALREVAN.ZalroLio.Business.Interceptors.SubscriptionFee;
+using GALREVAN.ZalroLio.Business.Interceptors.ProductTemplate;
 using GALREVAN.ZalroLio.Business.ListFee;
+using GALREVAN.ZalroLio.Business.MMSI;
 using GALREVAN.ZalroLio.Business.ProductConfig;
 using GALREVAN.ZalroLio.Business.Subscription;
 using GALREVAN.ZalroLio.Business.SubscriptionFee;
 using GALREVAN.ZalroLio.Business.SubscriptionFeeExtensions;
 using GALREVAN.ZalroLio.Business.SubscriptionFeeLog;
 using GALREVAN.ZalroLio.Business.SubscriptionLog;
+using GALREVAN.ZalroLio.Business.Promotion;
 using GALREVAN.ZalroLio.DB;
 using GALREVAN.ZalroLio.Entities.Model.ListFee;
 using Hangfire;
@@ -31,6 +49,8 @@ namespace GALREVAN.ZalroLio.Business.Tests
     public sealed class Fixture : IDisposable
     {
         private readonly string _dbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-{Guid.NewGuid():N}.db");
+        private readonly string _fileMngDbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-filemng-{Guid.NewGuid():N}.db");
+        private readonly string _baseServiceDbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-baseservice-{Guid.NewGuid():N}.db");
         private readonly BackgroundJobServer _jobServer;
 
         public ServiceProvider Provider { get; }
@@ -78,14 +98,52 @@ namespace GALREVAN.ZalroLio.Business.Tests
             services.AddScoped<ISubscriptionLogsRepository, SubscriptionLogsRepository>();
             services.AddScoped<ISubscriptionFeeLogsService, SubscriptionFeeLogsService>();
             services.AddScoped<ISubscriptionFeeLogsRepository, SubscriptionFeeLogsRepository>();
+            services.AddScoped<IBillingPromotionRepository, BillingPromotionRepository>();
+            services.AddScoped<IBillingPromotionServices, BillingPromotionServices>();
+            services.AddScoped<IBillingPromotionAccountRepository, BillingPromotionAccountRepository>();
+            services.AddScoped<IBillingPromotionAccountServices, BillingPromotionAccountServices>();
+            services.AddScoped<IBillingPromotionRuleConditionConfigRepository, BillingPromotionRuleConditionConfigRepository>();
+            services.AddScoped<IBillingPromotionRuleConditionConfigServices, BillingPromotionRuleConditionConfigServices>();
+            services.AddScoped<IBillingPromotionApplyItemRepository, BillingPromotionApplyItemRepository>();
+            services.AddScoped<IBillingPromotionApplyItemServices, BillingPromotionApplyItemServices>();
+            services.AddScoped<IBillingReportRepository, BillingReportRepository>();
+            services.AddScoped<IBillingReportServices, BillingReportServices>();
+            services.AddScoped<IMmsiRepository, MmsiRepository>();
+            services.AddScoped<IMmsiService, MmsiService>();
+            services.AddScoped<IIMNRepository, IMNRepository>();
+            services.AddScoped<IIMNService, IMNService>();
+            // The time zone that ServiceCollectionExtensions registers from TimeZoneId.
             services.AddSingleton(TimeZoneInfo.FindSystemTimeZoneById(configuration["TimeZoneId"]));
+
+            // The hooks into other modules, registered as the modules' interfaces (the composition
+            // root does not register them yet), and the modules' own services they need.
+            services.AddScoped<INodeRepository, MisarenDirectQueryNodeRepository>();
+            services.AddScoped<IFolderRepository, MisarenDirectQueryNodeRepository>();
+            services.AddScoped<IResPartnerRepository, MisarenResPartnerDapperRepository>();
+            services.AddScoped<IOrderGroupAfterSavedInterceptor, CustomLogOrderGroupAfterSavedInterceptor>();
+            services.AddScoped<IOrderGroupAfterDeletedInterceptor, CustomLogOrderGroupAfterDeletedInterceptor>();
+            services.AddScoped<IProductTemplateBeforeSavedInterceptor, ZalroLioProductTemplateBeforeSavedInterceptor>();
+            services.AddScoped<IProductTemplateAfterSavedInterceptor, ZalroLioProductTemplateAfterSavedInterceptor>();
+            services.AddScoped<IProductTemplateAfterDeletedInterceptor, DrarorixBillingProductTemplateAfterDeletedInterceptor>();
+            services.AddSingleton<IDbConnectionStringResolver>(new DbConnectionStringResolver($"Data Source={_fileMngDbPath}"));
+            services.AddSingleton<INodeCacheKeyBuilder, NodeCacheKeyBuilder>();
+            services.AddScoped<IMetadataFactory, MetadataFactory>();
+            services.AddScoped<IACLItemRepository, ACLItemRepository>();
+            services.AddScoped<IMetadataRepository, MetadataRepository>();
 
             // SQLite stands in for SQL Server.
             services.AddDbContext<ZalroLioDbContext>(options => options.UseSqlite($"Data Source={_dbPath}"));
+            services.AddDbContext<FileMngDataContext>(options => options.UseSqlite($"Data Source={_fileMngDbPath}"));
+            services.AddDbContext<BaseServiceDbContext>(options => options.UseSqlite($"Data Source={_baseServiceDbPath}"));
+            SqlMapper.AddTypeHandler(new SqliteGuidHandler());
 
             Provider = services.BuildServiceProvider();
             using (var scope = Provider.CreateScope())
+            {
                 scope.ServiceProvider.GetRequiredService<ZalroLioDbContext>().Database.EnsureCreated();
+                scope.ServiceProvider.GetRequiredService<FileMngDataContext>().Database.EnsureCreated();
+                scope.ServiceProvider.GetRequiredService<BaseServiceDbContext>().Database.EnsureCreated();
+            }
 
             GlobalConfiguration.Configuration
                 .UseInMemoryStorage()
@@ -101,6 +159,18 @@ namespace GALREVAN.ZalroLio.Business.Tests
             Provider.Dispose();
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             File.Delete(_dbPath);
+            File.Delete(_fileMngDbPath);
+            File.Delete(_baseServiceDbPath);
+        }
+
+        /// <summary>
+        /// SQLite keeps Guids as text; Dapper reads them back through this.
+        /// </summary>
+        private sealed class SqliteGuidHandler : SqlMapper.TypeHandler<Guid>
+        {
+            public override void SetValue(System.Data.IDbDataParameter parameter, Guid value) => parameter.Value = value;
+
+            public override Guid Parse(object value) => value is string text ? Guid.Parse(text) : (Guid)value;
         }
     }
 

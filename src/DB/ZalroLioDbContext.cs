@@ -2,6 +2,7 @@ using GALREVAN.ZalroLio.DB.ProductConfig;
 using GALREVAN.ZalroLio.Entities;
 using GALREVAN.ZalroLio.Entities.CustomerProfile;
 using GALREVAN.ZalroLio.Entities.CustomerProfileExtended;
+using GALREVAN.ZalroLio.Entities.ContractCategory;
 using GALREVAN.ZalroLio.Entities.Fee;
 using GALREVAN.ZalroLio.Entities.UnlockLedger;
 using GALREVAN.ZalroLio.Entities.Logs;
@@ -43,6 +44,14 @@ namespace GALREVAN.ZalroLio.DB
         public DbSet<TransactionInmQLTEntity> TransactionInmQLTEntity { get; set; }
         public DbSet<BillingPeriodEntity> BillingPeriodEntity { get; set; }
         public DbSet<UnlockLedgerEntitty> UnlockLedgers { get; set; }
+
+        public DbSet<BillingPromotionEntity> BillingPromotionEntity { get; set; }
+        public DbSet<BillingPromotionAccountEntity> BillingPromotionAccountEntity { get; set; }
+        public DbSet<BillingPromotionApplyItemEntity> BillingPromotionApplyItemEntity { get; set; }
+        public DbSet<BillingPromotionRuleConditionConfigEntity> BillingPromotionRuleConditionConfigEntity { get; set; }
+        public DbSet<MmsiEntity> MmsiEntity { get; set; }
+        public DbSet<IMNEntity> IMNEntity { get; set; }
+        public DbSet<BillingReportEntity> BillingReportEntity { get; set; }
 
         /// <summary>
         /// SQLite, the stand-in database, keeps decimals as REAL so that queries can sum and sort them.

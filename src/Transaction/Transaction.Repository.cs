@@ -1,13 +1,9 @@
 using System.Security.Claims;
 using EFCore.BulkExtensions;
 using LinqKit;
-using GALREVAN.Framework.Business.Extension;
 using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.DB.Entities;
 using GALREVAN.Framework.DB.Extensions;
-using GALREVAN.Framework.Models.Properties;
-using GALREVAN.Framework.Models.Properties.PropertyEntity;
 using GALREVAN.ZalroLio.DB;
 using GALREVAN.ZalroLio.Entities;
 using GALREVAN.ZalroLio.Models;

@@ -9,7 +9,6 @@ using GALREVAN.ZalroLio.Business.TransactionVT02;
 using GALREVAN.ZalroLio.Business.UnlockLedger;
 using GALREVAN.ZalroLio.Entities;
 using GALREVAN.ZalroLio.Entities.Model;
-using GALREVAN.ZalroLio.Entities.ProductConfigType;
 using GALREVAN.ZalroLio.Entities.UnlockLedger;
 using GALREVAN.ZalroLio.Models;
 using GALREVAN.ZalroLio.Models.Subscription;

@@ -11,11 +11,7 @@ using GALREVAN.ZalroLio.Business.UnlockLedger;
 using GALREVAN.ZalroLio.Entities;
 using GALREVAN.ZalroLio.Entities.Model;
 using GALREVAN.ZalroLio.Entities.Transaction;
-using GALREVAN.ZalroLio.Entities.Transaction.Excel;
 using GALREVAN.ZalroLio.Models;
-using GALREVAN.ZalroLio.Models.Transaction.Singtel;
-using GALREVAN.ZalroLio.Models.Transaction.VT02;
-using GALREVAN.ZalroLio.Models.ProcessLedger;
 
 namespace GALREVAN.ZalroLio.Business.Transaction
 {

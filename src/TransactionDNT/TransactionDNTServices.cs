@@ -1,6 +1,5 @@
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Models.Managements;
 using GALREVAN.ZalroLio.Business.Transaction;
 using GALREVAN.ZalroLio.Entities;
 using GALREVAN.ZalroLio.Models;

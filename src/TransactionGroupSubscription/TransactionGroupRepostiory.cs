@@ -6,7 +6,6 @@ using GALREVAN.Framework.DB.Extensions;
 using GALREVAN.PIM.DB;
 using GALREVAN.ZalroLio.DB;
 using GALREVAN.ZalroLio.Models;
-using GALREVAN.ZalroLio.Models.Transaction;
 using System.Linq;
 using System.Threading.Tasks;
 

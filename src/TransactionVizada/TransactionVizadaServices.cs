@@ -1,8 +1,6 @@
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Configurations;
 using GALREVAN.Framework.Entities.Metadata;
-using GALREVAN.Framework.Models;
 using GALREVAN.ZalroLio.DB;
 using GALREVAN.ZalroLio.Entities;
 using GALREVAN.ZalroLio.Models;

@@ -11,6 +11,7 @@ namespace GALREVAN.ZalroLio.Models
     public class BillingPeriodPatchModel
     {
         public Guid? Id { get; set; }
+        public string Code { get; set; }
         public string Name { get; set; }
         public string Description { get; set; }
         public string InvoiceNumber { get; set; }
