@@ -4,7 +4,23 @@ using GALREVAN.BaseService.DB;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.Business.ModelFactories.Metadata;
 using GALREVAN.FileManagementService.DB;
+using GALREVAN.BaseCategory.Business;
 using GALREVAN.Framework.Cache;
+using GALREVAN.OrderService.DB;
+using GALREVAN.PIM.DB;
+using GALREVAN.ZalroLio.Business.BillingPeriod;
+using GALREVAN.ZalroLio.Business.Transaction;
+using GALREVAN.ZalroLio.Business.TransactionDNT;
+using GALREVAN.ZalroLio.Business.TransactionFee;
+using GALREVAN.ZalroLio.Business.TransactionGroupSubscription;
+using GALREVAN.ZalroLio.Business.TransactionInmC;
+using GALREVAN.ZalroLio.Business.TransactionInmQLT;
+using GALREVAN.ZalroLio.Business.TransactionKDDI;
+using GALREVAN.ZalroLio.Business.TransactionSingtel;
+using GALREVAN.ZalroLio.Business.TransactionVizada;
+using GALREVAN.ZalroLio.Business.TransactionVT02;
+using GALREVAN.ZalroLio.Business.TransactionVTDTB;
+using GALREVAN.ZalroLio.Business.UnlockLedger;
 using GALREVAN.Framework.DB;
 using GALREVAN.Framework.Logging;
 using GALREVAN.ZalroLio.Business.CustomerExtended;
@@ -48,13 +64,13 @@ namespace GALREVAN.ZalroLio.Business.Tests
     /// </summary>
     public sealed class Fixture : IDisposable
     {
-        private readonly string _dbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-{Guid.NewGuid():N}.db");
-        private readonly string _fileMngDbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-filemng-{Guid.NewGuid():N}.db");
-        private readonly string _baseServiceDbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-baseservice-{Guid.NewGuid():N}.db");
+        private readonly List<string> _dbPaths = new();
+        private readonly List<Type> _contexts = new();
         private readonly BackgroundJobServer _jobServer;
 
         public ServiceProvider Provider { get; }
         public LoggingService Logging { get; } = new LoggingService();
+        public BaseCategoryService Categories { get; } = new BaseCategoryService();
 
         public Fixture()
         {
@@ -125,25 +141,54 @@ namespace GALREVAN.ZalroLio.Business.Tests
             services.AddScoped<IProductTemplateBeforeSavedInterceptor, ZalroLioProductTemplateBeforeSavedInterceptor>();
             services.AddScoped<IProductTemplateAfterSavedInterceptor, ZalroLioProductTemplateAfterSavedInterceptor>();
             services.AddScoped<IProductTemplateAfterDeletedInterceptor, DrarorixBillingProductTemplateAfterDeletedInterceptor>();
-            services.AddSingleton<IDbConnectionStringResolver>(new DbConnectionStringResolver($"Data Source={_fileMngDbPath}"));
+            services.AddSingleton<IDbConnectionStringResolver>(new DbConnectionStringResolver(AddSqlite<FileMngDataContext>(services)));
             services.AddSingleton<INodeCacheKeyBuilder, NodeCacheKeyBuilder>();
             services.AddScoped<IMetadataFactory, MetadataFactory>();
             services.AddScoped<IACLItemRepository, ACLItemRepository>();
             services.AddScoped<IMetadataRepository, MetadataRepository>();
 
-            // SQLite stands in for SQL Server.
-            services.AddDbContext<ZalroLioDbContext>(options => options.UseSqlite($"Data Source={_dbPath}"));
-            services.AddDbContext<FileMngDataContext>(options => options.UseSqlite($"Data Source={_fileMngDbPath}"));
-            services.AddDbContext<BaseServiceDbContext>(options => options.UseSqlite($"Data Source={_baseServiceDbPath}"));
+            // The transactions area.
+            services.AddScoped<ITransactionVizadaRepository, TransactionVizadaRepository>();
+            services.AddScoped<ITransactionVizadaServices, TransactionVizadaServices>();
+            services.AddScoped<ITransactionVT02Repository, TransactionVT02Repository>();
+            services.AddScoped<ITransactionVT02Services, TransactionVT02Services>();
+            services.AddScoped<ITransactionKDDIRepository, TransactionKDDIRepository>();
+            services.AddScoped<ITransactionKDDIServices, TransactionKDDIServices>();
+            services.AddScoped<ITransactionFeeRepository, TransactionFeeRepository>();
+            services.AddScoped<ITransactionFeeServices, TransactionFeeServices>();
+            services.AddScoped<ITransactionDNTRepository, TransactionDNTRepository>();
+            services.AddScoped<ITransactionDNTServices, TransactionDNTServices>();
+            services.AddScoped<ITransactionVTDTBRepository, TransactionVTDTBRepository>();
+            services.AddScoped<ITransactionVTDTBServices, TransactionVTDTBServices>();
+            services.AddScoped<ITransactionInmCRepository, TransactionInmCRepository>();
+            services.AddScoped<ITransactionInmCServices, TransactionInmCServices>();
+            services.AddScoped<ITransactionSingtelRepository, TransactionSingtelRepository>();
+            services.AddScoped<ITransactionSingtelServices, TransactionSingtelServices>();
+            services.AddScoped<ITransactionRepository, TransactionRepository>();
+            services.AddScoped<ITransactionServices, TransactionServices>();
+            services.AddScoped<ITransactionStagingRepository, TransactionStagingRepository>();
+            services.AddScoped<ITransactionStagingServices, TransactionStagingServices>();
+            services.AddScoped<ITransactionGroupService, TransactionGroupService>();
+            services.AddScoped<ITransactionGroupRepostiory, TransactionGroupRepostiory>();
+            services.AddScoped<ITransactionInmQLTRepository, TransactionInmQLTRepository>();
+            services.AddScoped<ITransactionInmQLTServices, TransactionInmQLTServices>();
+            services.AddScoped<IBillingPeriodRepository, BillingPeriodRepository>();
+            services.AddScoped<IBillingPeriodModelFactory, BillingPeriodModelFactory>();
+            services.AddScoped<IUnlockLedgerRepository, UnlockLedgerRepository>();
+            services.AddSingleton<IBaseCategoryService>(Categories);
+            services.AddScoped<INodeBaseService, NodeBaseService>();
+
+            // SQLite stands in for SQL Server, one file a context.
+            AddSqlite<ZalroLioDbContext>(services);
+            AddSqlite<BaseServiceDbContext>(services);
+            AddSqlite<PIMServiceDbContext>(services);
+            AddSqlite<OrderServiceDbContext>(services);
             SqlMapper.AddTypeHandler(new SqliteGuidHandler());
 
             Provider = services.BuildServiceProvider();
             using (var scope = Provider.CreateScope())
-            {
-                scope.ServiceProvider.GetRequiredService<ZalroLioDbContext>().Database.EnsureCreated();
-                scope.ServiceProvider.GetRequiredService<FileMngDataContext>().Database.EnsureCreated();
-                scope.ServiceProvider.GetRequiredService<BaseServiceDbContext>().Database.EnsureCreated();
-            }
+                foreach (var context in _contexts)
+                    ((DbContext)scope.ServiceProvider.GetRequiredService(context)).Database.EnsureCreated();
 
             GlobalConfiguration.Configuration
                 .UseInMemoryStorage()
@@ -153,14 +198,21 @@ namespace GALREVAN.ZalroLio.Business.Tests
 
         public IServiceScope Scope() => Provider.CreateScope();
 
+        private string AddSqlite<TContext>(IServiceCollection services) where TContext : DbContext
+        {
+            var path = Path.Combine(Path.GetTempPath(), $"zalrolio-{typeof(TContext).Name}-{Guid.NewGuid():N}.db");
+            _dbPaths.Add(path);
+            _contexts.Add(typeof(TContext));
+            services.AddDbContext<TContext>(options => options.UseSqlite($"Data Source={path}"));
+            return $"Data Source={path}";
+        }
+
         public void Dispose()
         {
             _jobServer.Dispose();
             Provider.Dispose();
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            File.Delete(_dbPath);
-            File.Delete(_fileMngDbPath);
-            File.Delete(_baseServiceDbPath);
+            _dbPaths.ForEach(File.Delete);
         }
 
         /// <summary>

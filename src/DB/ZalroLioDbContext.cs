@@ -38,6 +38,7 @@ namespace GALREVAN.ZalroLio.DB
         public DbSet<TransactionSingtelEntity> TransactionSingtelEntity { get; set; }
         public DbSet<TransactionInmCEntity> TransactionInmCEntity { get; set; }
         public DbSet<TransactionVizadaEntity> TransactionVizadaEntity { get; set; }
+        public DbSet<TransactionVizadaStagingEntity> TransactionVizadaStagingEntity { get; set; }
         public DbSet<TransactionKDDIEntity> TransactionKDDIEntity { get; set; }
         public DbSet<TransactionDNTEntity> TransactionDNTEntity { get; set; }
         public DbSet<TransactionVTDTBEntity> TransactionVTDTBEntity { get; set; }
