@@ -55,12 +55,15 @@ namespace GALREVAN.ZalroLio.DB
         public DbSet<BillingReportEntity> BillingReportEntity { get; set; }
 
         /// <summary>
-        /// SQLite, the stand-in database, keeps decimals as REAL so that queries can sum and sort them.
+        /// SQLite, the stand-in database, keeps decimals as REAL so that queries can sum and sort them,
+        /// and compares text without case, as SQL Server's default collation does.
         /// </summary>
         protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
         {
-            if (Database.ProviderName == "Microsoft.EntityFrameworkCore.Sqlite")
-                configurationBuilder.Properties<decimal>().HaveConversion<double>();
+            if (Database.ProviderName != "Microsoft.EntityFrameworkCore.Sqlite")
+                return;
+            configurationBuilder.Properties<decimal>().HaveConversion<double>();
+            configurationBuilder.Properties<string>().UseCollation("NOCASE");
         }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
