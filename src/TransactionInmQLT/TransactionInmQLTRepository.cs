@@ -237,14 +237,14 @@ namespace GALREVAN.ZalroLio.Business.TransactionInmQLT
              x.ApplicationId == applicationId);
 
                 // filter by query conditions first (improves DB usage)
-                if (CheckUniqueCode() && inputCodes.Any())
+                if (CheckUniqueCode() && inputCodes.Any() && !(CheckUniqueName() && inputNames.Any()))
                 {
                     query = query.Where(x => inputCodes.Contains(x.Code));
                 }
                 if (CheckUniqueName() && inputNames.Any())
                 {
-                    // When both checks apply, the filter is an OR over both sets. The earlier
-                    // code-only Where has already narrowed the query, so the OR does not widen it.
+                    // When both checks apply, the filter is an OR over both sets, and the code-only
+                    // Where above is skipped so that the OR is not narrowed by it.
                     if (CheckUniqueCode() && inputCodes.Any())
                         query = query.Where(x => inputCodes.Contains(x.Code) || inputNames.Contains(x.Name));
                     else

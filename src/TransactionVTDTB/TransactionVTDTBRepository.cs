@@ -202,7 +202,7 @@ namespace GALREVAN.ZalroLio.Business.TransactionVTDTB
 
                 var query = _dbContext.Set<TransactionVTDTBEntity>().Where(x => x.ApplicationId == context.applicationId);
 
-                if (CheckUniqueCode() && context.inputCodes.Any())
+                if (CheckUniqueCode() && context.inputCodes.Any() && !(CheckUniqueName() && context.inputNames.Any()))
                 {
                     query = query.Where(x => context.inputCodes.Contains(x.Code));
                 }
@@ -211,9 +211,9 @@ namespace GALREVAN.ZalroLio.Business.TransactionVTDTB
                 {
                     if (CheckUniqueCode() && context.inputCodes.Any())
                     {
-                        // With both checks active, the filter has to be an OR. Line 183 has
-                        // already narrowed the query to matching codes, so without the OR a row
-                        // that clashes only by name would never be fetched.
+                        // With both checks active, the filter has to be an OR, and the code-only
+                        // filter above is skipped; otherwise a row that clashes only by name would
+                        // never be fetched.
                         query = query.Where(x => context.inputCodes.Contains(x.Code) || context.inputNames.Contains(x.Name));
                     }
                     else
