@@ -419,7 +419,7 @@ public class BillingReportExecutionServices : IBillingReportExecutionServices
     }
 
     
-    public async Task<(byte[] content, string fileName, string contentType)> GetReportForDownloadAsync(
+    public async Task<(byte[] Data, string FileName, string ContentType)> GetReportForDownloadAsync(
         string reportPath,
         Dictionary<string, string> parameters,
         string format)

@@ -14,6 +14,8 @@ using GALREVAN.ZalroLio.Business.BillingPromotionAccount;
 using GALREVAN.ZalroLio.Business.BillingPromotionApplyItem;
 using GALREVAN.ZalroLio.Business.BillingPromotionRuleConditionConfig;
 using GALREVAN.ZalroLio.Business.BillingReport;
+using GALREVAN.ZalroLio.Business.BillingReportCatalog;
+using GALREVAN.ReportServer;
 using GALREVAN.OrderService.Business;
 using GALREVAN.PIM.Business.ProductTemplates.Interceptors;
 using GALREVAN.ZalroLio.Business.FeeDetail;
@@ -35,6 +37,7 @@ using GALREVAN.ZalroLio.DB;
 using GALREVAN.ZalroLio.Entities.Model.ListFee;
 using Hangfire;
 using Hangfire.InMemory;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -51,16 +54,34 @@ namespace GALREVAN.ZalroLio.Business.Tests
         private readonly string _dbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-{Guid.NewGuid():N}.db");
         private readonly string _fileMngDbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-filemng-{Guid.NewGuid():N}.db");
         private readonly string _baseServiceDbPath = Path.Combine(Path.GetTempPath(), $"zalrolio-baseservice-{Guid.NewGuid():N}.db");
+        private readonly string _storagePath = Path.Combine(Path.GetTempPath(), $"zalrolio-files-{Guid.NewGuid():N}");
         private readonly BackgroundJobServer _jobServer;
+        private readonly WebApplication _reportServer;
 
         public ServiceProvider Provider { get; }
         public LoggingService Logging { get; } = new LoggingService();
+        /// <summary>
+        /// What the report server and gateway stand-in holds: executions, and the files sent to the gateway.
+        /// </summary>
+        public ReportServerState ReportServer => _reportServer.Services.GetRequiredService<ReportServerState>();
 
         public Fixture()
         {
+            // The report server and gateway stand-in, on 127.0.0.1 at a free port, with the
+            // credentials of its appsettings.json.
+            _reportServer = ReportServerApp.Build(new[] { "--ReportServer:Port=0" });
+            _reportServer.StartAsync().GetAwaiter().GetResult();
+            var reportServerUrl = _reportServer.Urls.First();
+
             var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string>
             {
                 ["TimeZoneId"] = "Asia/Ho_Chi_Minh",
+                ["SSRSConfig:ServerUrl"] = reportServerUrl + "/ReportServer",
+                ["SSRSConfig:Username"] = "reports",
+                ["SSRSConfig:Password"] = "reports",
+                ["GateInfoConfig:ServerUrl"] = reportServerUrl,
+                ["GateInfoConfig:AuthenKey"] = "gate-key",
+                ["FileSettings:StoragePath"] = _storagePath,
             }).Build();
 
             var services = new ServiceCollection();
@@ -108,12 +129,19 @@ namespace GALREVAN.ZalroLio.Business.Tests
             services.AddScoped<IBillingPromotionApplyItemServices, BillingPromotionApplyItemServices>();
             services.AddScoped<IBillingReportRepository, BillingReportRepository>();
             services.AddScoped<IBillingReportServices, BillingReportServices>();
+            services.AddScoped<IBillingReportCatalogServices, BillingReportCatalogServices>();
+            services.AddScoped<IBillingReportExecutionServices, BillingReportExecutionServices>();
             services.AddScoped<IMmsiRepository, MmsiRepository>();
             services.AddScoped<IMmsiService, MmsiService>();
             services.AddScoped<IIMNRepository, IMNRepository>();
             services.AddScoped<IIMNService, IMNService>();
             // The time zone that ServiceCollectionExtensions registers from TimeZoneId.
             services.AddSingleton(TimeZoneInfo.FindSystemTimeZoneById(configuration["TimeZoneId"]));
+            // SSRS and GateInfo configuration, as ServiceCollectionExtensions binds them.
+            var ssrsConfig = configuration.GetSection("SSRSConfig").Get<SSRSConfig>() ?? new SSRSConfig();
+            services.AddSingleton(ssrsConfig);
+            var gateInfoConfig = configuration.GetSection("GateInfoConfig").Get<GateInfoConfig>() ?? new GateInfoConfig();
+            services.AddSingleton(gateInfoConfig);
 
             // The hooks into other modules, registered as the modules' interfaces (the composition
             // root does not register them yet), and the modules' own services they need.
@@ -130,6 +158,8 @@ namespace GALREVAN.ZalroLio.Business.Tests
             services.AddScoped<IMetadataFactory, MetadataFactory>();
             services.AddScoped<IACLItemRepository, ACLItemRepository>();
             services.AddScoped<IMetadataRepository, MetadataRepository>();
+            services.AddSingleton(configuration.GetSection("FileSettings").Get<FileSettings>());
+            services.AddScoped<IFileService, FileService>();
 
             // SQLite stands in for SQL Server.
             services.AddDbContext<ZalroLioDbContext>(options => options.UseSqlite($"Data Source={_dbPath}"));
@@ -157,10 +187,14 @@ namespace GALREVAN.ZalroLio.Business.Tests
         {
             _jobServer.Dispose();
             Provider.Dispose();
+            _reportServer.StopAsync().GetAwaiter().GetResult();
+            _reportServer.DisposeAsync().AsTask().GetAwaiter().GetResult();
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             File.Delete(_dbPath);
             File.Delete(_fileMngDbPath);
             File.Delete(_baseServiceDbPath);
+            if (Directory.Exists(_storagePath))
+                Directory.Delete(_storagePath, true);
         }
 
         /// <summary>
