@@ -1,10 +1,8 @@
-using GALREVAN.ZalroLio.Business.BillingPeriodFormatter;
 using GALREVAN.ZalroLio.DB;
 using System;
 using GALREVAN.Framework.Entities;
 using GALREVAN.ZalroLio.Entities;
 using System.Net.Http;
-using GALREVAN.ZalroLio.Entities.Configurations;
 using GALREVAN.ZalroLio.ETLBusiness;
 
 namespace GALREVAN.ZalroLio.Business.BillingPeriod

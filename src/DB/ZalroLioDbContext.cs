@@ -45,6 +45,8 @@ namespace GALREVAN.ZalroLio.DB
         public DbSet<TransactionInmQLTEntity> TransactionInmQLTEntity { get; set; }
         public DbSet<BillingPeriodEntity> BillingPeriodEntity { get; set; }
         public DbSet<UnlockLedgerEntitty> UnlockLedgers { get; set; }
+        public DbSet<TransactionSummariesEntity> TransactionSummariesEntity { get; set; }
+        public DbSet<OrderReconciliationEntity> OrderReconciliationEntity { get; set; }
 
         public DbSet<BillingPromotionEntity> BillingPromotionEntity { get; set; }
         public DbSet<BillingPromotionAccountEntity> BillingPromotionAccountEntity { get; set; }

@@ -1,7 +1,6 @@
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.ZalroLio.Entities;
-using GALREVAN.ZalroLio.Filters;
 using GALREVAN.ZalroLio.Models;
 using System;
 using System.Collections.Generic;

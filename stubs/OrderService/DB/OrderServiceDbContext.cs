@@ -1,5 +1,6 @@
 // Stand-in for the order module's database context (GALREVAN.OrderService.DB.OrderServiceDbContext):
-// the orders whose workflow states a ledger month counts.
+// the module's own store of orders.
+using GALREVAN.OrderService.Business;
 using GALREVAN.OrderService.Entities;
 using Microsoft.EntityFrameworkCore;
 
@@ -12,5 +13,10 @@ namespace GALREVAN.OrderService.DB
         }
 
         public DbSet<BaseOrderEntity> BaseOrders { get; set; }
+
+        protected override void OnModelCreating(ModelBuilder modelBuilder)
+        {
+            modelBuilder.Entity<OrderGroup>();
+        }
     }
 }

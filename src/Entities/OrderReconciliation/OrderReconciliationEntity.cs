@@ -1,0 +1,6 @@
+namespace GALREVAN.ZalroLio.Entities
+{
+    public class OrderReconciliationEntity
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace GALREVAN.ZalroLio.Models
+{
+    public class OrderReconciliationModel : GALREVAN.ZalroLio.Entities.OrderReconciliationEntity
+    {
+    }
+}
