@@ -57,7 +57,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
             // here.
             var model = await FindAsync(applicationId, id) ?? throw new FileNotFoundException("Period not found");
             if (!transactionOnly) return await Calculate(applicationId, model, actorId);
-            await _transactionServices.CalculateTransaction(actorId, id, model.InvoiceDate, actorId);
+            await _transactionServices.CalculateTransaction(applicationId, id, model.InvoiceDate, actorId);
             return model;
         }
         /// <summary>
@@ -333,8 +333,8 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
 
                 await billingPeriodEntityRepository.PatchUpdateAsync(applicationId, new List<BillingPeriodPatchModel>() { billingPeriodPatchModel }, actorId);
                 await transactionSingtelServices.MapTransactionAsync(applicationId, model.Id, model.InvoiceDate);
-                await transactionServices.MapTransaction(applicationId, model.Id);
-                await transactionServices.ProcessTransaction(applicationId, model.Id);
+                await transactionServices.MapTransaction(applicationId, model.Id, model.InvoiceDate);
+                await transactionServices.ProcessTransaction(applicationId, model.Id, model.InvoiceDate);
                 await billingPeriodEntityRepository.PatchUpdateAsync(applicationId, new List<BillingPeriodPatchModel>()
                 {
                     new BillingPeriodPatchModel()
@@ -343,7 +343,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
                         Status = BillingPeriodStatusEnum.Mapping
                     }
                 }, actorId);
-                var mappingFailCount = await transactionServices.ProcessTransaction(applicationId, model.Id);
+                var mappingFailCount = await transactionServices.ProcessTransaction(applicationId, model.Id, model.InvoiceDate);
                 BillingPeriodPatchModel patchModel = new();
                 // Mapping failures are counted rather than thrown. The period is marked
                 // ProcessingFail with no Exception text, and Completed is never written.
@@ -405,7 +405,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
 
                 await billingPeriodEntityRepository.PatchUpdateAsync(applicationId, new List<BillingPeriodPatchModel>() { billingPeriodPatchModel }, actorId);
                 await transactionInmCServices.MapTransactionAsync(applicationId, model.Id, model.InvoiceDate);
-                await transactionStagingServices.MapTransaction(applicationId, model.Id);
+                await transactionStagingServices.MapTransaction(applicationId, model.Id, model.InvoiceDate);
                 await billingPeriodEntityRepository.PatchUpdateAsync(applicationId, new List<BillingPeriodPatchModel>()
                 {
                     new BillingPeriodPatchModel()
@@ -414,7 +414,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
                         Status = BillingPeriodStatusEnum.Mapping
                     }
                 }, actorId);
-                var mappingFailCount = await transactionStagingServices.ProcessTransaction(applicationId, model.Id);
+                var mappingFailCount = await transactionStagingServices.ProcessTransaction(applicationId, model.Id, model.InvoiceDate);
                 var billingPeriodPatchModel2 = new BillingPeriodPatchModel();
                 // On any mapping failure the job returns before MoveTransaction, so the staged
                 // transactions are not moved.
@@ -468,7 +468,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
                 // The casts throw when StartDate or EndDate is null. The catch then records
                 // ProcessingFail with that message.
                 await transactionFeeServices.MapTransactionAsync((DateTime)model.StartDate, (DateTime)model.EndDate, model.InvoiceDate, model.Id, applicationId, actorId);
-                await transactionServices.MapTransaction(applicationId, model.Id);
+                await transactionServices.MapTransaction(applicationId, model.Id, model.InvoiceDate);
                 await billingPeriodEntityRepository.PatchUpdateAsync(applicationId, new List<BillingPeriodPatchModel>()
                 {
                     new BillingPeriodPatchModel()
@@ -477,7 +477,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
                         Status = BillingPeriodStatusEnum.Mapping
                     }
                 }, actorId);
-                var mappingFailCount = await transactionServices.ProcessTransaction(applicationId, model.Id);
+                var mappingFailCount = await transactionServices.ProcessTransaction(applicationId, model.Id, model.InvoiceDate);
                 BillingPeriodPatchModel patchModel = new();
                 if (mappingFailCount > 0)
                 {
@@ -517,7 +517,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
             {
                 await transactionDNTServices.DeleteOldTransactionAsync(applicationId, model.Id);
                 await transactionDNTServices.MapTransactionAsync((DateTime)model.StartDate, (DateTime)model.EndDate, model.InvoiceDate, model.Id, applicationId, actorId);
-                await transactionServices.MapTransaction(applicationId, model.Id);
+                await transactionServices.MapTransaction(applicationId, model.Id, model.InvoiceDate);
                 await billingPeriodEntityRepository.PatchUpdateAsync(applicationId, new List<BillingPeriodPatchModel>()
                 {
                     new BillingPeriodPatchModel()
@@ -526,7 +526,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
                         Status = BillingPeriodStatusEnum.Mapping
                     }
                 }, actorId);
-                var mappingFailCount = await transactionServices.ProcessTransaction(applicationId, model.Id);
+                var mappingFailCount = await transactionServices.ProcessTransaction(applicationId, model.Id, model.InvoiceDate);
                 BillingPeriodPatchModel patchModel = new();
                 if (mappingFailCount > 0)
                 {
@@ -687,7 +687,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
 
                 await billingPeriodEntityRepository.PatchUpdateAsync(applicationId, new List<BillingPeriodPatchModel>() { billingPeriodPatchModel }, actorId);
                 await transactionKDDIServices.MapTransactionAsync(applicationId, model.Id, model.InvoiceDate);
-                await transactionStagingServices.MapTransaction(applicationId, model.Id);
+                await transactionStagingServices.MapTransaction(applicationId, model.Id, model.InvoiceDate);
                 await billingPeriodEntityRepository.PatchUpdateAsync(applicationId, new List<BillingPeriodPatchModel>()
                 {
                     new BillingPeriodPatchModel()
@@ -696,7 +696,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
                         Status = BillingPeriodStatusEnum.Mapping
                     }
                 }, actorId);
-                var mappingFailCount = await transactionStagingServices.ProcessTransaction(applicationId, model.Id);
+                var mappingFailCount = await transactionStagingServices.ProcessTransaction(applicationId, model.Id, model.InvoiceDate);
                 var billingPeriodPatchModel2 = new BillingPeriodPatchModel();
                 if (mappingFailCount > 0)
                 {
@@ -753,7 +753,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
                 // Vizada mapping is keyed by the period only, without the invoice date the other
                 // formats pass.
                 await transactionVizadaServices.MapTransactionAsync(applicationId, model.Id);
-                await transactionStagingServices.MapTransaction(applicationId, model.Id);
+                await transactionStagingServices.MapTransaction(applicationId, model.Id, model.InvoiceDate);
                 await billingPeriodEntityRepository.PatchUpdateAsync(applicationId, new List<BillingPeriodPatchModel>() 
                 { 
                     new BillingPeriodPatchModel() 
@@ -762,7 +762,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
                         Status = BillingPeriodStatusEnum.Mapping 
                     } 
                 }, actorId);
-                var mappingFailCount = await transactionStagingServices.ProcessTransaction(applicationId, model.Id);
+                var mappingFailCount = await transactionStagingServices.ProcessTransaction(applicationId, model.Id, model.InvoiceDate);
                 var billingPeriodPatchModel2 = new BillingPeriodPatchModel();
                 if (mappingFailCount > 0)
                 {

@@ -485,7 +485,7 @@ public sealed class TransactionSummariesServices : ITransactionSummariesServices
         await GenerateReportJobAsync(applicationId, new OrderSaveModel
         {
             Orders = currentOrderGroups,
-            BillingDate = item.OrderDate.Value,
+            InvoiceDate = item.OrderDate.Value,
             CheckExist = true
         }, actorId);
 

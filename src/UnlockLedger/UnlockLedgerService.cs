@@ -276,9 +276,8 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
             try
             {
 
-                // A null second argument and isMultiProcessing true are passed for the whole
-                // invoice month.
-                await _transactionServices.CalculateTransaction(applicationId, null, invoiceDate, actorId, processId, isMultiProcessing: true);
+                // A null second argument is passed for the whole invoice month.
+                await _transactionServices.CalculateTransaction(applicationId, null, invoiceDate, actorId, processId);
             }
             catch (Exception) { }
 

@@ -1,6 +1,8 @@
+using GALREVAN.ZalroLio.Entities;
+
 namespace GALREVAN.ZalroLio.Models
 {
-    public class OrderReconciliationModel : GALREVAN.ZalroLio.Entities.OrderReconciliationEntity
+    public class OrderReconciliationModel : OrderReconciliationEntity
     {
     }
 }
