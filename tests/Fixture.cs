@@ -5,7 +5,13 @@ using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.Business.ModelFactories.Metadata;
 using GALREVAN.FileManagementService.DB;
 using GALREVAN.BaseCategory.Business;
+using GALREVAN.EmailService.Business;
 using GALREVAN.Framework.Cache;
+using GALREVAN.OrderService.Client;
+using GALREVAN.SMSService.Business;
+using GALREVAN.ZalroLio.Business.OrderReconciliation;
+using GALREVAN.ZalroLio.Business.TransactionSummaries;
+using GALREVAN.ZalroLio.ETLBusiness.ETLStatistics;
 using GALREVAN.OrderService.DB;
 using GALREVAN.PIM.DB;
 using GALREVAN.ZalroLio.Business.BillingPeriod;
@@ -76,6 +82,8 @@ namespace GALREVAN.ZalroLio.Business.Tests
         public ServiceProvider Provider { get; }
         public LoggingService Logging { get; } = new LoggingService();
         public BaseCategoryService Categories { get; } = new BaseCategoryService();
+        public SMSService.Business.SMSService Sms { get; } = new SMSService.Business.SMSService();
+        public EmailService.Business.EmailService Email { get; } = new EmailService.Business.EmailService();
         /// <summary>
         /// What the report server and gateway stand-in holds: executions, and the files sent to the gateway.
         /// </summary>
@@ -205,6 +213,17 @@ namespace GALREVAN.ZalroLio.Business.Tests
             services.AddScoped<IBillingPeriodRepository, BillingPeriodRepository>();
             services.AddScoped<IBillingPeriodModelFactory, BillingPeriodModelFactory>();
             services.AddScoped<IUnlockLedgerRepository, UnlockLedgerRepository>();
+            services.AddScoped<IUnlockLedgerService, UnlockLedgerService>();
+            services.AddScoped<IBillingPeriodServices, BillingPeriodServices>();
+            services.AddScoped<ITransactionSummariesServices, TransactionSummariesServices>();
+            services.AddScoped<ITransactionSummariesRepository, TransactionSummariesRepository>();
+            services.AddScoped<IOrderReconciliationRepository, OrderReconciliationRepository>();
+            services.AddScoped<IOrderReconciliationService, OrderReconciliationService>();
+            services.RegisterOrderServiceClientComponents(configuration);
+            services.RegisterZalroLioETLServiceComponents(configuration);
+            services.AddScoped<IOrderService, GALREVAN.OrderService.Business.OrderService>();
+            services.AddSingleton<ISMSService>(Sms);
+            services.AddSingleton<IEmailService>(Email);
             services.AddSingleton<IBaseCategoryService>(Categories);
             services.AddScoped<INodeBaseService, NodeBaseService>();
 
