@@ -831,7 +831,7 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
                 
             // The entity is passed on even when the lookup found nothing. Calculate treats a null
             // result here as "period not found".
-            return await _billingPeriodModelFactory.ConvertBillingPeriodModel(applicationId, entity);
+            return entity == null ? null : await _billingPeriodModelFactory.ConvertBillingPeriodModel(applicationId, entity);
         }
 
 
