@@ -15,7 +15,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using GALREVAN.ZalroLio.Business.OrderReconciliation;
 using GALREVAN.Framework.Cache;
-using GALREVAN.Framework.Cache.DB;
 using GALREVAN.SMSService.Business;
 using GALREVAN.EmailService.Business;
 

@@ -4,7 +4,9 @@
 using GALREVAN.FileManagementService.DB;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Entities.Enums;
+using GALREVAN.FileManagementService.Models;
 using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Common;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 
@@ -26,6 +28,16 @@ namespace GALREVAN.FileManagementService.Business
         /// Stores the uploaded file; the record keeps its Id when it has one.
         /// </summary>
         Task<FileEntity> CreateAsync(Guid applicationId, FileEntity file, IFormFile formFile, RequestUser requestUser);
+
+        /// <summary>
+        /// One page holding every file of the query.
+        /// </summary>
+        Task<Pagination<FileEntity>> GetAllAsync(Guid applicationId, FileQueryModel queryModel);
+
+        /// <summary>
+        /// The files stored for a related object (FileEntity.ObjectId).
+        /// </summary>
+        Task<IEnumerable<FileEntity>> ListFilesByRelatedObjectAsync(Guid applicationId, Guid relatedObjectId, FileQueryModel queryModel);
     }
 
     public class FileService : IFileService
@@ -41,9 +53,28 @@ namespace GALREVAN.FileManagementService.Business
 
         public async Task<FileEntity> FindAsync(Guid applicationId, Guid id)
         {
-            var node = await _dbContext.NodeEntities.AsNoTracking()
-                .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id && x.NodeType == nameof(NodeTypeEnum.File));
-            return node == null ? null : new FileEntity
+            return (await ListAsync(applicationId, x => x.Id == id)).FirstOrDefault();
+        }
+
+        public async Task<Pagination<FileEntity>> GetAllAsync(Guid applicationId, FileQueryModel queryModel)
+        {
+            var ids = queryModel.ListId ?? new List<Guid>();
+            var files = await ListAsync(applicationId, x => queryModel.ListId == null || ids.Contains(x.Id));
+            return new Pagination<FileEntity>(files, files.Count, 1, Math.Max(files.Count, 1));
+        }
+
+        public async Task<IEnumerable<FileEntity>> ListFilesByRelatedObjectAsync(Guid applicationId, Guid relatedObjectId, FileQueryModel queryModel)
+        {
+            return await ListAsync(applicationId, x => x.ObjectId == relatedObjectId);
+        }
+
+        private async Task<List<FileEntity>> ListAsync(Guid applicationId, System.Linq.Expressions.Expression<Func<NodeEntity, bool>> filter)
+        {
+            var nodes = await _dbContext.NodeEntities.AsNoTracking()
+                .Where(x => x.ApplicationId == applicationId && x.NodeType == nameof(NodeTypeEnum.File))
+                .Where(filter)
+                .ToListAsync();
+            return nodes.Select(node => new FileEntity
             {
                 Id = node.Id,
                 ApplicationId = node.ApplicationId,
@@ -51,7 +82,7 @@ namespace GALREVAN.FileManagementService.Business
                 Name = node.Name,
                 ObjectId = node.ObjectId,
                 FileMetadataObject = new FileMetadata { FilePath = node.FileMetadataObject?.GetValueOrDefault(nameof(FileMetadata.FilePath)) }
-            };
+            }).ToList();
         }
 
         public async Task<FileEntity> CreateAsync(Guid applicationId, FileEntity file, IFormFile formFile, RequestUser requestUser)
