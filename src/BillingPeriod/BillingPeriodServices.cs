@@ -829,8 +829,8 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
         {
             var entity = await _repository.FindAsync(applicationId, id);
                 
-            // The entity is passed on even when the lookup found nothing. Calculate treats a null
-            // result here as "period not found".
+            // A lookup that found nothing gives null. Calculate treats a null result here as
+            // "period not found".
             return entity == null ? null : await _billingPeriodModelFactory.ConvertBillingPeriodModel(applicationId, entity);
         }
 
