@@ -1,8 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using GALREVAN.Framework.Common.Configs;
+using GALREVAN.BaseContact.Business.ResPartners;
+using GALREVAN.FileManagementService.Business;
+using GALREVAN.OrderService.Business;
 using GALREVAN.OrderService.Client;
+using GALREVAN.PIM.Business.ProductTemplates.Interceptors;
 using GALREVAN.ZalroLio.Business.BillingPeriod;
 using GALREVAN.ZalroLio.Business.BillingPromotionAccount;
 using GALREVAN.ZalroLio.Business.BillingPromotionApplyItem;
@@ -13,6 +16,9 @@ using GALREVAN.ZalroLio.Business.CustomerProfile;
 using GALREVAN.ZalroLio.Business.FeeDetail;
 using GALREVAN.ZalroLio.Business.IMN;
 using GALREVAN.ZalroLio.Business.Interceptors.ListFee;
+using GALREVAN.ZalroLio.Business.Interceptors.ProductTemplate;
+using GALREVAN.ZalroLio.Business.Interceptors.Promotion;
+using GALREVAN.ZalroLio.Business.Interceptors.UnlockLedger;
 using GALREVAN.ZalroLio.Business.Interceptors.Subscription;
 using GALREVAN.ZalroLio.Business.Interceptors.SubscriptionFee;
 using GALREVAN.ZalroLio.Business.ListFee;
@@ -89,18 +95,23 @@ namespace GALREVAN.ZalroLio.Business
             // Together with the registration further down, this is one of two after-saved
             // interceptors for subscriptions. Registration order decides the order in which an
             // enumerated set of interceptors is returned.
+            services.AddScoped<ISubscriptionBeforeSavedInterceptor, SubscriptionLoggingBeforeSavedInterceptor>();
             services.AddScoped<ISubscriptionAfterSavedInterceptor, SubscriptionLoggingAfterSavedInterceptor>();
             services.AddScoped<ISubscriptionAfterDeletedInterceptor, SubscriptionLoggingAfterDeletedInterceptor>();
 
+            services.AddScoped<IListFeeBeforeSavedInterceptor, ListFeeBeforeSavedInterceptor>();
             services.AddScoped<IListFeeAfterDeletedInterceptor, ListFeeAfterDeletedInterceptor>();
-            services.AddScoped<IListFeeAfterSavedInterceptor, ListFeeAfterSavedInterceptor>();
             services.AddScoped<IListFeeAfterSavedInterceptor, ListFeeAfterSavedInterceptor>();
 
             services.AddScoped<IUnlockLedgerRepository, UnlockLedgerRepository>();
             services.AddScoped<IUnlockLedgerService, UnlockLedgerService>();
+            services.AddScoped<IUnlockLedgerAftersaveIntercepter, RunStaticJobAfterUnlockLedfer>();
 
             services.AddScoped<IBillingPromotionRepository, BillingPromotionRepository>();
             services.AddScoped<IBillingPromotionServices, BillingPromotionServices>();
+            services.AddScoped<IBillingPromotionBeforeSavedInterceptor, BillingPromotionLoggingBeforeSavedInterceptor>();
+            services.AddScoped<IBillingPromotionAfterSavedInterceptor, BillingPromotionLoggingAfterSavedInterceptor>();
+            services.AddScoped<IBillingPromotionAfterDeletedInterceptor, BillingPromotionLoggingAfterDeletedInterceptor>();
 
             services.AddScoped<IBillingPromotionAccountRepository, BillingPromotionAccountRepository>();
             services.AddScoped<IBillingPromotionAccountServices, BillingPromotionAccountServices>();
@@ -188,6 +199,16 @@ namespace GALREVAN.ZalroLio.Business
 
             services.AddScoped<IIMNRepository, IMNRepository>();
             services.AddScoped<IIMNService, IMNService>();
+
+            // Hooks into the other modules: the modules resolve these by their own interfaces.
+            services.AddScoped<IProductTemplateBeforeSavedInterceptor, ZalroLioProductTemplateBeforeSavedInterceptor>();
+            services.AddScoped<IProductTemplateAfterSavedInterceptor, ZalroLioProductTemplateAfterSavedInterceptor>();
+            services.AddScoped<IProductTemplateAfterDeletedInterceptor, DrarorixBillingProductTemplateAfterDeletedInterceptor>();
+            services.AddScoped<IOrderGroupAfterSavedInterceptor, CustomLogOrderGroupAfterSavedInterceptor>();
+            services.AddScoped<IOrderGroupAfterDeletedInterceptor, CustomLogOrderGroupAfterDeletedInterceptor>();
+            services.AddScoped<INodeRepository, MisarenDirectQueryNodeRepository>();
+            services.AddScoped<IFolderRepository, MisarenDirectQueryNodeRepository>();
+            services.AddScoped<IResPartnerRepository, MisarenResPartnerDapperRepository>();
 
             // TimeZone setting
             var tzId = configuration["TimeZoneId"];

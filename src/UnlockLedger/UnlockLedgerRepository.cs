@@ -131,6 +131,7 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
             }
 
             await _dbContext.SaveChangesAsync();
+            _dbContext.ChangeTracker.Clear();
             return model;
         }
 
