@@ -1,39 +1,23 @@
-using Dapper;
-using GALREVAN.BaseService.DB;
-using GALREVAN.FileManagementService.Business;
-using GALREVAN.FileManagementService.Business.ModelFactories.Metadata;
-using GALREVAN.FileManagementService.DB;
 using GALREVAN.BaseCategory.Business;
 using GALREVAN.EmailService.Business;
-using GALREVAN.Framework.Cache;
-using GALREVAN.SMSService.Business;
-using GALREVAN.OrderService.DB;
-using GALREVAN.PIM.DB;
-using GALREVAN.Framework.DB;
 using GALREVAN.Framework.Logging;
 using GALREVAN.ReportServer;
-using GALREVAN.OrderService.Business;
-using GALREVAN.ZalroLio.DB;
+using GALREVAN.SMSService.Business;
+using GALREVAN.ZalroLio.Example;
 using Hangfire;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GALREVAN.ZalroLio.Business.Tests
 {
     /// <summary>
-    /// The host's part: the stand-ins a host hands in, the library's registrations, the context on
-    /// an SQLite file with its schema, and Hangfire in memory with a server whose jobs are built by
-    /// the container.
+    /// The host's part of the example (example/Host.cs) on a folder of its own, configured at the
+    /// report-server stand-in, which runs in-process.
     /// </summary>
     public sealed class Fixture : IDisposable
     {
-        private readonly List<string> _dbPaths = new();
-        private readonly List<Type> _contexts = new();
-        private readonly string _storagePath = Path.Combine(Path.GetTempPath(), $"zalrolio-files-{Guid.NewGuid():N}");
+        private readonly string _databaseFolder = Directory.CreateTempSubdirectory("zalrolio-").FullName;
         private readonly BackgroundJobServer _jobServer;
         private readonly WebApplication _reportServer;
 
@@ -42,10 +26,10 @@ namespace GALREVAN.ZalroLio.Business.Tests
         /// The service types that RegisterZalroLioServiceComponents registers.
         /// </summary>
         public List<Type> LibraryServiceTypes { get; }
-        public LoggingService Logging { get; } = new LoggingService();
-        public BaseCategoryService Categories { get; } = new BaseCategoryService();
-        public SMSService.Business.SMSService Sms { get; } = new SMSService.Business.SMSService();
-        public EmailService.Business.EmailService Email { get; } = new EmailService.Business.EmailService();
+        public LoggingService Logging => (LoggingService)Provider.GetRequiredService<ILoggingService>();
+        public BaseCategoryService Categories => (BaseCategoryService)Provider.GetRequiredService<IBaseCategoryService>();
+        public SMSService.Business.SMSService Sms => (SMSService.Business.SMSService)Provider.GetRequiredService<ISMSService>();
+        public EmailService.Business.EmailService Email => (EmailService.Business.EmailService)Provider.GetRequiredService<IEmailService>();
         /// <summary>
         /// What the report server and gateway stand-in holds: executions, and the files sent to the gateway.
         /// </summary>
@@ -67,62 +51,16 @@ namespace GALREVAN.ZalroLio.Business.Tests
                 ["SSRSConfig:Password"] = "reports",
                 ["GateInfoConfig:ServerUrl"] = reportServerUrl,
                 ["GateInfoConfig:AuthenKey"] = "gate-key",
-                ["FileSettings:StoragePath"] = _storagePath,
+                ["FileSettings:StoragePath"] = Path.Combine(_databaseFolder, "files"),
             }).Build();
 
-            var services = new ServiceCollection();
-            services.AddSingleton<IConfiguration>(configuration);
-            services.AddLogging();
-            services.AddMemoryCache();
-            services.AddSingleton<ICacheService, CacheService>();
-            services.AddSingleton<ILoggingService>(Logging);
-
-            // The stand-ins a host hands in for the framework and the other modules.
-            services.AddSingleton<IDbConnectionStringResolver>(new DbConnectionStringResolver(AddSqlite<FileMngDataContext>(services)));
-            services.AddSingleton<INodeCacheKeyBuilder, NodeCacheKeyBuilder>();
-            services.AddScoped<IMetadataFactory, MetadataFactory>();
-            services.AddScoped<IACLItemRepository, ACLItemRepository>();
-            services.AddScoped<IMetadataRepository, MetadataRepository>();
-            services.AddSingleton(configuration.GetSection("FileSettings").Get<FileSettings>());
-            services.AddScoped<IFileService, FileService>();
-            services.AddScoped<IOrderService, GALREVAN.OrderService.Business.OrderService>();
-            services.AddSingleton<ISMSService>(Sms);
-            services.AddSingleton<IEmailService>(Email);
-            services.AddSingleton<IBaseCategoryService>(Categories);
-            services.AddScoped<INodeBaseService, NodeBaseService>();
-
-            // The library's composition root; SQLite stands in for its SQL Server, one file a context.
-            services.RegisterZalroLioServiceComponents(configuration);
+            var services = new ServiceCollection().AddHost(configuration, _databaseFolder);
             LibraryServiceTypes = new ServiceCollection().RegisterZalroLioServiceComponents(configuration).Select(x => x.ServiceType).Distinct().ToList();
-            services.RemoveAll<DbContextOptions<ZalroLioDbContext>>();
-            services.RemoveAll<IDbContextOptionsConfiguration<ZalroLioDbContext>>();
-            AddSqlite<ZalroLioDbContext>(services);
-            AddSqlite<BaseServiceDbContext>(services);
-            AddSqlite<PIMServiceDbContext>(services);
-            AddSqlite<OrderServiceDbContext>(services);
-            SqlMapper.AddTypeHandler(new SqliteGuidHandler());
-
             Provider = services.BuildServiceProvider();
-            using (var scope = Provider.CreateScope())
-                foreach (var context in _contexts)
-                    ((DbContext)scope.ServiceProvider.GetRequiredService(context)).Database.EnsureCreated();
-
-            GlobalConfiguration.Configuration
-                .UseInMemoryStorage()
-                .UseActivator(new Hangfire.AspNetCore.AspNetCoreJobActivator(Provider.GetRequiredService<IServiceScopeFactory>()));
-            _jobServer = new BackgroundJobServer(new BackgroundJobServerOptions { SchedulePollingInterval = TimeSpan.FromMilliseconds(200) });
+            _jobServer = Provider.StartHost();
         }
 
         public IServiceScope Scope() => Provider.CreateScope();
-
-        private string AddSqlite<TContext>(IServiceCollection services) where TContext : DbContext
-        {
-            var path = Path.Combine(Path.GetTempPath(), $"zalrolio-{typeof(TContext).Name}-{Guid.NewGuid():N}.db");
-            _dbPaths.Add(path);
-            _contexts.Add(typeof(TContext));
-            services.AddDbContext<TContext>(options => options.UseSqlite($"Data Source={path}"));
-            return $"Data Source={path}";
-        }
 
         public void Dispose()
         {
@@ -131,19 +69,7 @@ namespace GALREVAN.ZalroLio.Business.Tests
             _reportServer.StopAsync().GetAwaiter().GetResult();
             _reportServer.DisposeAsync().AsTask().GetAwaiter().GetResult();
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            _dbPaths.ForEach(File.Delete);
-            if (Directory.Exists(_storagePath))
-                Directory.Delete(_storagePath, true);
-        }
-
-        /// <summary>
-        /// SQLite keeps Guids as text; Dapper reads them back through this.
-        /// </summary>
-        private sealed class SqliteGuidHandler : SqlMapper.TypeHandler<Guid>
-        {
-            public override void SetValue(System.Data.IDbDataParameter parameter, Guid value) => parameter.Value = value;
-
-            public override Guid Parse(object value) => value is string text ? Guid.Parse(text) : (Guid)value;
+            Directory.Delete(_databaseFolder, true);
         }
     }
 
