@@ -27,8 +27,15 @@ namespace GALREVAN.ZalroLio.Business.Tests.Periods
             return await call(scope.ServiceProvider.GetRequiredService<IUnlockLedgerService>());
         }
 
-        private Task<UnlockLedgerEntitty> Save(DateTime month, bool locked, Guid? processId = null, int percent = 0) =>
-            Call(s => s.SaveAsync(_app, new UnlockLedgerEntitty { Month = month, Year = month.Year, ExchangeRate = 25000, Lock = locked, ProcessId = processId, ProcessedPercent = percent }, _actor));
+        /// <summary>
+        /// A month is opened before it is locked: the lock's after-save hook reads the stored month.
+        /// </summary>
+        private async Task<UnlockLedgerEntitty> Save(DateTime month, bool locked, Guid? processId = null, int percent = 0)
+        {
+            var ledger = await Call(s => s.SaveAsync(_app, new UnlockLedgerEntitty { Month = month, Year = month.Year, ExchangeRate = 25000, Lock = false, ProcessId = processId, ProcessedPercent = percent }, _actor));
+            ledger.Lock = locked;
+            return locked ? await Call(s => s.SaveAsync(_app, ledger, _actor)) : ledger;
+        }
 
         [Fact]
         public async Task Open_one_month_at_a_time_page_list_find_and_check_months()
