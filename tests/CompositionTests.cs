@@ -38,13 +38,17 @@ namespace GALREVAN.ZalroLio.Business.Tests
             var service = scope.ServiceProvider.GetRequiredService<IBillingPromotionServices>();
             var saved = await service.SaveAsync(_app, new BillingPromotionModel { Code = "KM01", Name = "Tet" }, _actor);
             await service.SaveAsync(_app, new BillingPromotionModel { Code = "KM02", Name = "He" }, _actor);
+            saved.Name = "Tet 2027";
+            await service.SaveAsync(_app, saved, _actor);
             var ids = (await service.GetPageAsync(_app, new BillingPromotionQueryModel())).Content.Select(x => x.Id).ToList();
 
             await service.DeleteManyAsync(_app, ids, _actor);
 
             var entries = fixture.Logging.Events.Where(x => x.ApplicationId == _app).ToList();
-            Assert.Equal(2, entries.Count(x => x.ActionEvent != ActionEvent.Delete));
-            Assert.Contains(entries, x => x.ActionEvent != ActionEvent.Delete && x.NewValue.Contains(saved.Id.ToString()));
+            Assert.Equal(new[] { "Thêm mới [Tet]", "Thêm mới [He]" }, entries.Where(x => x.ActionEvent == ActionEvent.Insert && x.OldValue == "").Select(x => x.Description));
+            var update = Assert.Single(entries, x => x.ActionEvent == ActionEvent.Update);
+            Assert.Equal("Cập nhật [Tet 2027]", update.Description);
+            Assert.Contains(saved.Id.ToString(), update.OldValue);
             Assert.Equal(2, entries.Count(x => x.ActionEvent == ActionEvent.Delete));
         }
 
@@ -65,12 +69,32 @@ namespace GALREVAN.ZalroLio.Business.Tests
         {
             using var scope = fixture.Scope();
             var service = scope.ServiceProvider.GetRequiredService<IUnlockLedgerService>();
-            var month = new DateTime(2040, 1, 1).AddMonths(Math.Abs(_app.GetHashCode() % 600));
+            var month = Month(0);
             var ledger = await service.SaveAsync(_app, new UnlockLedgerEntitty { Month = month, Lock = false }, _actor);
 
             ledger.Lock = true;
             await service.SaveAsync(_app, ledger, _actor);
 
+            Assert.True(await StatisticsQueued(month));
+        }
+
+        [Fact]
+        public async Task A_new_month_saved_locked_queues_the_statistics_ETL()
+        {
+            using var scope = fixture.Scope();
+            var service = scope.ServiceProvider.GetRequiredService<IUnlockLedgerService>();
+            var month = Month(600);
+
+            var ledger = await service.SaveAsync(_app, new UnlockLedgerEntitty { Month = month, Lock = true }, _actor);
+
+            Assert.True((await service.FindAsync(_app, ledger.Id)).Lock);
+            Assert.True(await StatisticsQueued(month));
+        }
+
+        private DateTime Month(int offset) => new DateTime(2040, 1, 1).AddMonths(offset + Math.Abs(_app.GetHashCode() % 600));
+
+        private static async Task<bool> StatisticsQueued(DateTime month)
+        {
             // The job runs at once and fails at its T-SQL here, so it is looked for in every state.
             var api = JobStorage.Current.GetMonitoringApi();
             bool Queued() => api.EnqueuedJobs("default", 0, 1000).Select(x => x.Value.Job)
@@ -80,7 +104,7 @@ namespace GALREVAN.ZalroLio.Business.Tests
                 .Any(x => x?.Method.Name == "SaveETLTongHopCuoc_012015" && (DateTime)x.Args[0] == month);
             for (var i = 0; i < 100 && !Queued(); i++)
                 await Task.Delay(100);
-            Assert.True(Queued());
+            return Queued();
         }
     }
 }

@@ -63,6 +63,11 @@ namespace GALREVAN.ZalroLio.Business.SubscriptionFee
 
         public virtual async Task<SubscriptionFeeBaseModel> SaveAsync(Guid applicationId, SubscriptionFeeBaseModel entity, RequestUser actor)
         {
+            if (!await IsCodeAvailable(applicationId, entity.Code, entity.Id))
+            {
+                throw new ArgumentException("CodeExists");
+            }
+
             var record = entity.AutoMap<SubscriptionFeeBaseModel, SubscriptionFeeEntity>();
 
             record.MetadataObjs = entity.MetadataObjs;

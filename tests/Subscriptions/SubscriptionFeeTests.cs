@@ -38,6 +38,8 @@ namespace GALREVAN.ZalroLio.Business.Tests.Subscriptions
             found.Name = "monthly fee";
             await service.SaveAsync(_app, found, _actor);
             Assert.Equal("monthly fee", (await service.FindAsync(_app, a.Id)).Name);
+            var taken = await Assert.ThrowsAsync<ArgumentException>(() => service.SaveAsync(_app, new SubscriptionFeeBaseModel { Code = "fee-a", Name = "again", SubscriptionId = subscription }, _actor));
+            Assert.Equal("CodeExists", taken.Message);
 
             await service.DeleteAsync(_app, a.Id);
             await Assert.ThrowsAsync<ArgumentException>(() => service.DeleteAsync(_app, a.Id));

@@ -100,12 +100,17 @@ namespace GALREVAN.ZalroLio.Business.Tests.Subscriptions
             var saved = await service.SaveAsync(_app, New("snap", "84902", Guid.NewGuid(), DateTime.Today), _actor);
 
             var audit = Assert.Single(fixture.Logging.Events, e => e.ApplicationId == _app && e.ObjectType == "Subscription");
-            Assert.Equal(("snap", _actor.UserId), (audit.ObjectCode, audit.UserId));
+            Assert.Equal(("snap", _actor.UserId, ActionEvent.Insert, "Thêm mới [vessel snap]", ""), (audit.ObjectCode, audit.UserId, audit.ActionEvent, audit.Description, audit.OldValue));
             Assert.Contains("84902", audit.NewValue);
 
             var log = await WaitFor(fixture, db => db.SubscriptionLogsEntity.FirstOrDefaultAsync(x => x.SubscriptionId == saved.Id));
             Assert.NotNull(log);
             Assert.Equal((_app, "snap", "84902", 7, 1), (log.ApplicationId, log.Code, log.Number, log.SubgroupCode, log.Version));
+
+            await service.SaveAsync(_app, saved, _actor);
+            var update = fixture.Logging.Events.Last(e => e.ApplicationId == _app && e.ObjectType == "Subscription");
+            Assert.Equal((ActionEvent.Update, "Cập nhật [vessel snap]"), (update.ActionEvent, update.Description));
+            Assert.Contains(saved.Id.ToString(), update.OldValue);
         }
     }
 }

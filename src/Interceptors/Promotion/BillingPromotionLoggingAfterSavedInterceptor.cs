@@ -12,8 +12,8 @@ using GALREVAN.Framework.Logging.Models.Enums;
 namespace GALREVAN.ZalroLio.Business.Interceptors.Promotion
 {
     /// <summary>
-    /// Writes one audit entry per save. The action is Update when an old entity exists and Insert
-    /// when it is null, so a create must pass a null oldEntity.
+    /// Writes one audit entry per save. The action is Update when an old entity with an Id exists and
+    /// Insert otherwise; the service hands a create a blank oldEntity.
     /// </summary>
     public class BillingPromotionLoggingAfterSavedInterceptor : IBillingPromotionAfterSavedInterceptor
     {
@@ -32,6 +32,8 @@ namespace GALREVAN.ZalroLio.Business.Interceptors.Promotion
 
         public async Task Interceptor(Guid applicationId, BillingPromotionModel oldEntity, BillingPromotionModel updateEntity, RequestUser actor)
         {
+            if (oldEntity?.Id == Guid.Empty)
+                oldEntity = null;
             // Absent entities are logged as empty strings rather than null, so an insert always
             // carries an empty oldInfo.
             var updateInfo = string.Empty;

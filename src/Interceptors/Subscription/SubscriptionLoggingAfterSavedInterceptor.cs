@@ -11,8 +11,8 @@ using System.Threading.Tasks;
 namespace GALREVAN.ZalroLio.Business.Interceptors.Subscription
 {
     /// <summary>
-    /// Writes an audit entry for each subscription save. An update is recognised by a non-null old
-    /// entity.
+    /// Writes an audit entry for each subscription save. An update is recognised by an old entity
+    /// with an Id; the service hands a new subscription a blank one.
     /// </summary>
     public class SubscriptionLoggingAfterSavedInterceptor : ISubscriptionAfterSavedInterceptor
     {
@@ -31,6 +31,8 @@ namespace GALREVAN.ZalroLio.Business.Interceptors.Subscription
 
         public async Task Interceptor(Guid applicationId, SubscriptionBaseModel oldEntity, SubscriptionBaseModel updateEntity, RequestUser actor)
         {
+            if (oldEntity?.Id == Guid.Empty)
+                oldEntity = null;
             var newValue = string.Empty;
             var oldValue = string.Empty;
             // The message is built before the null checks, so a null updateEntity still logs "[]"

@@ -27,8 +27,8 @@ namespace GALREVAN.ZalroLio.Business.Interceptors.UnlockLedger
         /// </summary>
         public Task Intercept(Guid applicationId, UnlockLedgerEntitty oldUnlockLedgerEntitty, UnlockLedgerEntitty newUnlockLedgerEntitty, RequestUser actor)
         {
-            // oldUnlockLedgerEntitty must be non-null, since it is read here without a check.
-            if(oldUnlockLedgerEntitty.Lock == false && newUnlockLedgerEntitty.Lock == true)
+            // A month with no row before this save (oldUnlockLedgerEntitty null) counts as unlocked.
+            if((oldUnlockLedgerEntitty == null || oldUnlockLedgerEntitty.Lock == false) && newUnlockLedgerEntitty.Lock == true)
             {
                 // A null Month falls back to the current local time, and the job runs on a
                 // Hangfire worker rather than inside this save.
