@@ -15,18 +15,21 @@ using GALREVAN.SMSService.Business;
 using GALREVAN.ZalroLio.Business;
 using GALREVAN.ZalroLio.DB;
 using Hangfire;
+using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using System.Data.Common;
 
 namespace GALREVAN.ZalroLio.Example
 {
     /// <summary>
     /// The host's part, shared by the example and the test fixture: the stand-ins a host hands in,
     /// the library's composition root, every context on an SQLite file of one folder (in place of
-    /// SQL Server) with its schema, and Hangfire in memory with a server whose jobs the container builds.
+    /// SQL Server, comparing text case-blind as its default collation does) with its schema, and Hangfire in memory with a server whose jobs the container builds.
     /// </summary>
     public static class Host
     {
@@ -82,7 +85,29 @@ namespace GALREVAN.ZalroLio.Example
 
         private static void AddSqlite<TContext>(IServiceCollection services, string databaseFolder) where TContext : DbContext
         {
-            services.AddDbContext<TContext>(options => options.UseSqlite(ConnectionString(databaseFolder, typeof(TContext))));
+            services.AddDbContext<TContext>(options => options.UseSqlite(ConnectionString(databaseFolder, typeof(TContext))).AddInterceptors(new CaseBlindText()));
+        }
+
+        /// <summary>
+        /// SQLite's instr() (what Contains becomes) ignores the columns' NOCASE, and its lower() and
+        /// upper() fold ASCII letters only; each connection gets the three folding every letter.
+        /// </summary>
+        private sealed class CaseBlindText : DbConnectionInterceptor
+        {
+            public override void ConnectionOpened(DbConnection connection, ConnectionEndEventData eventData) => Register((SqliteConnection)connection);
+
+            public override Task ConnectionOpenedAsync(DbConnection connection, ConnectionEndEventData eventData, CancellationToken cancellationToken = default)
+            {
+                Register((SqliteConnection)connection);
+                return Task.CompletedTask;
+            }
+
+            private static void Register(SqliteConnection connection)
+            {
+                connection.CreateFunction("instr", (string text, string part) => text == null || part == null ? (int?)null : text.IndexOf(part, StringComparison.OrdinalIgnoreCase) + 1, isDeterministic: true);
+                connection.CreateFunction("lower", (string text) => text?.ToLowerInvariant(), isDeterministic: true);
+                connection.CreateFunction("upper", (string text) => text?.ToUpperInvariant(), isDeterministic: true);
+            }
         }
 
         /// <summary>

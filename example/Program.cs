@@ -14,6 +14,9 @@ using GALREVAN.ZalroLio.Models.Subscription;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
+// The output folder, where the build copies the library's wwwroot, is the current directory, as a
+// web host's content root holds its wwwroot.
+Directory.SetCurrentDirectory(AppContext.BaseDirectory);
 var configuration = new ConfigurationBuilder().SetBasePath(AppContext.BaseDirectory).AddJsonFile("appsettings.json").Build();
 var databaseFolder = Path.GetFullPath(configuration["DatabaseFolder"]);
 if (Directory.Exists(databaseFolder))

@@ -38,7 +38,7 @@ namespace GALREVAN.ZalroLio.Business.Tests
         public Fixture()
         {
             // The report server and gateway stand-in, on 127.0.0.1 at a free port, with the
-            // credentials of its appsettings.json.
+            // credentials and gateway key of its appsettings.json.
             _reportServer = ReportServerApp.Build(new[] { "--ReportServer:Port=0" });
             _reportServer.StartAsync().GetAwaiter().GetResult();
             var reportServerUrl = _reportServer.Urls.First();
@@ -50,7 +50,7 @@ namespace GALREVAN.ZalroLio.Business.Tests
                 ["SSRSConfig:Username"] = "reports",
                 ["SSRSConfig:Password"] = "reports",
                 ["GateInfoConfig:ServerUrl"] = reportServerUrl,
-                ["GateInfoConfig:AuthenKey"] = "gate-key",
+                ["GateInfoConfig:AuthenKey"] = "gateway-key",
                 ["FileSettings:StoragePath"] = Path.Combine(_databaseFolder, "files"),
             }).Build();
 

@@ -1,7 +1,7 @@
 // Stand-in for the report server (SSRS ReportExecution2005.asmx and ReportService2010.asmx, under
 // /ReportServer, Basic credentials) and the ImportPostage gateway (/ImportPostage.asmx): a Kestrel
 // host on 127.0.0.1 answering the SOAP calls that BillingReportExecutionServices and
-// BillingReportCatalogServices send, from the port, credentials and small catalogue of
+// BillingReportCatalogServices send, from the port, credentials, gateway key and small catalogue of
 // appsettings.json (section ReportServer). Render gives a plain text document made from the report
 // path and the parameters set; no renderer is rebuilt. Any other call gets a SOAP fault (500).
 using System.Collections.Concurrent;
@@ -19,6 +19,10 @@ namespace GALREVAN.ReportServer
         /// </summary>
         public string Username { get; set; }
         public string Password { get; set; }
+        /// <summary>
+        /// The key the gateway takes in each call's authen_key.
+        /// </summary>
+        public string AuthenKey { get; set; }
         public List<CatalogReport> Catalog { get; set; } = new();
     }
 
@@ -84,7 +88,7 @@ namespace GALREVAN.ReportServer
 
             app.MapPost("/ReportServer/ReportExecution2005.asmx", context => Soap(context, ExecutionNs, (header, call) => Execute(state, settings, header, call)));
             app.MapPost("/ReportServer/ReportService2010.asmx", context => Soap(context, CatalogNs, (header, call) => ReadCatalog(settings, call)));
-            app.MapPost("/ImportPostage.asmx", context => Soap(context, GatewayNs, (header, call) => ReceiveFile(state, call)));
+            app.MapPost("/ImportPostage.asmx", context => Soap(context, GatewayNs, (header, call) => ReceiveFile(state, settings, call)));
             return app;
         }
 
@@ -196,8 +200,10 @@ namespace GALREVAN.ReportServer
             }
         }
 
-        private static (XElement, XElement) ReceiveFile(ReportServerState state, XElement call)
+        private static (XElement, XElement) ReceiveFile(ReportServerState state, ReportServerSettings settings, XElement call)
         {
+            if ((string)call.Element(GatewayNs + "authen_key") != settings.AuthenKey)
+                throw new InvalidOperationException("The authentication key is not valid.");
             switch (call.Name.LocalName)
             {
                 case "AddFilesHDDT":

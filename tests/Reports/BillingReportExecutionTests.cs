@@ -87,7 +87,7 @@ namespace GALREVAN.ZalroLio.Business.Tests.Reports
 
             var pdf = Encoding.UTF8.GetBytes("Report: /Billing/Invoice\nCustomerCode: KH01\n");
             var sent = fixture.ReportServer.GatewayFiles[record.Id.ToString()];
-            Assert.Equal(("0000115", "2025-03-01T00:00:00", "2", "billing", "gate-key"), (sent["makh"], sent["thang"], sent["loaicuoc"], sent["nguoicn"], sent["authen_key"]));
+            Assert.Equal(("0000115", "2025-03-01T00:00:00", "2", "billing", "gateway-key"), (sent["makh"], sent["thang"], sent["loaicuoc"], sent["nguoicn"], sent["authen_key"]));
             Assert.Equal(pdf, Convert.FromBase64String(sent["files"]));
 
             // The file module lists the stored file; it is found by its code and read from storage.
@@ -128,6 +128,13 @@ namespace GALREVAN.ZalroLio.Business.Tests.Reports
             var missing = new BillingReportModel { Id = Guid.NewGuid(), IsUploadFile = true };
             Assert.False(await reports.SendReportAsync(missing, _app, _actor));
             Assert.False(fixture.ReportServer.GatewayFiles.ContainsKey(missing.Id.ToString()));
+
+            // The gateway refuses a call with another key.
+            var gateway = scope.ServiceProvider.GetRequiredService<GateInfoConfig>();
+            var wrongKey = ActivatorUtilities.CreateInstance<BillingReportExecutionServices>(scope.ServiceProvider, new GateInfoConfig { ServerUrl = gateway.ServerUrl, AuthenKey = "wrong-key" });
+            var refused = new BillingReportModel { Id = Guid.NewGuid(), Files = Convert.ToBase64String(content) };
+            Assert.False(await wrongKey.SendReportAsync(refused, _app, _actor));
+            Assert.False(fixture.ReportServer.GatewayFiles.ContainsKey(refused.Id.ToString()));
         }
     }
 }

@@ -93,6 +93,17 @@ namespace GALREVAN.ZalroLio.Business.Tests.Subscriptions
         }
 
         [Fact]
+        public async Task Text_search_is_case_blind_as_on_SQL_Server()
+        {
+            using var scope = fixture.Scope();
+            var service = scope.ServiceProvider.GetRequiredService<ISubscriptionService>();
+            var saved = await service.SaveAsync(_app, new SubscriptionBaseModel { Code = "TB-0002", Name = "Tàu Hải Âu" }, _actor);
+
+            Assert.Equal(saved.Id, Assert.Single((await service.GetPageAsync(_app, new SubscriptionQueryModel { ListTextSearch = new() { "TB-0002" } })).Content).Id);
+            Assert.Equal(saved.Id, Assert.Single(await service.ListAllAsync(_app, new SubscriptionQueryModel { Name = "hải âu" })).Id);
+        }
+
+        [Fact]
         public async Task Saving_a_subscription_writes_its_audit_entry_and_a_snapshot_job()
         {
             using var scope = fixture.Scope();
