@@ -29,10 +29,12 @@ namespace GALREVAN.ZalroLio.Example
     /// <summary>
     /// The host's part, shared by the example and the test fixture: the stand-ins a host hands in,
     /// the library's composition root, every context on an SQLite file of one folder (in place of
-    /// SQL Server, comparing text case-blind as its default collation does) with its schema, and Hangfire in memory with a server whose jobs the container builds.
+    /// SQL Server, comparing text case-blind as its default collation does) with its schema, and
+    /// Hangfire in memory with a server whose jobs the container builds.
     /// </summary>
     public static class Host
     {
+        private static readonly CaseBlindText CaseBlind = new();
         private static readonly Type[] Contexts = { typeof(ZalroLioDbContext), typeof(FileMngDataContext), typeof(BaseServiceDbContext), typeof(PIMServiceDbContext), typeof(OrderServiceDbContext) };
 
         public static IServiceCollection AddHost(this IServiceCollection services, IConfiguration configuration, string databaseFolder)
@@ -85,28 +87,23 @@ namespace GALREVAN.ZalroLio.Example
 
         private static void AddSqlite<TContext>(IServiceCollection services, string databaseFolder) where TContext : DbContext
         {
-            services.AddDbContext<TContext>(options => options.UseSqlite(ConnectionString(databaseFolder, typeof(TContext))).AddInterceptors(new CaseBlindText()));
+            services.AddDbContext<TContext>(options => options.UseSqlite(ConnectionString(databaseFolder, typeof(TContext))).AddInterceptors(CaseBlind));
         }
 
         /// <summary>
         /// SQLite's instr() (what Contains becomes) ignores the columns' NOCASE, and its lower() and
-        /// upper() fold ASCII letters only; each connection gets the three folding every letter.
+        /// upper() fold ASCII letters only; each connection gets the three folding every letter,
+        /// once when it is created; the connection registers them each time it opens.
         /// </summary>
         private sealed class CaseBlindText : DbConnectionInterceptor
         {
-            public override void ConnectionOpened(DbConnection connection, ConnectionEndEventData eventData) => Register((SqliteConnection)connection);
-
-            public override Task ConnectionOpenedAsync(DbConnection connection, ConnectionEndEventData eventData, CancellationToken cancellationToken = default)
+            public override DbConnection ConnectionCreated(ConnectionCreatedEventData eventData, DbConnection result)
             {
-                Register((SqliteConnection)connection);
-                return Task.CompletedTask;
-            }
-
-            private static void Register(SqliteConnection connection)
-            {
+                var connection = (SqliteConnection)result;
                 connection.CreateFunction("instr", (string text, string part) => text == null || part == null ? (int?)null : text.IndexOf(part, StringComparison.OrdinalIgnoreCase) + 1, isDeterministic: true);
                 connection.CreateFunction("lower", (string text) => text?.ToLowerInvariant(), isDeterministic: true);
                 connection.CreateFunction("upper", (string text) => text?.ToUpperInvariant(), isDeterministic: true);
+                return result;
             }
         }
 
