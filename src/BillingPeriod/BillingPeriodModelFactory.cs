@@ -142,12 +142,13 @@ namespace GALREVAN.ZalroLio.Business.BillingPeriod
                 ApplicationId = applicationId,
                 Months = months
             });
-            // ToDictionary throws if two ledgers share the same Month date, so at most one ledger
-            // per day may exist for the application.
+            // If several ledgers share the same Month date, the first one is used, as in the
+            // single conversion.
             Dictionary<DateTime, UnlockLedgerEntitty> ledgerDict = ledgers.Where(x => x.Month.HasValue)
+                .GroupBy(x => x.Month.Value.Date)
                 .ToDictionary(
-                    x => x.Month.Value.Date,
-                    x => x);
+                    g => g.Key,
+                    g => g.First());
             return billingPeriodEntities.Select((item) =>
             {
                 UnlockLedgerEntitty lockLedger = null;
