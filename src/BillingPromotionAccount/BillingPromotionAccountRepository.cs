@@ -226,6 +226,8 @@ public sealed class BillingPromotionAccountRepository : IBillingPromotionAccount
                 itemForUpdate.LastModifiedOnDate = now;
                 itemForUpdate.LastModifiedByUserId = actorId;
                 itemForUpdate.ApplicationId = applicationId;
+                itemForUpdate.CreatedOnDate = existedItem.CreatedOnDate;
+                itemForUpdate.CreatedByUserId = existedItem.CreatedByUserId;
                 itemsToUpdate.Add(itemForUpdate);
                 result.Add(itemForUpdate);
             }
@@ -413,14 +415,15 @@ public sealed class BillingPromotionAccountRepository : IBillingPromotionAccount
         Guid applicationId,
         Guid id)
     {
-        // The cache key is built from the id alone, so a cached hit is returned without the
-        // applicationId condition being re-evaluated.
-        return await GetOrCreateCache(id, async () =>
+        // The cache key is built from the id alone, so the applicationId is checked again on the
+        // cached result.
+        var entity = await GetOrCreateCache(id, async () =>
         {
             return await _dbContext.BillingPromotionAccountEntity
                 .AsNoTracking()
                 .FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId);
         });
+        return entity != null && entity.ApplicationId == applicationId ? entity : null;
     }
 
 
