@@ -316,9 +316,11 @@ public sealed class BillingReportRepository : IBillingReportRepository
             else if (existingMap.TryGetValue(record.Id, out var existing))
             {
                 // The record is copied rather than updated in place, so the caller's object is not
-                // the one sent to the bulk update; CreatedOnDate is taken from the input as is,
-                // not from the stored row.
+                // the one sent to the bulk update; CreatedOnDate and CreatedByUserId are kept from
+                // the stored row.
                 var entity = AutoMapperUtils.AutoMap<BillingReportEntity, BillingReportEntity>(record);
+                entity.CreatedOnDate = existing.CreatedOnDate;
+                entity.CreatedByUserId = existing.CreatedByUserId;
                 entity.LastModifiedOnDate = now;
                 entity.LastModifiedByUserId = actorId;
                 entity.ApplicationId = applicationId;
@@ -478,13 +480,15 @@ public sealed class BillingReportRepository : IBillingReportRepository
 
     public async Task<BillingReportEntity> FindAsync(Guid applicationId, Guid id)
     {
-        // The cache key holds only the id, so a cached row can be returned for any applicationId
-        // once it has been loaded through another application's call.
+        // The cache key holds only the id, so a cached row is checked against applicationId before
+        // it is returned.
         var record = await GetOrCreateCache(id, async () =>
         {
             return await _dbContext.BillingReportEntity.AsNoTracking()
                                     .FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId);
         });
+        if (record != null && record.ApplicationId != applicationId)
+            record = null;
         // A missing row comes back as null despite the non-nullable return type.
         return record!;
     }
