@@ -240,15 +240,15 @@ public class BillingReportExecutionServices : IBillingReportExecutionServices
     }
     
     /// <summary>
-    /// This envelope uses the SOAP 1.2 namespace while the other two requests use SOAP 1.1, all
+    /// This envelope uses the SOAP 1.1 namespace like the other two requests, all
     /// sent with the same text/xml content type.
     /// </summary>
     private string CreateLoadReportXml(string reportPath)
     {
         XDocument xml = new XDocument(
-            new XElement(XName.Get("Envelope", "http://www.w3.org/2003/05/soap-envelope"),                
-                new XElement(XName.Get("Header", "http://www.w3.org/2003/05/soap-envelope")),
-                new XElement(XName.Get("Body", "http://www.w3.org/2003/05/soap-envelope"),
+            new XElement(XName.Get("Envelope", "http://schemas.xmlsoap.org/soap/envelope/"),                
+                new XElement(XName.Get("Header", "http://schemas.xmlsoap.org/soap/envelope/")),
+                new XElement(XName.Get("Body", "http://schemas.xmlsoap.org/soap/envelope/"),
                     new XElement(XName.Get("LoadReport", "http://schemas.microsoft.com/sqlserver/2005/06/30/reporting/reportingservices"),
                         new XElement(XName.Get("Report", "http://schemas.microsoft.com/sqlserver/2005/06/30/reporting/reportingservices"), reportPath)
                     )

@@ -93,8 +93,8 @@ namespace GALREVAN.ReportServer
         }
 
         /// <summary>
-        /// Takes a SOAP 1.1 or 1.2 envelope whose SOAPAction names the call in the body, and answers
-        /// in the same envelope.
+        /// Takes a SOAP 1.1 envelope (text/xml) whose SOAPAction names the call in the body; another
+        /// envelope version is answered by a fault.
         /// </summary>
         private static async Task Soap(HttpContext context, XNamespace ns, Func<XElement, XElement, (XElement Header, XElement Body)> answer)
         {
@@ -104,7 +104,8 @@ namespace GALREVAN.ReportServer
             try
             {
                 var envelope = (await XDocument.LoadAsync(context.Request.Body, LoadOptions.None, context.RequestAborted)).Root;
-                soap = envelope.Name.Namespace;
+                if (envelope.Name != soap + "Envelope")
+                    throw new InvalidOperationException($"The envelope namespace {envelope.Name.NamespaceName} is not SOAP 1.1.");
                 var call = envelope.Element(soap + "Body")?.Elements().FirstOrDefault();
                 var action = context.Request.Headers["SOAPAction"].ToString().Trim('"');
                 if (call == null || call.Name.Namespace != ns || action != ns.NamespaceName.TrimEnd('/') + "/" + call.Name.LocalName)
