@@ -23,15 +23,15 @@ namespace GALREVAN.ZalroLio.Business.CustomerExtended
             if(string.IsNullOrWhiteSpace(code))
                  throw new ArgumentException("Code is required.", nameof(code));
 
-            // RespartnerCode is a substring filter, so "AB" also matches "XAB1"; the first result
-            // is taken in unspecified order.
+            // RespartnerCode is a substring filter, so "AB" also matches "XAB1"; only a result whose
+            // code equals the requested code is taken.
             var queryModel = new CustomerExtendedQueryModel 
             { 
                 RespartnerCode = code 
             }; 
             var customerList = await _iCustomerExtendedRepository.ListAllAsync(applicationId, queryModel);
 
-            var entity = customerList?.FirstOrDefault();
+            var entity = customerList?.FirstOrDefault(x => string.Equals(x.RespartnerCode, code, StringComparison.OrdinalIgnoreCase));
             // When nothing matches, entity is null and the result depends on how AutoMap handles a
             // null source.
             return AutoMapperUtils.AutoMap<CustomerProfileExtendedEntity, CustomerExtendedModel>(entity);

@@ -53,6 +53,8 @@ namespace GALREVAN.ZalroLio.Business.Tests.Subscriptions
         {
             using var scope = fixture.Scope();
             var service = scope.ServiceProvider.GetRequiredService<ICustomerExtendedService>();
+            // A code that holds the asked one doesn't answer for it.
+            await service.SaveCustomerProfileExtended(_app, new CustomerProfileExtendedEntity { RespartnerCode = "KH0012", RespartnerName = "Other" }, _actor);
             await service.SaveCustomerProfileExtended(_app, new CustomerProfileExtendedEntity { RespartnerCode = "KH001", RespartnerName = "Acme", RespartnerAddress = "1 Harbour Rd", Email = "a@acme.test" }, _actor);
 
             // A new record takes its missing codes, name and address from the partner.
