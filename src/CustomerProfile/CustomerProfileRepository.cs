@@ -36,12 +36,13 @@ public class CustomerProfileRepository : ICustomerProfileRepository
     {
         var key = BuildCacheKey(id);
         // Results are cached by id alone, and the key does not include the application. The
-        // applicationId filter only applies when the cache entry is first created.
-        return await _cacheService.GetOrCreate(key, async () =>
+        // cached entry is checked against applicationId before it is returned.
+        var cached = await _cacheService.GetOrCreate(key, async () =>
         {
             return await _dbContext.CustomerProfiles.AsNoTracking()
                 .FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id);
         });
+        return cached != null && cached.ApplicationId == applicationId ? cached : null;
     }
 
     public virtual async Task<IEnumerable<CustomerProfileEntity>> ListAllAsync(Guid applicationId,
