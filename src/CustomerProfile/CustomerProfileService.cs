@@ -22,17 +22,18 @@ namespace GALREVAN.ZalroLio.Business.CustomerProfile
 
         public virtual async Task<CustomerProfileModel> FindByAliasAsync(Guid applicationId, string code)
         {
-            // The page query may match loosely, so the exact case-insensitive comparison below
+            // The list query may match loosely, so the exact case-insensitive comparison below
             // picks the one profile whose code equals the alias.
-            var result = await GetPageAsync(applicationId, new CustomerProfileQueryModel { Code = code });
+            var result = AutoMapperUtils.AutoMap<CustomerProfileEntity, Entities.Model.CustomerProfile.CustomerProfileModel>(
+                (await _iCustomerProfileRepository.ListAllAsync(applicationId, new CustomerProfileQueryModel { Code = code })).ToList());
 
-            // An empty page returns null, which IsCodeAvailable reads as the code being free.
-            if (!result.Content.Any())
+            // An empty list returns null, which IsCodeAvailable reads as the code being free.
+            if (!result.Any())
             {
                 return null;
             }
 
-            return result.Content.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
+            return result.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
         }
 
         public virtual async Task<CustomerProfileModel> FindAsync(Guid applicationId, Guid id)
@@ -85,6 +86,10 @@ namespace GALREVAN.ZalroLio.Business.CustomerProfile
                 {
                     foreach (var item in defaults.Content)
                     {
+                        if (item.Id == entity.Id)
+                        {
+                            continue;
+                        }
                         item.IsDefault = false;
                         // Each earlier default is saved with IsDefault false before this one is
                         // stored, so only one profile per customer stays default. These recursive
