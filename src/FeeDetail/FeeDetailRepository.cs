@@ -137,8 +137,10 @@ namespace GALREVAN.ZalroLio.Business.FeeDetail
 
         public async Task<ListFeeDetail> DeleteAsync(Guid applicationId, Guid id)
         {
-            // If the id is not found in this application, item is null and Remove is given null.
+            // If the id is not found in this application, item is null and null is returned.
             var item = await FindAsync(applicationId, id);
+            if (item == null)
+                return null;
             _dbContext.ListFeeDetails.Remove(item);
             await _dbContext.SaveChangesAsync();
             return item;
