@@ -232,6 +232,10 @@ namespace GALREVAN.ZalroLio.Entities.Model.ListFee
         public async Task<ListFeeEntity> DeleteAsync(Guid applicationId, Guid id)
         {
             var item = await FindAsync(applicationId, id);
+            if (item == null)
+            {
+                return null;
+            }
 
             _dbContext.ListFees.Remove(item);
 
