@@ -307,9 +307,37 @@ namespace GALREVAN.ZalroLio.Business.IMN
                 }
                 else
                 {
-                    // An existing record is only touched: its stored fields stay as they are and
-                    // only the modified date and user below change.
+                    // An existing record takes every field the patch supplies; fields left null in
+                    // the request keep their stored values.
                     entity = existing;
+                    if (item.Code != null) entity.Code = item.Code;
+                    if (item.DisplayName != null) entity.DisplayName = item.DisplayName;
+                    if (item.Name != null) entity.Name = item.Name;
+                    if (item.Description != null) entity.Description = item.Description;
+                    if (item.GMDSS != null) entity.GMDSS = item.GMDSS;
+                    if (item.AAISP != null) entity.AAISP = item.AAISP;
+                    if (item.AAISPText != null) entity.AAISPText = item.AAISPText;
+                    if (item.DeviceType != null) entity.DeviceType = item.DeviceType;
+                    if (item.DeviceTypeText != null) entity.DeviceTypeText = item.DeviceTypeText;
+                    if (item.DeviceCategory != null) entity.DeviceCategory = item.DeviceCategory;
+                    if (item.DeviceCategoryText != null) entity.DeviceCategoryText = item.DeviceCategoryText;
+                    if (item.Serial != null) entity.Serial = item.Serial;
+                    if (item.StartDate != null) entity.StartDate = item.StartDate;
+                    if (item.ExpiryDate != null) entity.ExpiryDate = item.ExpiryDate;
+                    if (item.EndDate != null) entity.EndDate = item.EndDate;
+                    if (item.MarketName != null) entity.MarketName = item.MarketName;
+                    if (item.CodeIssuance != null) entity.CodeIssuance = item.CodeIssuance;
+                    if (item.ChargeTypeName != null) entity.ChargeTypeName = item.ChargeTypeName;
+                    if (item.Classify != null) entity.Classify = item.Classify;
+                    if (item.ClassifyText != null) entity.ClassifyText = item.ClassifyText;
+                    if (item.ImnServiceJson != null) entity.ImnServiceJson = item.ImnServiceJson;
+                    if (item.CustomerId != null) entity.CustomerId = item.CustomerId;
+                    if (item.CustomerCode != null) entity.CustomerCode = item.CustomerCode;
+                    if (item.CustomerName != null) entity.CustomerName = item.CustomerName;
+                    if (item.CustomerAddress != null) entity.CustomerAddress = item.CustomerAddress;
+                    if (item.CustomerTransactionName != null) entity.CustomerTransactionName = item.CustomerTransactionName;
+                    if (item.CustomerProvince != null) entity.CustomerProvince = item.CustomerProvince;
+                    if (item.StatusObj.HasValue) entity.StatusObj = item.StatusObj.Value;
                 }
 
                 // Both new and existing entities share one timestamp taken before the loop, so
@@ -406,8 +434,10 @@ namespace GALREVAN.ZalroLio.Business.IMN
                 {
                     // The update writes a mapped copy of the incoming item, not the stored row in
                     // exist. Fields the caller left unset are therefore written as they are on the
-                    // incoming item, and CreatedOnDate is whatever the caller sent.
+                    // incoming item; CreatedOnDate and CreatedByUserId are kept from exist.
                     var mergedItem = GALREVAN.Framework.Common.AutoMapperUtils.AutoMap<IMNEntity, IMNEntity>(item);
+                    mergedItem.CreatedOnDate = exist.CreatedOnDate;
+                    mergedItem.CreatedByUserId = exist.CreatedByUserId;
                     mergedItem.LastModifiedOnDate = now;
                     mergedItem.LastModifiedByUserId = actorId;
                     mergedItem.ApplicationId = applicationId;

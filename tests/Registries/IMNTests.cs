@@ -32,14 +32,19 @@ namespace GALREVAN.ZalroLio.Business.Tests.Registries
             using (var scope = fixture.Scope())
             {
                 var service = scope.ServiceProvider.GetRequiredService<IIMNService>();
-                await service.SaveAsync(_app, new IMNRequestModel { Id = saved.Id, Code = saved.Code, Name = "Fleet One Plus", CustomerId = customer, CreatedOnDate = saved.CreatedOnDate }, _actor);
-                Assert.Equal("Fleet One Plus", (await service.FindAsync(saved.Id)).Name);
+                // An update that doesn't carry the creation date keeps the stored one.
+                await service.SaveAsync(_app, new IMNRequestModel { Id = saved.Id, Code = saved.Code, Name = "Fleet One Plus", CustomerId = customer }, _actor);
+                var updated = await service.FindAsync(saved.Id);
+                Assert.Equal(("Fleet One Plus", saved.CreatedOnDate), (updated.Name, updated.CreatedOnDate));
 
                 // A patch of an unknown id creates the registration, shown in lists by default.
                 var created = await service.PatchUpdateAsync(_app, new IMNPatchModel { Code = "IMN-03", Name = "Fleet 77" }, _actor);
                 Assert.Equal((StatusEnum.DisplayInList, "IMN-03"), (created.StatusObj, (await service.FindAsync(created.Id)).Code));
-                var touched = await service.PatchUpdateAsync(_app, new IMNPatchModel { Id = saved.Id }, Guid.NewGuid());
+                // A patch of a stored registration changes the fields it sets and keeps the others.
+                var touched = await service.PatchUpdateAsync(_app, new IMNPatchModel { Id = saved.Id, Name = "Fleet Two" }, Guid.NewGuid());
                 Assert.NotEqual(_actor, touched.LastModifiedByUserId);
+                var patched = await service.FindAsync(saved.Id);
+                Assert.Equal(("Fleet Two", "IMN-01"), (patched.Name, patched.Code));
             }
 
             using (var scope = fixture.Scope())
