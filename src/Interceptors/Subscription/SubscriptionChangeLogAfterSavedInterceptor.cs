@@ -68,11 +68,10 @@ namespace GALREVAN.ZalroLio.Business.Interceptors.Subscription
             }
           
 
-            // The snapshot Id is derived from the subscription Id plus the local time rendered as
-            // text.
+            // Each snapshot gets a new random Id.
             SubscriptionLogsModel subscriptionBaseModel = new SubscriptionLogsModel
             {
-                Id = GuidUtils.GenerateGuidFromString(updatedNodeEntity.Id.ToString()+DateTime.Now.ToString()),
+                Id = Guid.NewGuid(),
                 SubscriptionId = updatedNodeEntity.Id,
                 Code = updatedNodeEntity.Code,
                 Name = updatedNodeEntity.Name,
