@@ -301,18 +301,9 @@ namespace GALREVAN.ZalroLio.Business.ListFee
                             BackgroundJob.Delete(jobEntry.Key);
                             var delay = CalculatePublishDelayTime(newModel.FeeEntity.StartDate, "days");
                             var newParams = new UpdateHistoryParams() { OldFeeModel = oldModel, NewFeeModel = newModel };
-                            // When the dates differ only in time of day, the job is rescheduled;
-                            // otherwise the update runs immediately.
-                            if (scheduledOldModel.FeeEntity.StartDate.Date == newModel.FeeEntity.StartDate.Date)
-                            {
-                                BackgroundJob.Schedule(() => UpdateHistoryAsync(applicationId, newParams, actor), TimeSpan.FromDays(delay));
-                            }
-                            else
-                            {
-                                // This call is not awaited, so it runs in the background and its
-                                // exceptions are not observed here.
-                                UpdateHistoryAsync(applicationId, newParams, actor);
-                            }
+                            // The replacement job is scheduled for the new start date, whether the
+                            // dates differ only in time of day or fall on different days.
+                            BackgroundJob.Schedule(() => UpdateHistoryAsync(applicationId, newParams, actor), TimeSpan.FromDays(delay));
                             return true;
                         }
                     }
