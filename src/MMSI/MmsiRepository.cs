@@ -325,9 +325,59 @@ namespace GALREVAN.ZalroLio.Business.MMSI
                     };
                 }
 
-                // Existing rows get only the modification stamp and actor. No field from the patch
-                // model is copied onto a loaded entity, so for them the patch changes only these
-                // two columns.
+                // Existing rows take each patch field that is supplied, then the modification stamp
+                // and actor.
+                if (!isNew)
+                {
+                    if (item.Code != null) model.Code = item.Code;
+                    if (item.IsActive != null) model.IsActive = item.IsActive;
+                    if (item.StatusObj != null) model.StatusObj = item.StatusObj;
+                    if (item.Name != null) { model.Name = item.Name; model.DisplayName = item.Name; }
+                    if (item.ShipDateIssue != null) model.ShipDateIssue = item.ShipDateIssue;
+                    if (item.ShipSign != null) model.ShipSign = item.ShipSign;
+                    if (item.ShipTypeId != null) model.ShipTypeId = item.ShipTypeId;
+                    if (item.ShipTypeName != null) model.ShipTypeName = item.ShipTypeName;
+                    if (item.ShipTotalWeight != null) model.ShipTotalWeight = item.ShipTotalWeight;
+                    if (item.ShipNumberOfPeople != null) model.ShipNumberOfPeople = item.ShipNumberOfPeople;
+                    if (item.ShipRegistrationAgencyId != null) model.ShipRegistrationAgencyId = item.ShipRegistrationAgencyId;
+                    if (item.ShipRegistrationAgencyName != null) model.ShipRegistrationAgencyName = item.ShipRegistrationAgencyName;
+                    if (item.ShipIMONumber != null) model.ShipIMONumber = item.ShipIMONumber;
+                    if (item.ShipMMSI != null) model.ShipMMSI = item.ShipMMSI;
+                    if (item.LesseeRegistrationFeeId != null) model.LesseeRegistrationFeeId = item.LesseeRegistrationFeeId;
+                    if (item.LesseeRegistrationFeeText != null) model.LesseeRegistrationFeeText = item.LesseeRegistrationFeeText;
+                    if (item.LesseeName != null) model.LesseeName = item.LesseeName;
+                    if (item.LesseeAddress != null) model.LesseeAddress = item.LesseeAddress;
+                    if (item.LesseeProvinceCode != null) model.LesseeProvinceCode = item.LesseeProvinceCode;
+                    if (item.LesseeProvinceName != null) model.LesseeProvinceName = item.LesseeProvinceName;
+                    if (item.LesseeCountry != null) model.LesseeCountry = item.LesseeCountry;
+                    if (item.EmergencyAddress != null) model.EmergencyAddress = item.EmergencyAddress;
+                    if (item.EmergencyProvinceCode != null) model.EmergencyProvinceCode = item.EmergencyProvinceCode;
+                    if (item.EmergencyProvinceName != null) model.EmergencyProvinceName = item.EmergencyProvinceName;
+                    if (item.EmergencyCountry != null) model.EmergencyCountry = item.EmergencyCountry;
+                    if (item.EmergencyPhoneNumber != null) model.EmergencyPhoneNumber = item.EmergencyPhoneNumber;
+                    if (item.EmergencyFax != null) model.EmergencyFax = item.EmergencyFax;
+                    if (item.EmergencyEmail != null) model.EmergencyEmail = item.EmergencyEmail;
+                    if (item.ShipDescription != null) model.ShipDescription = item.ShipDescription;
+                    if (item.ShipNotiProvideCode != null) model.ShipNotiProvideCode = item.ShipNotiProvideCode;
+                    if (item.ShipPurposeId != null) model.ShipPurposeId = item.ShipPurposeId;
+                    if (item.ShipPurposeName != null) model.ShipPurposeName = item.ShipPurposeName;
+                    if (item.ShipLength != null) model.ShipLength = item.ShipLength;
+                    if (item.ShipBodyColorId != null) model.ShipBodyColorId = item.ShipBodyColorId;
+                    if (item.ShipBodyColorName != null) model.ShipBodyColorName = item.ShipBodyColorName;
+                    if (item.ShipCabinColorId != null) model.ShipCabinColorId = item.ShipCabinColorId;
+                    if (item.ShipCabinColorName != null) model.ShipCabinColorName = item.ShipCabinColorName;
+                    if (item.ShipCheckAgencyId != null) model.ShipCheckAgencyId = item.ShipCheckAgencyId;
+                    if (item.ShipCheckAgencyName != null) model.ShipCheckAgencyName = item.ShipCheckAgencyName;
+                    if (item.ShipCertificationDate != null) model.ShipCertificationDate = item.ShipCertificationDate;
+                    if (item.ShipLifeRescue != null) model.ShipLifeRescue = item.ShipLifeRescue;
+                    if (item.CustomerId != null) model.CustomerId = item.CustomerId;
+                    if (item.Customer != null) model.Customer = item.Customer;
+                    if (item.CustomerCode != null) model.CustomerCode = item.CustomerCode;
+                    if (item.CustomerName != null) model.CustomerName = item.CustomerName;
+                    if (item.CustomerAddress != null) model.CustomerAddress = item.CustomerAddress;
+                    if (item.CustomerTransactionName != null) model.CustomerTransactionName = item.CustomerTransactionName;
+                    if (item.CustomerProvince != null) model.CustomerProvince = item.CustomerProvince;
+                }
                 model.LastModifiedOnDate = now;
                 model.LastModifiedByUserId = actorId;
 
@@ -424,6 +474,8 @@ namespace GALREVAN.ZalroLio.Business.MMSI
                     {
                         // Update existing
                         var model = AutoMapperUtils.AutoMap<MmsiEntity, MmsiEntity>(item);
+                        model.CreatedOnDate = existingEntity.CreatedOnDate;
+                        model.CreatedByUserId = existingEntity.CreatedByUserId;
                         model.LastModifiedOnDate = now;
                         model.LastModifiedByUserId = actorId;
                         model.ApplicationId = applicationId;
