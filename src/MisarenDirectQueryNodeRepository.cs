@@ -367,7 +367,7 @@ WHERE
     [{nameof(NodeEntity.ApplicationId)}] = @ApplicationId AND
     [{nameof(NodeEntity.Type)}] = @Type AND
     [{nameof(NodeEntity.CompletePath)}] IS NOT NULL AND
-    [{nameof(NodeEntity.CompletePath)}] Like '%' + @Id + '%'
+    [{nameof(NodeEntity.CompletePath)}] Like '%' + CONVERT(nvarchar(36), @Id) + '%'
 ";
 
             using (var conn = GetConnection(applicationId))
@@ -391,12 +391,14 @@ WHERE
         {
             ChangeDatabase(applicationId);
 
-            // This fetch is unchecked. An unknown nodeId leaves exist null, and the next line
-            // throws NullReferenceException. The same applies to the other single-field Save
-            // methods.
+            // An unknown nodeId leaves exist null, and null is returned. The same applies to the
+            // other single-field Save methods.
             var exist = await _dbContext.NodeEntities
                 .Where(x => x.Id == nodeId)
                 .FirstOrDefaultAsync();
+
+            if (exist == null)
+                return null;
 
             exist.Keywords = keywords;
             exist.LastModifiedOnDate = DateTime.Now;
@@ -418,6 +420,9 @@ WHERE
                 .Where(x => x.Id == nodeId)
                 .FirstOrDefaultAsync();
 
+            if (exist == null)
+                return null;
+
             exist.Description = description;
             exist.LastModifiedOnDate = DateTime.Now;
             exist.LastModifiedByUserId = actorId;
@@ -438,6 +443,9 @@ WHERE
                 .Where(x => x.Id == nodeId)
                 .FirstOrDefaultAsync();
 
+            if (exist == null)
+                return null;
+
             exist.Content = content;
             exist.LastModifiedOnDate = DateTime.Now;
             exist.LastModifiedByUserId = actorId;
@@ -457,6 +465,9 @@ WHERE
             var exist = await _dbContext.NodeEntities
                 .Where(x => x.Id == nodeId)
                 .FirstOrDefaultAsync();
+
+            if (exist == null)
+                return null;
 
             exist.LabelsObjs = labelsObjs;
             exist.LastModifiedOnDate = DateTime.Now;
@@ -520,6 +531,9 @@ WHERE
             var changeRelatedRoleCodes = false;
             foreach (var node in nodes)
             {
+                changeAcl = false;
+                changeCompletePath = false;
+                changeRelatedRoleCodes = false;
                 // A node is looked up first in the normal way, then with the extra flag. If
                 // neither finds it, the input is handed to SaveAsync as a new node and no UPDATE
                 // is run for it.
@@ -803,10 +817,9 @@ WHERE
                 {
                     updateQueryConditions += $"[{nameof(NodeEntity.ACL)}] = @{nameof(NodeEntity.ACL)}, ";
                     parameters.TryAdd($"@{nameof(NodeEntity.ACL)}", node.ACL);
-                    // This dereferences exist.ACLObject.ACLItems, so the stored ACL must already
-                    // have an item list when the caller sends a new one.
-                    aclItemsDeleted = ExceptAclItems(exist.ACLObject.ACLItems, node.ACLObject.ACLItems);
-                    aclItemsUpdated = ExceptAclItems(node.ACLObject.ACLItems, exist.ACLObject.ACLItems);
+                    // A missing stored ACL or item list is treated as an empty list.
+                    aclItemsDeleted = ExceptAclItems(exist.ACLObject?.ACLItems ?? new List<ACLItem>(), node.ACLObject.ACLItems);
+                    aclItemsUpdated = ExceptAclItems(node.ACLObject.ACLItems, exist.ACLObject?.ACLItems ?? new List<ACLItem>());
                     await SaveAclObjectAsync(applicationId, new[] { node });
                     if (loopUpdateChildrenAcl)
                     {
@@ -939,9 +952,8 @@ WHERE
                     }
                 }
 
-                // changeAcl, changeRelatedRoleCodes and changeCompletePath are declared outside
-                // the loop and never reset. Once one node sets a flag, every later node in the
-                // same batch also queues that job. The ACL job then reuses the last computed diff.
+                // changeAcl, changeRelatedRoleCodes and changeCompletePath are reset for each
+                // node, so only a node that sets a flag queues that job, with its own ACL diff.
                 if (changeAcl && loopUpdateChildrenAcl)
                 {
                     BackgroundJob.Enqueue(() => UpdateChildrenACLJob(applicationId, exist.Id, aclItemsDeleted, aclItemsUpdated));
@@ -1096,10 +1108,7 @@ WHERE
             // This disposes the DbContext's own connection when the block ends.
             using (var connection = _dbContext.Database.GetDbConnection())
             {
-                var parameters = new List<SqlParameter>();
-                parameters.Add(new SqlParameter("@ApplicationId", applicationId));
-
-                await connection.ExecuteAsync("VirtualFoldersReorder", parameters);
+                await connection.ExecuteAsync("VirtualFoldersReorder", new { ApplicationId = applicationId }, commandType: CommandType.StoredProcedure);
             }
             await InvalidCache(applicationId);
         }
@@ -1121,7 +1130,7 @@ WHERE
         {
             var sqlQuery = "SELECT [Id] FROM " + NodeEntityTableName + " ";
             sqlQuery += "WHERE ApplicationId=@applicationId ";
-            sqlQuery += $"AND [{nameof(NodeEntity.ParentId)}]=@parentId ";
+            sqlQuery += parentId.HasValue ? $"AND [{nameof(NodeEntity.ParentId)}]=@parentId " : $"AND [{nameof(NodeEntity.ParentId)}] IS NULL ";
             if (nodeTypeObj != null)
             {
                 sqlQuery += $"AND [{nameof(NodeEntity.NodeType)}]=@nodeType";
@@ -1338,6 +1347,7 @@ AND ([{nameof(NodeEntity.CompletePath)}] LIKE '%' + @ParentId + '%' OR
 
                     if (!query.RootUserId.HasValue || query.RootUserId.Value == Guid.Empty)
                     {
+                        sqlConditions += " AND [ParentId] IS NULL";
                         return sqlConditions;
                     }
 
