@@ -60,8 +60,8 @@ public class MisarenResPartnerDapperRepository : ResPartnerEfRepository, IResPar
 
     /// <summary>
     /// Same filter as GetAllAsync, but with no total count. Sort is not normalised here, and
-    /// BuildSortExpression normalises it anyway. Results come back in the order ListByIdsAsync
-    /// gives them.
+    /// BuildSortExpression normalises it anyway. The loaded set is sorted again because loading
+    /// by id does not keep the list order.
     /// </summary>
     public override async Task<IEnumerable<ResPartnerEntity>> ListAllAsync(Guid applicationId, ResPartnerQueryModel queryModel)
     {
@@ -82,7 +82,7 @@ public class MisarenResPartnerDapperRepository : ResPartnerEfRepository, IResPar
 
         var dataResult = await ListByIdsAsync(applicationId, paged.Select(x => x.Id));
 
-        return dataResult;
+        return dataResult.AsQueryable().ApplySorting(sortExpression);
     }
 
     #region private methods
@@ -326,9 +326,15 @@ public class MisarenResPartnerDapperRepository : ResPartnerEfRepository, IResPar
             nameof(ResPartnerEntity.DisplayName)
         };
 
+        var offset = 0;
+        while (conditionParameters.ContainsKey($"@ListTextSearch{offset}"))
+        {
+            offset++;
+        }
+
         for (int i = 0; i < keywords.Count(); i++)
         {
-            var keywordParameter = $"@ListTextSearch{i}";
+            var keywordParameter = $"@ListTextSearch{i + offset}";
             searchQueryString += $" OR{columns.BuildContainsQueryString(keywordParameter)}";
 
             conditionParameters.TryAdd($"{keywordParameter}", keywords.ElementAt(i));
@@ -351,7 +357,7 @@ public class MisarenResPartnerDapperRepository : ResPartnerEfRepository, IResPar
 
         for (int i = 0; i < keywords.Count(); i++)
         {
-            var keywordParameter = $"@ListTextSearch{i}";
+            var keywordParameter = $"@ListTextSearch{i + offset}";
             valueQuery += $" OR Meta.FieldValues LIKE N'%' + {keywordParameter} + '%'";
         }
 
