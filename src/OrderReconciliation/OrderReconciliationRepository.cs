@@ -69,13 +69,13 @@ namespace GALREVAN.ZalroLio.Business.OrderReconciliation
                 || x.Code.ToLower().Contains(searchTerm));
             }
 
-            // Terms are ORed, so a row matching any one term is returned; unlike FullTextSearch
-            // the terms are not lower-cased, so a term with capitals never matches the lower-cased
+            // Terms are ORed, so a row matching any one term is returned; like FullTextSearch
+            // the terms are lower-cased before they are compared with the lower-cased
             // columns.
             if (queryModel.ListTextSearch != null && queryModel.ListTextSearch.Any())
             {
                 var predicate = LinqKit.PredicateBuilder.New<OrderReconciliationEntity>();
-                foreach (var searchTerm in queryModel.ListTextSearch)
+                foreach (var searchTerm in queryModel.ListTextSearch.Select(t => t.ToLower()))
                 {
                     predicate = predicate.Or(x =>
                         x.CustomerName.ToLower().Contains(searchTerm)
@@ -298,8 +298,10 @@ namespace GALREVAN.ZalroLio.Business.OrderReconciliation
 
                     // The update writes a mapped copy of the incoming item, so the row is replaced
                     // by the payload values rather than merged with the stored ones; CreatedOnDate
-                    // is whatever the payload carries.
+                    // and CreatedByUserId are kept from the stored row.
                     var entity = item.AutoMap<OrderReconciliationEntity, OrderReconciliationEntity>();
+                    entity.CreatedOnDate = existingEntity.CreatedOnDate;
+                    entity.CreatedByUserId = existingEntity.CreatedByUserId;
 
                     entity.LastModifiedOnDate = now;
                     entity.LastModifiedByUserId = actorId;
@@ -468,7 +470,7 @@ namespace GALREVAN.ZalroLio.Business.OrderReconciliation
                     await _dbContext.OrderReconciliationEntity.AsNoTracking()
                     .FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId)
             );
-            return result;
+            return result != null && result.ApplicationId == applicationId ? result : null;
         }
 
         public async Task<OrderReconciliationEntity> DeleteAsync(Guid applicationId, Guid id)
@@ -509,7 +511,7 @@ namespace GALREVAN.ZalroLio.Business.OrderReconciliation
             Console.WriteLine("codes: " + string.Join(", ", codes));
             // AsNoTracking lets SaveAsync treat these as detached rows; each keeps its Id, so it
             // goes down the update path there.
-            var orders = await _dbContext.OrderReconciliationEntity.AsNoTracking().Where(x => codes.Contains(x.Code)).ToListAsync();
+            var orders = await _dbContext.OrderReconciliationEntity.AsNoTracking().Where(x => x.ApplicationId == applicationId && codes.Contains(x.Code)).ToListAsync();
 
             var forUpdate = new List<OrderReconciliationEntity>();
 
