@@ -251,8 +251,13 @@ namespace GALREVAN.ZalroLio.Business.OrderReconciliation
                 await _repository.FindAndSaveAsync(applicationId, listDataUpdate, actorId);
             }
 
+            foreach (var error in exception)
+            {
+                Console.WriteLine(error);
+            }
+
             workbook.Close();
-            return true;
+            return exception.Count == 0;
         }
 
         public virtual async Task<bool> ProcessOrder(Guid applicationId, Guid actorId, Guid fileId)
@@ -467,6 +472,11 @@ namespace GALREVAN.ZalroLio.Business.OrderReconciliation
                 if (tens > 0 || hundreds > 0)
                 {
                     words += " ";
+                }
+                // With hundreds but no tens digit, "linh" links the ones (105 is "một trăm linh năm").
+                if (tens == 0 && hundreds > 0)
+                {
+                    words += "linh ";
                 }
                 // Vietnamese ones after a tens digit: 1 reads "mốt" once tens is 2 or more (21 is
                 // "hai mươi mốt"). It reads "một" with no tens digit and stays "một" after "mười"
