@@ -50,16 +50,17 @@ namespace GALREVAN.ZalroLio.Business.Subscription
         /// <returns></returns>
         public virtual async Task<SubscriptionEntity?> FindAsync(Guid applicationId, Guid id)
         {
-            // The cache key contains only the id, not the application, so the first cached result
-            // for an id is returned for every applicationId.
+            // The cache key contains only the id, so the cached record is loaded by id alone and
+            // returned only when it belongs to the requested application.
             string cacheKey = BuildCacheKey(id);
-            return await _cacheService.GetOrCreate(cacheKey, async () =>
+            var cached = await _cacheService.GetOrCreate(cacheKey, async () =>
             {
                 // A null result is handed to the cache service too; whether it gets cached depends
                 // on GetOrCreate.
-                return await _dbContext.Subscriptions.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id
+                return await _dbContext.Subscriptions.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id
                 );
             });
+            return cached is not null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         /// <summary>

@@ -51,6 +51,8 @@ namespace GALREVAN.ZalroLio.Business.Tests.Subscriptions
             var found = await service.FindAsync(_app, a.Id);
             Assert.Equal(("vessel sub-a", "7"), (found.Name, found.SubgroupCode));
             Assert.Equal("fee-a", Assert.Single(found.SubscriptionFees).Code);
+            // The id is cached, but another application doesn't get the subscription.
+            Assert.Null(await service.FindAsync(Guid.NewGuid(), a.Id));
 
             Assert.Equal(a.Id, Assert.Single((await service.GetPageAsync(_app, new SubscriptionQueryModel { CustomerId = customer, IsActive = true })).Content).Id);
             Assert.Equal(b.Id, Assert.Single((await service.GetPageAsync(_app, new SubscriptionQueryModel { IsActive = false })).Content).Id);
