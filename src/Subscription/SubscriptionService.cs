@@ -34,12 +34,12 @@ namespace GALREVAN.ZalroLio.Business.Subscription
 
         public virtual async Task<SubscriptionBaseModel> FindByAliasAsync(Guid applicationId, string code)
         {
-            var records = await GetPageAsync(applicationId, new SubscriptionQueryModel { Code = code });
-            if (!records.Content.Any())
+            var records = await ListAllAsync(applicationId, new SubscriptionQueryModel { Code = code });
+            if (!records.Any())
                 return null;
             // The repository filter on Code may match loosely, so the exact code is re-checked
             // here, ignoring case; if no row matches exactly, the result is null.
-            return records.Content.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
+            return records.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
         }
 
         public virtual async Task<SubscriptionBaseModel> FindAsync(Guid applicationId, Guid id)
@@ -122,11 +122,19 @@ namespace GALREVAN.ZalroLio.Business.Subscription
         }
 
         /// <summary>
-        /// Single deletes run no after-delete hooks; only DeleteManyAsync does.
+        /// Single deletes run the after-delete hooks in ascending Order, as DeleteManyAsync does.
         /// </summary>
         public virtual async Task<SubscriptionBaseModel> DeleteAsync(Guid applicationId, Guid id, RequestUser actor)
         {
-            return AutoMapperUtils.AutoMap<Entities.SubscriptionEntity, SubscriptionBaseModel>(await _iSubscriptionRepository.DeleteAsync(applicationId, id));
+            var result = AutoMapperUtils.AutoMap<Entities.SubscriptionEntity, SubscriptionBaseModel>(await _iSubscriptionRepository.DeleteAsync(applicationId, id));
+            if (result != null)
+            {
+                foreach (var subscription in _subscriptionAfterDeletedInterceptors.OrderBy(x => x.Order))
+                {
+                    await subscription.Intercept(applicationId, result, actor);
+                }
+            }
+            return result;
         }
 
         public virtual async Task<IEnumerable<SubscriptionBaseModel>> DeleteManyAsync(Guid applicationId, IEnumerable<Guid> ids, RequestUser actor)

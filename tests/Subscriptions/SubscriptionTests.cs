@@ -75,7 +75,7 @@ namespace GALREVAN.ZalroLio.Business.Tests.Subscriptions
             Assert.Equal(2, deleted.Count());
             Assert.Empty(await service.ListAllAsync(_app, new SubscriptionQueryModel()));
             var deleteEvents = fixture.Logging.Events.Where(e => e.ApplicationId == _app && e.ActionEvent == ActionEvent.Delete).ToList();
-            Assert.Equal(new[] { "sub-a", "sub-c" }, deleteEvents.Select(e => e.ObjectCode).OrderBy(x => x));
+            Assert.Equal(new[] { "sub-a", "sub-b", "sub-c" }, deleteEvents.Select(e => e.ObjectCode).OrderBy(x => x));
         }
 
         [Fact]
