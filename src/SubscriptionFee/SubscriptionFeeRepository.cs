@@ -33,14 +33,15 @@ namespace GALREVAN.ZalroLio.Business.SubscriptionFee
         public virtual async Task<SubscriptionFeeEntity> FindAsync(Guid applicationId, Guid id)
         {
             var cacheKey = BuildCacheKey(id);
-            // The cache key holds only the id, not the application, so a cached hit is returned
-            // without rechecking applicationId.
-            return await _cacheService.GetOrCreate(cacheKey,
+            // The cache key holds only the id, not the application, so a cached hit is rechecked
+            // against applicationId before it is returned.
+            var cached = await _cacheService.GetOrCreate(cacheKey,
                 async () =>
                 {
                     // A null result for a missing record is what the factory returns to the cache.
                     return await _dbContext.SubscriptionFees.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == id);
                 });
+            return cached != null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         public virtual async Task<IEnumerable<SubscriptionFeeEntity>> ListAllAsync(Guid applicationId, SubscriptionFeeQueryModel queryModel)
