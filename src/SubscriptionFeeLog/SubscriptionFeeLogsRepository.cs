@@ -206,6 +206,8 @@ namespace GALREVAN.ZalroLio.Business.SubscriptionFeeLog
                     // Updates go through a mapped copy, so the caller's object keeps its original
                     // fields.
                     var record = item.AutoMap<SubscriptionFeeLogsEntity, SubscriptionFeeLogsEntity>();
+                    record.CreatedOnDate = oldItem.CreatedOnDate;
+                    record.CreatedByUserId = oldItem.CreatedByUserId;
                     record.LastModifiedOnDate = now;
                     record.LastModifiedByUserId = actorId;
                     // The application id is forced from the argument, so a record cannot be moved
