@@ -227,7 +227,9 @@ namespace GALREVAN.ZalroLio.Business.SubscriptionLog
 
                         entityToModified.LastModifiedOnDate = now;
                         entityToModified.LastModifiedByUserId = actorId;
-                        // CreatedOnDate is copied from the input unchanged on update.
+                        // CreatedOnDate and CreatedByUserId are kept from the stored record on update.
+                        entityToModified.CreatedOnDate = item.CreatedOnDate;
+                        entityToModified.CreatedByUserId = item.CreatedByUserId;
                         entityToModified.ApplicationId = applicationId;
 
                         itemsToUpdate.Add(entityToModified);
