@@ -390,6 +390,8 @@ public sealed class TransactionRepository : ITransactionRepository
                 {
                     // Update existing record: preserve CreatedOnDate, update LastModifiedOnDate
                     var updatedRecord = record.AutoMap<TransactionEntity, TransactionEntity>();
+                    updatedRecord.CreatedOnDate = existingRecord.CreatedOnDate;
+                    updatedRecord.CreatedByUserId = existingRecord.CreatedByUserId;
 
                     updatedRecord.LastModifiedOnDate = now;
                     updatedRecord.LastModifiedByUserId = actorId;
@@ -567,7 +569,7 @@ public sealed class TransactionRepository : ITransactionRepository
     public async Task<TransactionEntity?> FindAsync(Guid applicationId, Guid id)
     {
         var result = await GetOrCreateCache(id, async () => { return await _dbContext.TransactionEntity.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId); });
-        return result;
+        return result != null && result.ApplicationId == applicationId ? result : null;
     }
 
     public async Task<TransactionEntity> DeleteAsync(Guid applicationId, Guid id)
