@@ -425,9 +425,11 @@ namespace GALREVAN.ZalroLio.Business.Transaction
 		                // object is not changed. The stored row is overwritten with the incoming
 		                // values as a whole.
 		                var newItem = AutoMapperUtils.AutoMap<TransactionStagingEntity, TransactionStagingEntity>(record);
+		                newItem.CreatedOnDate = currentItem.CreatedOnDate;
+		                newItem.CreatedByUserId = currentItem.CreatedByUserId;
 
-		                // Only the modification stamps and the application are forced on updates.
-		                // The caller's CreatedOnDate and CreatedByUserId go through unchanged.
+		                // The modification stamps and the application are forced on updates, and
+		                // CreatedOnDate and CreatedByUserId are kept from the stored row.
 		                newItem.LastModifiedOnDate = now;
 		                newItem.LastModifiedByUserId = actorId;
 		                newItem.ApplicationId = applicationId;
@@ -644,10 +646,11 @@ namespace GALREVAN.ZalroLio.Business.Transaction
         }
         public async Task<TransactionStagingEntity?> FindAsync(Guid applicationId, Guid id)
         {
-           return await GetOrCreateCache(id, async () =>
+           var cached = await GetOrCreateCache(id, async () =>
            {
                return await _dbContext.TransactionStagingEntity.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId);
            });
+           return cached != null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         public async Task<TransactionStagingEntity> DeleteAsync(Guid applicationId, Guid id)
@@ -709,11 +712,11 @@ namespace GALREVAN.ZalroLio.Business.Transaction
             var firstDayOfLastMonth = new DateTime(date.Year, date.Month, 1).AddMonths(-1);
             var firstDayOfCurrentMonth = new DateTime(date.Year, date.Month, 1);
             
-            // This query does not filter by ApplicationId, so the totals span every application's
+            // This query filters by ApplicationId, so the totals span only this application's
             // staged rows in that month. Rows are grouped by MATB and ordered by the largest total
             // first.
             return await _dbContext.TransactionStagingEntity
-                .Where(t => t.THANG >= firstDayOfLastMonth && t.THANG < firstDayOfCurrentMonth)
+                .Where(t => t.ApplicationId == applicationId && t.THANG >= firstDayOfLastMonth && t.THANG < firstDayOfCurrentMonth)
                 .GroupBy(t => t.MATB)
                 .Select(g => new TransactionGroupTotalByCustomerModel
                 {
