@@ -356,6 +356,8 @@ namespace GALREVAN.ZalroLio.Business.TransactionDNT
                     // Update existing entity
                     var entity = AutoMapperUtils.AutoMap<TransactionDNTEntity, TransactionDNTEntity>(record);
 
+                    entity.CreatedOnDate = existingEntity.CreatedOnDate;
+                    entity.CreatedByUserId = existingEntity.CreatedByUserId;
                     entity.LastModifiedOnDate = now;
                     entity.LastModifiedByUserId = actorId;
                     entity.ApplicationId = applicationId;
@@ -592,7 +594,8 @@ namespace GALREVAN.ZalroLio.Business.TransactionDNT
         {
             // Matches on both the id and the application, so an id from another application
             // returns null.
-            return await GetOrCreateCache(id, async () => await _dbContext.TransactionDNTEntity.AsNoTracking().Where(x => x.Id == id && x.ApplicationId == applicationId).FirstOrDefaultAsync());
+            var cached = await GetOrCreateCache(id, async () => await _dbContext.TransactionDNTEntity.AsNoTracking().Where(x => x.Id == id && x.ApplicationId == applicationId).FirstOrDefaultAsync());
+            return cached != null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         public async Task<TransactionDNTEntity> DeleteAsync(Guid applicationId, Guid id)
