@@ -299,11 +299,13 @@ public sealed class TransactionFeeRepository(
                 itemsToAdd.Add(record);
                 result.Add(record);
             }
-            else if (existingEntities.TryGetValue(record.Id, out _))
+            else if (existingEntities.TryGetValue(record.Id, out var existingEntity))
             {
                 // The copy keeps the caller's object out of the update list; the stored entity
-                // loaded above is used only as an existence check.
+                // loaded above supplies the original creation date and creator.
                 var entity = AutoMapperUtils.AutoMap<TransactionFeeEntity, TransactionFeeEntity>(record);
+                entity.CreatedOnDate = existingEntity.CreatedOnDate;
+                entity.CreatedByUserId = existingEntity.CreatedByUserId;
                 entity.LastModifiedOnDate = now;
                 entity.LastModifiedByUserId = actorId;
                 entity.ApplicationId = applicationId;
@@ -483,6 +485,8 @@ public sealed class TransactionFeeRepository(
         );
         var sort = string.Empty;
         
+        model.PageSize ??= 20;
+        model.CurrentPage ??= 1;
         var entities = await joinQuery.GetPagedAsync(model.CurrentPage.Value, model.PageSize.Value, sort);
             List<TransactionFeeModel> modelItems = new List<TransactionFeeModel>();
             // When TotalPages is zero, Content is not read and the page is returned with an empty
@@ -509,11 +513,12 @@ public sealed class TransactionFeeRepository(
 
     public async Task<TransactionFeeEntity> FindAsync(Guid applicationId, Guid id)
     {
-        return await GetOrCreateCache(id, async () =>
+        var cached = await GetOrCreateCache(id, async () =>
         {
             var query = _dbContext.TransactionFeeEntity.AsNoTracking();
             return await query.FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId);
         });
+        return cached != null && cached.ApplicationId == applicationId ? cached : null;
     }
     #endregion Queries
     #region Delete
