@@ -320,6 +320,8 @@ namespace GALREVAN.ZalroLio.Business.TransactionInmC
                     updated.LastModifiedOnDate = now;
                     updated.LastModifiedByUserId = actorId;
                     updated.ApplicationId = applicationId;
+                    updated.CreatedOnDate = existing.CreatedOnDate;
+                    updated.CreatedByUserId = existing.CreatedByUserId;
                     itemsToUpdate.Add(updated);
                     result.Add(updated);
                 }
@@ -489,8 +491,8 @@ namespace GALREVAN.ZalroLio.Business.TransactionInmC
             var sortField = string.Empty;
             // Only "Row" and "-Row" are applied here, and the sort field passed on is always
             // empty. Paging values are read without defaults, so they must already be set.
-            if (model.Sort.Equals("Row")) joined = joined.OrderBy(x => x.TransactionInmC.Row);
-            if (model.Sort.Equals("-Row")) joined = joined.OrderByDescending(x => x.TransactionInmC.Row);
+            if (string.Equals(model.Sort, "Row")) joined = joined.OrderBy(x => x.TransactionInmC.Row);
+            if (string.Equals(model.Sort, "-Row")) joined = joined.OrderByDescending(x => x.TransactionInmC.Row);
             var result = await joined.GetPagedAsync(model.CurrentPage.Value, model.PageSize.Value, sortField);
 
             var records = new List<TransactionInmCModel>();
@@ -530,8 +532,8 @@ namespace GALREVAN.ZalroLio.Business.TransactionInmC
             var joined = inmSet.Join(trxSet, transactionInmC => transactionInmC.TransactionId, transaction => transaction.TransactionId, (transactionInmC, transaction) => new { TransactionInmC = transactionInmC, Transaction = transaction });
 
             var sortField = string.Empty;
-            if (model.Sort.Equals("Row")) joined = joined.OrderBy(x => x.TransactionInmC.Row);
-            if (model.Sort.Equals("-Row")) joined = joined.OrderByDescending(x => x.TransactionInmC.Row);
+            if (string.Equals(model.Sort, "Row")) joined = joined.OrderBy(x => x.TransactionInmC.Row);
+            if (string.Equals(model.Sort, "-Row")) joined = joined.OrderByDescending(x => x.TransactionInmC.Row);
             var result = await joined.GetPagedAsync(model.CurrentPage.Value, model.PageSize.Value, sortField);
 
             var records = new List<TransactionInmCModel>();
@@ -563,10 +565,11 @@ namespace GALREVAN.ZalroLio.Business.TransactionInmC
             // The read goes through the cache helper, which calls the loader directly while the
             // cache is disabled. The lookup is untracked and scoped to applicationId, so another
             // application's Id yields null.
-            return await GetOrCreateCache(id, async () =>
+            var cached = await GetOrCreateCache(id, async () =>
             {
                 return await _dbContext.TransactionInmCEntity.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId);
             });
+            return cached != null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         
