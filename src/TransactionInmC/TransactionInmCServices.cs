@@ -335,7 +335,7 @@ public class TransactionInmCServices : ITransactionInmCServices
                         // the mobile-side start, and every other direction uses the outbound
                         // mobile start. The comparison is case-insensitive on the full direction
                         // text.
-                        DateTime? time = Direction.ToUpper() switch
+                        DateTime? time = Direction?.ToUpper() switch
                         {
                             "4 - SHORE-SHIP" => entity.IFixStart,
                             "5 - SHIP-SHORE" => entity.IMoStart,
