@@ -151,13 +151,13 @@ namespace GALREVAN.ZalroLio.Business.TransactionKDDI
 
             var sort = string.Empty;
             // Only "Row" and "-Row" set an order here; any other value leaves the order to
-            // GetPagedAsync with an empty sort. Sort, CurrentPage and PageSize must be set,
-            // because this method gives them no defaults.
-            if (model.Sort.Equals("Row"))
+            // GetPagedAsync with an empty sort. CurrentPage and PageSize must be set, because
+            // this method gives them no defaults.
+            if (model.Sort == "Row")
             {
                 query = query.OrderBy(x => x.TransactionKDDI.Row);
             }
-            if (model.Sort.Equals("-Row"))
+            if (model.Sort == "-Row")
             {
                 query = query.OrderByDescending(x => x.TransactionKDDI.Row);
             }
@@ -210,11 +210,11 @@ namespace GALREVAN.ZalroLio.Business.TransactionKDDI
 
             var sort = string.Empty;
             // Only "Row" and "-Row" set an order here, as in GetPageDetailsAsync.
-            if (model.Sort.Equals("Row"))
+            if (model.Sort == "Row")
             {
                 query = query.OrderBy(x => x.TransactionKDDI.Row);
             }
-            if (model.Sort.Equals("-Row"))
+            if (model.Sort == "-Row")
             {
                 query = query.OrderByDescending(x => x.TransactionKDDI.Row);
             }
@@ -461,6 +461,8 @@ namespace GALREVAN.ZalroLio.Business.TransactionKDDI
 
                     // Update existing
                     var entity = record.AutoMap<TransactionKDDIEntity, TransactionKDDIEntity>()!;
+                    entity.CreatedOnDate = existingEntity.CreatedOnDate;
+                    entity.CreatedByUserId = existingEntity.CreatedByUserId;
                     entity.LastModifiedOnDate = now;
                     entity.LastModifiedByUserId = actorId;
                     entity.ApplicationId = applicationId;
@@ -634,11 +636,12 @@ namespace GALREVAN.ZalroLio.Business.TransactionKDDI
         public async Task<TransactionKDDIEntity?> FindAsync(Guid applicationId, Guid id)
         {
             // Scoped by both id and application, so an id from another application returns null.
-            return await GetOrCreateCache(id, async () =>
+            var cached = await GetOrCreateCache(id, async () =>
             {
                 return await _dbContext.TransactionKDDIEntity.AsNoTracking()
                     .FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId);
             });
+            return cached != null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         // Delete single entity
