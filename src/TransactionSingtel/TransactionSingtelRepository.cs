@@ -122,12 +122,12 @@ public sealed class TransactionSingtelRepository : ITransactionSingtelRepository
         string sortExp = string.Empty;
         // Only "Row" and "-Row" set an order here. Any other value leaves the join unordered
         // before paging.
-        if (model.Sort.Equals("Row"))
+        if ("Row".Equals(model.Sort))
         {
             query = query.OrderBy(x => x.TransactionSingtel.Row);
         }
 
-        if (model.Sort.Equals("-Row"))
+        if ("-Row".Equals(model.Sort))
         {
             query = query.OrderByDescending(x => x.TransactionSingtel.Row);
         }
@@ -369,9 +369,11 @@ public sealed class TransactionSingtelRepository : ITransactionSingtelRepository
             }
             else if (dbRecordsDict.TryGetValue(record.Id, out var dbRecord))
             {
-                // The update writes a mapped copy of the input, so fields such as CreatedOnDate
-                // come from the caller's record, not from the stored row.
+                // The update writes a mapped copy of the input, so its fields come from the
+                // caller's record, except CreatedOnDate and CreatedByUserId, kept from the stored row.
                 var entityProperties = record.AutoMap<TransactionSingtelEntity, TransactionSingtelEntity>();
+                entityProperties.CreatedOnDate = dbRecord.CreatedOnDate;
+                entityProperties.CreatedByUserId = dbRecord.CreatedByUserId;
                 entityProperties.LastModifiedOnDate = now;
                 entityProperties.LastModifiedByUserId = actorId;
                 entityProperties.ApplicationId = applicationId;
@@ -552,12 +554,13 @@ public sealed class TransactionSingtelRepository : ITransactionSingtelRepository
     /// </summary>
     public async Task<TransactionSingtelEntity?> FindAsync(Guid applicationId, Guid id)
     {
-        return await this.GetOrCreateCache(id, async () =>
+        var cached = await GetOrCreateCache(id, async () =>
         {
             return await _dbContext.TransactionSingtelEntity
                 .AsNoTracking()
                 .FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId);
         });
+        return cached != null && cached.ApplicationId == applicationId ? cached : null;
     }
 
     public async Task<TransactionSingtelEntity> DeleteAsync(Guid applicationId, Guid id)
