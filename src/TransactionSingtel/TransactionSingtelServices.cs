@@ -83,6 +83,11 @@ public class TransactionSingtelServices : ITransactionSingtelServices
     {
         try
         {
+            if (string.IsNullOrWhiteSpace(s))
+            {
+                return 0;
+            }
+
             return Convert.ToDecimal(s);
         }
         catch (Exception ex)
@@ -252,14 +257,6 @@ public class TransactionSingtelServices : ITransactionSingtelServices
                             });
 
                             count++;
-                            if (count >= 500)
-                            {
-                                await _repository.SaveAsync(applicationId, listDataInsert, actorId);
-                                await _repositoryTransaction.SaveAsync(applicationId, listDataTransactionInsert, actorId);
-                                listDataInsert.Clear();
-                                listDataTransactionInsert.Clear();
-                                count = 0;
-                            }
                         }
                         catch (Exception ex)
                         {
@@ -292,6 +289,15 @@ public class TransactionSingtelServices : ITransactionSingtelServices
                             billingPeriodPatch.ExceptionList.Add($"Dòng #{row}: {dataTransactionInsert.Exception}");
                             listDataTransactionInsert.Add(dataTransactionInsert);
                             Serilog.Log.Error($"Dòng #{row}: {ex.Message}");
+                        }
+
+                        if (count >= 500)
+                        {
+                            await _repository.SaveAsync(applicationId, listDataInsert, actorId);
+                            await _repositoryTransaction.SaveAsync(applicationId, listDataTransactionInsert, actorId);
+                            listDataInsert.Clear();
+                            listDataTransactionInsert.Clear();
+                            count = 0;
                         }
                     }
                 }
