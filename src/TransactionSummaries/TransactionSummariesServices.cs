@@ -227,6 +227,7 @@ public sealed class TransactionSummariesServices : ITransactionSummariesServices
             catch (Exception ex)
             {
                 Console.WriteLine("Tính toán lỗi: " + ex.Message);
+                throw;
             }
         }
 
