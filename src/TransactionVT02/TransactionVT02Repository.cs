@@ -329,6 +329,8 @@ namespace GALREVAN.ZalroLio.Business.TransactionVT02
                 {
                     // update existing
                     var updateEntity = AutoMapperUtils.AutoMap<TransactionVT02Entity, TransactionVT02Entity>(item);
+                    updateEntity.CreatedOnDate = existing.CreatedOnDate;
+                    updateEntity.CreatedByUserId = existing.CreatedByUserId;
                     updateEntity.LastModifiedOnDate = now;
                     updateEntity.LastModifiedByUserId = actorId;
                     updateEntity.ApplicationId = applicationId;
@@ -504,7 +506,7 @@ namespace GALREVAN.ZalroLio.Business.TransactionVT02
         }
 
         /// <summary>
-        /// Unlike GetPageAsync, Sort, CurrentPage and PageSize must be set by the caller: no
+        /// Unlike GetPageAsync, CurrentPage and PageSize must be set by the caller: no
         /// defaults are applied here.
         /// </summary>
         public async Task<Pagination<TransactionVT02Model>> GetPageDetailsAsync(Guid applicationId, TransactionVT02QueryModel model)
@@ -528,11 +530,11 @@ namespace GALREVAN.ZalroLio.Business.TransactionVT02
 
             // Only "Row" and "-Row" are handled here, and an empty sort field is always passed on
             // to paging.
-            if (model.Sort.Equals("Row"))
+            if (model.Sort == "Row")
             {
                 query = query.OrderBy(x => x.TransactionVT02.Row); 
             }
-            if (model.Sort.Equals("-Row"))
+            if (model.Sort == "-Row")
             {
                 query = query.OrderByDescending(x => x.TransactionVT02.Row);
             }
@@ -567,9 +569,10 @@ namespace GALREVAN.ZalroLio.Business.TransactionVT02
         /// </summary>
         public async Task<TransactionVT02Entity> FindAsync(Guid applicationId, Guid id)
         {
-            return await GetOrCreateCache(id, async () =>
+            var cached = await GetOrCreateCache(id, async () =>
             await _dbContext.TransactionVT02Entity.AsNoTracking()
                 .FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId));
+            return cached != null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         public async Task<TransactionVT02Entity> DeleteAsync(Guid applicationId, Guid id)
