@@ -261,11 +261,17 @@ namespace GALREVAN.ZalroLio.Business.TransactionVT02
                             // caught below and reported against the row that completed the batch.
                             if (count >= 500)
                             {
-                                await _repository.SaveAsync(applicationId, listDataInsert, actorId);
-                                await _repositoryTransaction.SaveAsync(applicationId, listDataTransactionInsert, actorId);
-                                listDataInsert.Clear();
-                                listDataTransactionInsert.Clear();
-                                count = 0;
+                                try
+                                {
+                                    await _repository.SaveAsync(applicationId, listDataInsert, actorId);
+                                    await _repositoryTransaction.SaveAsync(applicationId, listDataTransactionInsert, actorId);
+                                }
+                                finally
+                                {
+                                    listDataInsert.Clear();
+                                    listDataTransactionInsert.Clear();
+                                    count = 0;
+                                }
                             }
                         }
                         catch (Exception ex)
