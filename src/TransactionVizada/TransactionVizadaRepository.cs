@@ -353,9 +353,11 @@ namespace GALREVAN.ZalroLio.Business.TransactionVizada
                 if (existedDict.TryGetValue(item.Id, out var existedItem))
                 {
                     // The update goes out from a copy mapped from the input, not from the loaded
-                    // row. CreatedOnDate and the other fields are therefore written exactly as the
-                    // caller supplied them.
+                    // row. CreatedOnDate and CreatedByUserId are kept from the loaded row; the other
+                    // fields are written exactly as the caller supplied them.
                     var existed = AutoMapperUtils.AutoMap<TransactionVizadaEntity, TransactionVizadaEntity>(item);
+                    existed.CreatedOnDate = existedItem.CreatedOnDate;
+                    existed.CreatedByUserId = existedItem.CreatedByUserId;
                     existed.LastModifiedOnDate = now;
                     existed.LastModifiedByUserId = actorId;
                     existed.ApplicationId = applicationId;
@@ -551,10 +553,11 @@ namespace GALREVAN.ZalroLio.Business.TransactionVizada
         //implement cache
         public async Task<TransactionVizadaEntity> FindAsync(Guid applicationId, Guid id)
         {
-            return await GetOrCreateCache(id, async () =>
+            var cached = await GetOrCreateCache(id, async () =>
             {
                 return await _dbContext.TransactionVizadaEntity.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId);
             });
+            return cached != null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         public async Task<TransactionVizadaEntity> DeleteAsync(Guid applicationId, Guid id)
@@ -806,14 +809,14 @@ namespace GALREVAN.ZalroLio.Business.TransactionVizada
             // is always passed on.
             string sort = string.Empty;
 
-            // model.Sort, CurrentPage and PageSize must be set. A null Sort throws here, and no
-            // defaults are applied in this method.
-            if (model.Sort.Equals("Row"))
+            // CurrentPage and PageSize must be set; no defaults are applied in this method. A null
+            // Sort leaves the order unset.
+            if (model.Sort == "Row")
             {
                 joinedQuery = joinedQuery.OrderBy(x => x.TransactionVizada.Row);
             }
 
-            if (model.Sort.Equals("-Row"))
+            if (model.Sort == "-Row")
             {
                 joinedQuery = joinedQuery.OrderByDescending(x => x.TransactionVizada.Row);
             }
@@ -868,12 +871,12 @@ namespace GALREVAN.ZalroLio.Business.TransactionVizada
             string sort = string.Empty;
 
             // Same as the live variant, but the join goes to staging transactions.
-            if (model.Sort.Equals("Row"))
+            if (model.Sort == "Row")
             {
                 joinedQuery = joinedQuery.OrderBy(x => x.TransactionVizada.Row);
             }
 
-            if (model.Sort.Equals("-Row"))
+            if (model.Sort == "-Row")
             {
                 joinedQuery = joinedQuery.OrderByDescending(x => x.TransactionVizada.Row);
             }
