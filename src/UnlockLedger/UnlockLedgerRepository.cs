@@ -121,8 +121,12 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
             }
             else
             {
+                var createdByUserId = existingEntity.CreatedByUserId;
+                var createdOnDate = existingEntity.CreatedOnDate;
                 existingEntity = AutoMapperUtils.AutoMap<UnlockLedgerEntitty, UnlockLedgerEntitty>(model);
 
+                existingEntity.CreatedByUserId = createdByUserId;
+                existingEntity.CreatedOnDate = createdOnDate;
                 existingEntity.ApplicationId = applicatonId;
                 existingEntity.LastModifiedByUserId = actor.UserId;
                 existingEntity.LastModifiedOnDate = DateTime.UtcNow;
