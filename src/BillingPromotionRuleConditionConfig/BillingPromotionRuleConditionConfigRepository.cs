@@ -191,6 +191,8 @@ namespace GALREVAN.ZalroLio.Business.BillingPromotionRuleConditionConfig
                     {
                         // Existing record - update
                         var item = record.AutoMap<BillingPromotionRuleConditionConfigEntity, BillingPromotionRuleConditionConfigEntity>();
+                        item.CreatedOnDate = existing.CreatedOnDate;
+                        item.CreatedByUserId = existing.CreatedByUserId;
                         item.LastModifiedOnDate = now;
                         item.LastModifiedByUserId = actorId;
 
@@ -374,7 +376,8 @@ namespace GALREVAN.ZalroLio.Business.BillingPromotionRuleConditionConfig
         public async Task<BillingPromotionRuleConditionConfigEntity> FindAsync(Guid applicationId, Guid id)
         {
             // The loader filters by applicationId as well as id.
-            return await GetOrCreateCache(id, async () => await _dbContext.BillingPromotionRuleConditionConfigEntity.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId));
+            var cached = await GetOrCreateCache(id, async () => await _dbContext.BillingPromotionRuleConditionConfigEntity.AsNoTracking().FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId));
+            return cached != null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         public async Task<BillingPromotionRuleConditionConfigEntity> DeleteAsync(Guid applicationId, Guid id)
