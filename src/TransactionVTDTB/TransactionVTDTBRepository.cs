@@ -317,6 +317,8 @@ namespace GALREVAN.ZalroLio.Business.TransactionVTDTB
                     {
                         // --- UPDATE ---
                         var updateObj = item.AutoMap<TransactionVTDTBEntity, TransactionVTDTBEntity>();
+                        updateObj.CreatedOnDate = existingRecord.CreatedOnDate;
+                        updateObj.CreatedByUserId = existingRecord.CreatedByUserId;
                         updateObj.LastModifiedOnDate = context.now;
                         updateObj.LastModifiedByUserId = actorId;
                         updateObj.ApplicationId = context.applicationId;
@@ -539,11 +541,12 @@ namespace GALREVAN.ZalroLio.Business.TransactionVTDTB
         public async Task<TransactionVTDTBEntity> FindAsync(Guid applicationId, Guid id)
         {
             // This returns null when no row matches the id in this application.
-            return await GetOrCreateCache(id, async () =>
+            var cached = await GetOrCreateCache(id, async () =>
             {
                 return await _dbContext.TransactionVTDTBEntity.AsNoTracking()
                     .FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId);
             });
+            return cached != null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         public async Task<TransactionVTDTBEntity> DeleteAsync(Guid applicationId, Guid id)
