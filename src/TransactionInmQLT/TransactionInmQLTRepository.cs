@@ -352,9 +352,11 @@ namespace GALREVAN.ZalroLio.Business.TransactionInmQLT
                 else if (existingById.TryGetValue(record.Id, out var existingEntity))
                 {
                     // The update is a mapped copy of the input, not the stored entity. Every
-                    // column, including CreatedOnDate and CreatedByUserId, takes the incoming
-                    // value rather than the stored one.
+                    // column except CreatedOnDate and CreatedByUserId, kept from the stored entity,
+                    // takes the incoming value.
                     var update = AutoMapperUtils.AutoMap<TransactionInmQLTEntity, TransactionInmQLTEntity>(record);
+                    update.CreatedOnDate = existingEntity.CreatedOnDate;
+                    update.CreatedByUserId = existingEntity.CreatedByUserId;
                     update.LastModifiedOnDate = now;
                     update.LastModifiedByUserId = actorId;
                     update.ApplicationId = applicationId;
@@ -593,9 +595,10 @@ namespace GALREVAN.ZalroLio.Business.TransactionInmQLT
         /// </summary>
         public async Task<TransactionInmQLTEntity?> FindAsync(Guid applicationId, Guid id)
         {
-            return await GetOrCreateCache(id, async () => await _dbContext.TransactionInmQLTEntity
+            var cached = await GetOrCreateCache(id, async () => await _dbContext.TransactionInmQLTEntity
                 .AsNoTracking()
                 .FirstOrDefaultAsync(x => x.Id == id && x.ApplicationId == applicationId));
+            return cached != null && cached.ApplicationId == applicationId ? cached : null;
         }
 
         /// <summary>
