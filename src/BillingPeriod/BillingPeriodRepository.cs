@@ -327,6 +327,8 @@ public sealed class BillingPeriodRepository : IBillingPeriodRepository
             else if (existingRecords.TryGetValue(item.Id, out var existing))
             {
                 var updated = item.AutoMap<BillingPeriodEntity, BillingPeriodEntity>();
+                updated.CreatedOnDate = existing.CreatedOnDate;
+                updated.CreatedByUserId = existing.CreatedByUserId;
                 updated.LastModifiedOnDate = now;
                 updated.LastModifiedByUserId = actorId;
                 updated.ApplicationId = applicationId;
@@ -493,15 +495,15 @@ public sealed class BillingPeriodRepository : IBillingPeriodRepository
     public async Task<BillingPeriodEntity> FindAsync(Guid applicationId, Guid id)
     {
         // A null lookup result is passed to the cache as is. The cache key holds only the id, not
-        // the application, so an entry made for one application can be returned for another with
-        // the same id.
+        // the application, so a cached entry is checked against applicationId before it is
+        // returned.
         var result = await GetOrCreateCache(id, async () =>
         {
             var query = _dbContext.BillingPeriodEntity.AsNoTracking()
                 .Where(x => x.Id == id && x.ApplicationId == applicationId);
             return await query.FirstOrDefaultAsync();
         });
-        return result;
+        return result != null && result.ApplicationId == applicationId ? result : null;
     }
 
     public async Task<BillingPeriodEntity> DeleteAsync(Guid applicationId, Guid id)
