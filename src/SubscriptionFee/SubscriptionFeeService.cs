@@ -34,16 +34,16 @@ namespace GALREVAN.ZalroLio.Business.SubscriptionFee
                 Code = code,
             };
 
-            // Looks up through the paged query filtered by code, so only the first page of matches
-            // is checked for an exact code.
-            var result = await GetPageAsync(applicationId, query);
+            // Looks up through the full list filtered by code, so every match is checked for an
+            // exact code.
+            var result = await ListAllAsync(applicationId, query);
 
-            if(!result.Content.Any())
+            if(!result.Any())
                 return null;
 
             // The query filter may match more than the exact code, so the result is narrowed to a
             // case-insensitive exact match; null when none matches.
-            return result.Content.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
+            return result.FirstOrDefault(x => x.Code.Equals(code, StringComparison.OrdinalIgnoreCase));
         }
 
         public virtual async Task<SubscriptionFeeBaseModel> FindAsync(Guid applicationId, Guid id)
