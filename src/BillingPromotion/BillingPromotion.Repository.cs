@@ -265,10 +265,11 @@ public sealed class BillingPromotionRepository : IBillingPromotionRepository
         Guid applicationId,
         Guid id)
     {
-        return await GetOrCreateCache(id, async () =>
+        var cached = await GetOrCreateCache(id, async () =>
         {
             return await FindDetailAsync(applicationId, id);
         });
+        return cached != null && cached.ApplicationId == applicationId ? cached : null;
     }
 
     // Find by Id, read from the database
