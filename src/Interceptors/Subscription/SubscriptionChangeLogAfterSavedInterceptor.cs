@@ -1,6 +1,5 @@
 using Hangfire;
 using GALREVAN.Framework.Business;
-using GALREVAN.Framework.Common;
 using GALREVAN.ZalroLio.Business.SubscriptionLog;
 using GALREVAN.ZalroLio.Entities.Logs;
 using GALREVAN.ZalroLio.Entities.Model.Logs;
