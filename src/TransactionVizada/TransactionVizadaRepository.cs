@@ -324,8 +324,11 @@ namespace GALREVAN.ZalroLio.Business.TransactionVizada
             if (ids.Any())
             {
                 // The existing-row lookup is limited to this application. An Id that belongs to
-                // another application is not found and falls into the insert branch.
-                var existed = await ListAllAsync(applicationId, new TransactionVizadaQueryModel { ListId = ids });
+                // another application is not found and falls into the insert branch. In staging mode
+                // the rows are looked up in the staging table they are written to.
+                var existed = isStaging
+                    ? AutoMapperUtils.AutoMap<TransactionVizadaStagingEntity, TransactionVizadaEntity>(await _dbContext.TransactionVizadaStagingEntity.AsNoTracking().Where(x => x.ApplicationId == applicationId && ids.Contains(x.Id)).ToListAsync())
+                    : await ListAllAsync(applicationId, new TransactionVizadaQueryModel { ListId = ids });
                 existedDict = existed.ToDictionary(x => x.Id);
             }
 

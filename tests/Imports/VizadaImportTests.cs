@@ -76,6 +76,21 @@ namespace GALREVAN.ZalroLio.Business.Tests.Imports
             Assert.All(staging.Values, x => Assert.Equal((ProductConfigTypeEnum.IntlTelephone, "VIZADA", Month), (x.TransactionType, x.LES, x.THANG.Value)));
         }
 
+        [Fact]
+        public async Task A_staged_call_saved_again_is_updated_in_the_staging_table()
+        {
+            using var scope = fixture.Scope();
+            var repository = scope.ServiceProvider.GetRequiredService<ITransactionVizadaRepository>();
+            var call = new TransactionVizadaEntity { Id = Guid.NewGuid(), BillingPeriodId = _period, CES = "CES0001", TAXTOT = 1m };
+            var actor = Guid.NewGuid();
+            await repository.SaveAsync(_app, call, actor, true);
+
+            await repository.SaveAsync(_app, new TransactionVizadaEntity { Id = call.Id, BillingPeriodId = _period, CES = "CES0001", TAXTOT = 2m }, actor, true);
+
+            var staged = await scope.ServiceProvider.GetRequiredService<ZalroLioDbContext>().TransactionVizadaStagingEntity.AsNoTracking().SingleAsync(x => x.Id == call.Id);
+            Assert.Equal((2m, call.CreatedOnDate), (staged.TAXTOT, staged.CreatedOnDate));
+        }
+
         [Theory]
         // A duration in minutes is read again as HHmmss and kept in seconds.
         [InlineData("MIN", "000130", "0000000003", "0000012345", "SEC", 90)]
