@@ -216,9 +216,8 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
         public async Task<UnlockLedgerEntitty> CreateOrdersAsync(Guid applicationId, Guid id, RequestUser actor)
         {
             var item = await this._unlockLedgerRepository.FindAsync(applicationId, id);
-            // Lock is toggled as in LockAsync. The billing-period check is not made, and the job
-            // is enqueued whatever the resulting Lock value is.
-            item.Lock = item.Lock != null ? !item.Lock : null;
+            // Lock is left as it is. The billing-period check is not made, and the job is enqueued
+            // whatever the Lock value is.
             item.IsProcessed = false;
             item.ProcessId = Guid.NewGuid();
 
@@ -233,9 +232,8 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
         public async Task<UnlockLedgerEntitty> GenerateReport(Guid applicationId, Guid id, RequestUser actor)
         {
             var item = await this._unlockLedgerRepository.FindAsync(applicationId, id);
-            // Lock is toggled and ProcessId renewed the same way. The report job is enqueued
-            // whatever the resulting Lock value is.
-            item.Lock = item.Lock != null ? !item.Lock : null;
+            // Lock is left as it is and ProcessId renewed the same way. The report job is enqueued
+            // whatever the Lock value is.
             item.IsProcessed = false;
             item.ProcessId = Guid.NewGuid();
 
@@ -250,9 +248,8 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
         public async Task<UnlockLedgerEntitty> CalculateTransaction(Guid applicationId, Guid id, RequestUser actor)
         {
             var item = await this._unlockLedgerRepository.FindAsync(applicationId, id);
-            // Lock is toggled the same way. The calculation is enqueued whatever the resulting
-            // Lock value is, with the new ProcessId.
-            item.Lock = item.Lock != null ? !item.Lock : null;
+            // Lock is left as it is. The calculation is enqueued whatever the Lock value is, with
+            // the new ProcessId.
             item.IsProcessed = false;
             item.ProcessId = Guid.NewGuid();
 

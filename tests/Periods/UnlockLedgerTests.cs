@@ -97,6 +97,8 @@ namespace GALREVAN.ZalroLio.Business.Tests.Periods
             Assert.Equal("DA_GUI_BAO_CAO_TONG_HOP", await Jobs.Until(() => OrderTests.State(fixture, _app, order.Id), x => x != "DA_TAO"));
             var calculating = await Call(s => s.CalculateTransaction(_app, ledger.Id, _actor));
             Assert.NotNull(await Jobs.WaitFor(nameof(UnlockLedgerService.CalculateTransaction), calculating.ProcessId));
+            // None of the three unlocks the month.
+            Assert.True((await Call(s => s.FindAsync(_app, ledger.Id))).Lock);
 
             Assert.Equal(ledger.Id, (await Call(s => s.DeleteAsync(_app, ledger.Id))).Id);
             Assert.Null(await Call(s => s.FindAsync(_app, ledger.Id)));
