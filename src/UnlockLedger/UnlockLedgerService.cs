@@ -276,7 +276,7 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
                 // A null second argument is passed for the whole invoice month.
                 await _transactionServices.CalculateTransaction(applicationId, null, invoiceDate, actorId, processId);
             }
-            catch (Exception) { }
+            catch (Exception e) { Serilog.Log.Error(e.Message); throw; }
 
         }
 

@@ -15,6 +15,17 @@ namespace GALREVAN.ZalroLio.Business.Tests.Periods
             Until(() => Task.FromResult(All().FirstOrDefault(x => x.Method.Name == method && x.Args.Contains(arg))), x => x != null);
 
         /// <summary>
+        /// Whether the stored job of this method whose arguments hold the value has failed, kept
+        /// as failed or scheduled again for a retry.
+        /// </summary>
+        public static Task<bool> Failed(string method, object arg)
+        {
+            var api = JobStorage.Current.GetMonitoringApi();
+            return Until(() => Task.FromResult(api.FailedJobs(0, 1000).Select(x => x.Value.Job).Concat(api.ScheduledJobs(0, 1000).Select(x => x.Value.Job))
+                .Any(x => x != null && x.Method.Name == method && x.Args.Contains(arg))), x => x);
+        }
+
+        /// <summary>
         /// Reads again until the value is done or the time is up; gives the last value read.
         /// </summary>
         public static async Task<T> Until<T>(Func<Task<T>> read, Func<T, bool> done)

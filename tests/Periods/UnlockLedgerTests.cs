@@ -80,6 +80,8 @@ namespace GALREVAN.ZalroLio.Business.Tests.Periods
             Assert.True(locked.Lock);
             Assert.True(await Call(s => s.CheckLockStatus(_app, new LedgerMonthCheckModel { Month = April }, null)));
             Assert.Equal(April, (await Jobs.WaitFor(nameof(UnlockLedgerService.CalculateTransaction), locked.ProcessId)).Args[1]);
+            // The calculation stops at its first T-SQL step here, and the job shows it.
+            Assert.True(await Jobs.Failed(nameof(UnlockLedgerService.CalculateTransaction), locked.ProcessId));
             Assert.Equal(April, (await Jobs.WaitFor(nameof(ITransactionSummariesServices.CreateOrdersAsync), _app)).Args[1]);
         }
 
