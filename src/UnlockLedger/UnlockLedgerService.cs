@@ -115,6 +115,11 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
                         }
                     }
                 }
+                else if (model.Lock == true)
+                {
+                    // A locked month is calculated by the job below, which reads Month.Value.
+                    throw new ArgumentException("Month is required", nameof(model.Month));
+                }
             }
 
             // The previous state is read before saving so interceptors receive both the before and
@@ -175,8 +180,8 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
             // from earlier runs.
             item.ProcessId = Guid.NewGuid();
 
-            // When Month is null, the billing-period check is skipped, but the jobs below still
-            // read Month.Value.
+            // When Month is null, the billing-period check is skipped, and locking is refused
+            // before saving, as the jobs below read Month.Value.
             if (item.Month != null)
             {
                 Pagination<BillingPeriodModel> billingPeriods = await _billingPeriodServices.GetPageAsync(applicationId, new Models.BillingPeriodQueryModel
@@ -194,6 +199,10 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
                         throw new ArgumentException($"Tồn tại giao dịch chưa hoàn thành. Vui lòng kiểm tra lại!. \nChi tiết:\n{string.Join("\n", incompleteDatas.Select(x => $"[{x.ProductConfigType.ToString()}] {x.Name}: {x.Status.ToString()}"))}");
                     }
                 }
+            }
+            else if (item.Lock == true)
+            {
+                throw new ArgumentException("Month is required", nameof(item.Month));
             }
 
             var save = await this._unlockLedgerRepository.SaveAsync(applicationId, item, actor);

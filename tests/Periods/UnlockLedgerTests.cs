@@ -83,6 +83,13 @@ namespace GALREVAN.ZalroLio.Business.Tests.Periods
             // The calculation stops at its first T-SQL step here, and the job shows it.
             Assert.True(await Jobs.Failed(nameof(UnlockLedgerService.CalculateTransaction), locked.ProcessId));
             Assert.Equal(April, (await Jobs.WaitFor(nameof(ITransactionSummariesServices.CreateOrdersAsync), _app)).Args[1]);
+
+            // A ledger with no month is not locked, as its jobs read the month.
+            var undated = await Call(s => s.SaveAsync(_app, new UnlockLedgerEntitty { ExchangeRate = 25000, Lock = false }, _actor));
+            await Assert.ThrowsAsync<ArgumentException>(() => Call(s => s.LockAsync(_app, undated.Id, _actor)));
+            undated.Lock = true;
+            await Assert.ThrowsAsync<ArgumentException>(() => Call(s => s.SaveAsync(_app, undated, _actor, isCalculate: true)));
+            Assert.False((await Call(s => s.FindAsync(_app, undated.Id))).Lock);
         }
 
         [Fact]
