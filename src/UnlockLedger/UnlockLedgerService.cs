@@ -33,7 +33,7 @@ namespace GALREVAN.ZalroLio.Business.UnlockLedger
         public async Task<bool> CheckMonthCreated(Guid applicationId, LedgerMonthCheckModel model, Guid? userId)
         {
             UnlockLedgerEntitty? item = await _unlockLedgerRepository.FindDateAsync(applicationId, model);
-            return item?.Id == userId;
+            return item != null;
         }
 
         public async Task<bool> CheckLockStatus(Guid applicationId, LedgerMonthCheckModel model, Guid? userId)

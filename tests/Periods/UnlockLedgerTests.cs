@@ -51,10 +51,10 @@ namespace GALREVAN.ZalroLio.Business.Tests.Periods
             Assert.Equal(new[] { locked.Id, open.Id }.OrderBy(x => x), (await Call(s => s.ListAllAsync(_app, new UnlockLedgerQueryModel { Year = 2025 }))).Select(x => x.Id).OrderBy(x => x));
             Assert.Equal(26000m, (await Call(s => s.FindAsync(_app, open.Id))).ExchangeRate);
 
-            // A month is free for a ledger when no other ledger holds it.
-            Assert.True(await Call(s => s.CheckMonthCreated(_app, new LedgerMonthCheckModel { Month = April }, open.Id)));
-            Assert.False(await Call(s => s.CheckMonthCreated(_app, new LedgerMonthCheckModel { Month = April }, null)));
-            Assert.True(await Call(s => s.CheckMonthCreated(_app, new LedgerMonthCheckModel { Month = May }, null)));
+            // A month is created when a ledger holds it, whoever asks.
+            Assert.True(await Call(s => s.CheckMonthCreated(_app, new LedgerMonthCheckModel { Month = April }, _actor.UserId)));
+            Assert.True(await Call(s => s.CheckMonthCreated(_app, new LedgerMonthCheckModel { Month = April }, null)));
+            Assert.False(await Call(s => s.CheckMonthCreated(_app, new LedgerMonthCheckModel { Month = May }, null)));
             Assert.Equal(new[] { true, false, false }, new[]
             {
                 await Call(s => s.CheckLockStatus(_app, new LedgerMonthCheckModel { Month = March }, null)),
