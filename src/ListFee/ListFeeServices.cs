@@ -208,8 +208,8 @@ namespace GALREVAN.ZalroLio.Business.ListFee
             {
                 return oldFeeModel;
             }
-            // The delay is taken from UtcNow, but the check below compares against local
-            // DateTime.Now, so near midnight the two can disagree.
+            // The delay is taken from local DateTime.Now, as the check below and the start
+            // dates are.
             var delay = CalculatePublishDelayTime(newFeeModel.FeeEntity.StartDate, "days");
             if (DateTime.Now.Date >= feeModel.FeeEntity.NewStartDate.Value.Date)
             {
@@ -392,7 +392,7 @@ namespace GALREVAN.ZalroLio.Business.ListFee
 
 
         /// <summary>
-        /// Returns the time from UtcNow until startTime in the given unit, treating an unknown unit
+        /// Returns the time from Now until startTime in the given unit, treating an unknown unit
         /// as seconds. A past time gives 0. Example: startTime 36 hours ahead in "days" gives 1.5.
         /// </summary>
         public double CalculatePublishDelayTime(DateTime startTime, string unit)
@@ -401,22 +401,22 @@ namespace GALREVAN.ZalroLio.Business.ListFee
             switch (unit)
             {
                 case "days":
-                    delay_time = TimeDuration(DateTime.UtcNow,  startTime).TotalDays;
+                    delay_time = TimeDuration(DateTime.Now,  startTime).TotalDays;
                     break;
                 case "hours":
-                    delay_time = TimeDuration(DateTime.UtcNow, startTime).TotalHours;
+                    delay_time = TimeDuration(DateTime.Now, startTime).TotalHours;
                     break;
                 case "minutes":
-                    delay_time = TimeDuration(DateTime.UtcNow, startTime).TotalMinutes;
+                    delay_time = TimeDuration(DateTime.Now, startTime).TotalMinutes;
                     break;
                 case "seconds":
-                    delay_time = TimeDuration(DateTime.UtcNow, startTime).TotalSeconds;
+                    delay_time = TimeDuration(DateTime.Now, startTime).TotalSeconds;
                     break;
                 case "milliseconds":
-                    delay_time = TimeDuration(DateTime.UtcNow, startTime).TotalMilliseconds;
+                    delay_time = TimeDuration(DateTime.Now, startTime).TotalMilliseconds;
                     break;
                 default: // Default to seconds
-                    delay_time = TimeDuration(DateTime.UtcNow, startTime).TotalSeconds;
+                    delay_time = TimeDuration(DateTime.Now, startTime).TotalSeconds;
                     break;
             }
             if (delay_time <= 0)

@@ -81,10 +81,12 @@ namespace GALREVAN.ZalroLio.Business.Tests.Fees
 
             // The current version stays active until the job runs.
             Assert.True(result.FeeEntity.IsActive);
-            var scheduled = JobStorage.Current.GetMonitoringApi().ScheduledJobs(0, 1000)
-                .Select(x => x.Value.Job.Args.OfType<GALREVAN.ZalroLio.Business.Base.UpdateHistoryParams>().FirstOrDefault())
-                .Single(x => x != null && x.NewFeeModel.FeeEntity.PackageFeeId == package);
+            var job = JobStorage.Current.GetMonitoringApi().ScheduledJobs(0, 1000)
+                .Single(x => x.Value.Job.Args.OfType<GALREVAN.ZalroLio.Business.Base.UpdateHistoryParams>().FirstOrDefault()?.NewFeeModel.FeeEntity.PackageFeeId == package).Value;
+            var scheduled = job.Job.Args.OfType<GALREVAN.ZalroLio.Business.Base.UpdateHistoryParams>().Single();
             Assert.Equal(DateTime.Today.AddDays(5), scheduled.NewFeeModel.FeeEntity.StartDate);
+            // It runs at the start date's local midnight (.ci/run sets a time zone other than UTC).
+            Assert.Equal(DateTime.Today.AddDays(5).ToUniversalTime(), job.EnqueueAt, TimeSpan.FromMinutes(1));
             Assert.Equal(new decimal?[] { 12, 25 }, scheduled.NewFeeModel.ListFeeDetail.Select(x => x.Fee).OrderBy(x => x));
             Assert.Equal("GB", scheduled.NewFeeModel.ListFeeDetail.Single(x => x.ProductName == "P1").UomPoName);
         }
