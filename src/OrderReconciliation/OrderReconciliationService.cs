@@ -17,6 +17,7 @@ using GALREVAN.ZalroLio.Business.OrderReconciliation;
 using GALREVAN.Framework.Cache;
 using GALREVAN.SMSService.Business;
 using GALREVAN.EmailService.Business;
+using GALREVAN.ZalroLio.Business.CustomerExtended;
 
 namespace GALREVAN.ZalroLio.Business.OrderReconciliation
 {
@@ -30,11 +31,13 @@ namespace GALREVAN.ZalroLio.Business.OrderReconciliation
         private readonly FileSettings _fileSettings;
         private readonly ISMSService _smsService;
         private readonly IEmailService _emailService;
+        private readonly ICustomerExtendedService _customerExtendedService;
 
-        public OrderReconciliationService(IOrderReconciliationRepository repository, IFileService fileService, FileSettings fileSettings, ISMSService smsService, IEmailService emailService)
+        public OrderReconciliationService(IOrderReconciliationRepository repository, IFileService fileService, FileSettings fileSettings, ISMSService smsService, IEmailService emailService, ICustomerExtendedService customerExtendedService)
         {
             _smsService = smsService;
             _emailService = emailService;
+            _customerExtendedService = customerExtendedService;
             _repository = repository;
             _fileService = fileService;
             _fileSettings = fileSettings;
@@ -306,7 +309,9 @@ namespace GALREVAN.ZalroLio.Business.OrderReconciliation
             }
 
             mess = mess.Replace("THANH_TOAN_TRUOC_NGAY", paymentDeadline);
-            await _smsService.SendAsync("+84900000000", mess);
+            // The SMS goes to the phone of the customer's extended record, found by its code.
+            var customer = await _customerExtendedService.GetCustomerByCode(applicationId, res.CustomerId);
+            await _smsService.SendAsync(customer?.DienThoai, mess);
 
             return res.AutoMap<OrderReconciliationEntity, OrderReconciliationModel>();
         }
@@ -355,7 +360,9 @@ namespace GALREVAN.ZalroLio.Business.OrderReconciliation
 
                 template = template.Replace("THANH_TOAN_TRUOC_NGAY", paymentDeadline);
             }
-            await _emailService.SendEmail(applicationId, "billing.one@mail.example,billing.two@mail.example,billing.three@mail.example", $"Hóa đơn dịch vụ viễn thông tháng {thangPhatHanh} - TTDVKH Fensatro", template);
+            // The email goes to the address of the customer's extended record, found by its code.
+            var customer = await _customerExtendedService.GetCustomerByCode(applicationId, res.CustomerId);
+            await _emailService.SendEmail(applicationId, customer?.Email, $"Hóa đơn dịch vụ viễn thông tháng {thangPhatHanh} - TTDVKH Fensatro", template);
             return res.AutoMap<OrderReconciliationEntity, OrderReconciliationModel>();
         }
 

@@ -3,8 +3,10 @@ using System.Text.RegularExpressions;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.Framework.Business;
+using GALREVAN.ZalroLio.Business.CustomerExtended;
 using GALREVAN.ZalroLio.Business.OrderReconciliation;
 using GALREVAN.ZalroLio.Entities;
+using GALREVAN.ZalroLio.Entities.CustomerProfileExtended;
 using GALREVAN.ZalroLio.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -83,13 +85,17 @@ namespace GALREVAN.ZalroLio.Business.Tests.Periods
                 InvoiceCode = "1", InvoiceSubCode = "C25TAA", InvoiceNumber = "0000123", InvoiceId = "TRA-CUU-9", InvoiceDate = April.AddDays(6)
             }, _actor);
             var total = string.Format("{0:#,##0}", 21015000d);
+            await scope.ServiceProvider.GetRequiredService<ICustomerExtendedService>().SaveCustomerProfileExtended(_app,
+                new CustomerProfileExtendedEntity { RespartnerCode = customer, DienThoai = "0912345678", Email = "ketoan@daiduong.test" }, new RequestUser { UserId = _actor });
 
             Assert.Equal(record.Id, (await service.SendSMSAsync(_app, record.Id)).Id);
             var sms = Assert.Single(fixture.Sms.Sent, x => x.Message.EndsWith(customer));
+            Assert.Equal("0912345678", sms.PhoneNumber);
             Assert.Equal($"KH Cong ty Dai Duong. HOA DON DVVT THANG 04/2025 CUA QUY KHACH LA {total}. VUI LONG THANH TOAN TRUOC 25/04/2025. MA KH {customer}", sms.Message);
 
             await service.SendEmailAsync(_app, record.Id);
             var mail = Assert.Single(fixture.Email.Sent, x => x.ApplicationId == _app);
+            Assert.Equal("ketoan@daiduong.test", mail.To);
             Assert.Equal("Hóa đơn dịch vụ viễn thông tháng 04/2025 - TTDVKH Fensatro", mail.Subject);
             Assert.Contains($"Quý khách Công ty Đại Dương (mã khách hàng {customer})", mail.Body);
             Assert.Contains("Mẫu số: 1, ký hiệu: C25TAA, số: 0000123, ngày lập: 07/04/2025", mail.Body);
