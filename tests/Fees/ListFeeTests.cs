@@ -81,9 +81,9 @@ namespace GALREVAN.ZalroLio.Business.Tests.Fees
 
             // The current version stays active until the job runs.
             Assert.True(result.FeeEntity.IsActive);
-            var job = JobStorage.Current.GetMonitoringApi().ScheduledJobs(0, 1000)
-                .Single(x => x.Value.Job.Args.OfType<GALREVAN.ZalroLio.Business.Base.UpdateHistoryParams>().FirstOrDefault()?.NewFeeModel.FeeEntity.PackageFeeId == package).Value;
-            var scheduled = job.Job.Args.OfType<GALREVAN.ZalroLio.Business.Base.UpdateHistoryParams>().Single();
+            var (job, scheduled) = JobStorage.Current.GetMonitoringApi().ScheduledJobs(0, 1000)
+                .Select(x => (x.Value, Params: x.Value.Job.Args.OfType<GALREVAN.ZalroLio.Business.Base.UpdateHistoryParams>().FirstOrDefault()))
+                .Single(x => x.Params != null && x.Params.NewFeeModel.FeeEntity.PackageFeeId == package);
             Assert.Equal(DateTime.Today.AddDays(5), scheduled.NewFeeModel.FeeEntity.StartDate);
             // It runs at the start date's local midnight (.ci/run sets a time zone other than UTC).
             Assert.Equal(DateTime.Today.AddDays(5).ToUniversalTime(), job.EnqueueAt, TimeSpan.FromMinutes(1));
